@@ -1,0 +1,216 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using Localization;
+using Utilidades;
+using Utilidades.ControlConexion;
+using static Utilidades.BD;
+
+namespace DataAccess
+{
+    /// <summary>
+    /// SQL Server backend. It opens once with no retry, and a failure during commit is ignored.
+    /// </summary>
+    internal class SqlServerDatabase : IDatabaseConnection, IDisposable
+    {
+        internal SqlServerDatabase(ConfiguracionBD conf)
+        {
+            this.conf = conf;
+            this.conexion = new SqlConnection(conf.strConnection);
+        }
+
+        private SqlConnection conexion;
+        private ConfiguracionBD conf;
+        private SqlTransaction trans;
+
+        public long GetLastInsertId()
+        {
+            return 0;
+        }
+
+        object IDatabaseConnection.Handle
+        {
+            get { return conexion; }
+        }
+
+        string IDatabaseConnection.ConnectionString
+        {
+            get { return conexion.ConnectionString; }
+        }
+
+        bool IDatabaseConnection.IsOpen()
+        {
+            // True when the state is Closed, the opposite of the method's name.
+            return conexion.State == ConnectionState.Closed;
+        }
+
+        bool IDatabaseConnection.Open2()
+        {
+            try
+            {
+                Log.Debug(StringTable.Text406() + conf?.ToString());
+                conexion.Open();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex);
+            }
+
+            return false;
+        }
+
+        void IDatabaseConnection.Disconnect()
+        {
+            if (conexion.State != ConnectionState.Closed)
+            {
+                Log.Debug(StringTable.Text409() + (conf != null ? conf.ToString() : ""));
+                conexion.Close();
+            }
+        }
+
+        void IDisposable.Dispose()
+        {
+            conexion.Dispose();
+            conexion = null;
+        }
+
+        void IDatabaseConnection.BeginTransaction(IsolationLevel isolationLevel)
+        {
+            trans = conexion.BeginTransaction(isolationLevel);
+        }
+
+        void IDatabaseConnection.Commit2()
+        {
+            // An exception from Commit is swallowed, so the caller cannot tell a failed commit
+            // from a successful one; trans is cleared either way.
+            try
+            {
+                trans.Commit();
+                trans.Dispose();
+            }
+            catch { }
+            trans = null;
+        }
+
+        void IDatabaseConnection.RollbackAndDispose()
+        {
+            try
+            {
+                trans.Rollback();
+            }
+            catch (Exception ex) { Log.Error(ex); }
+            try
+            {
+                trans.Dispose();
+            }
+            catch (Exception ex) { Log.Error(ex); }
+            trans = null;
+        }
+
+        bool IDatabaseConnection.IsTransactionActive()
+        {
+            return trans != null;
+        }
+
+        private SqlCommand GetCommand(string strQuery, params ParametroComando[] parametrosCompando)
+        {
+            var comm = new SqlCommand(strQuery, conexion, trans);
+            // Connection timeout, then library default, then provider default.
+            comm.CommandTimeout = Conv.NullOrCero(conf.segTimeOutCommand, BD.segTimeOutCommandDef, comm.CommandTimeout);
+
+            if (parametrosCompando != null && parametrosCompando.Length > 0)
+            {
+                foreach (var parametroCompando in parametrosCompando)
+                {
+                    comm.Parameters.AddWithValue(parametroCompando.nombre, parametroCompando.valor);
+                }
+            }
+
+            return comm;
+        }
+
+        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosCompando)
+        {
+            var comm = GetCommand(str_query, parametrosCompando);
+            var reader = comm.ExecuteReader();
+            var readerBase = new SqlServerReader(owner, reader);
+            // The command is disposed while its reader is still open; the reader is released later
+            // in Close2.
+            comm.Dispose();
+
+            return readerBase;
+        }
+
+        public void Fill2(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        {
+            SqlDataAdapter adap = new SqlDataAdapter()
+            {
+                SelectCommand = GetCommand(str_query, parametrosCompando)
+            };
+            adap.Fill(tabla);
+            adap.SelectCommand.Dispose();
+            adap.Dispose();
+        }
+
+        public object ExecuteScalar2(string str_query, params ParametroComando[] parametrosCompando)
+        {
+            var comm = GetCommand(str_query, parametrosCompando);
+
+            var obj = comm.ExecuteScalar();
+
+            comm.Dispose();
+
+            return obj;
+        }
+
+        public int ExecuteNonQuery2(string str_query, params ParametroComando[] parametrosCompando)
+        {
+            var comm = GetCommand(str_query, parametrosCompando);
+            var to = comm.ExecuteNonQuery();
+
+            comm.Dispose();
+
+            return to;
+        }
+    }
+
+    internal class SqlServerReader : IRowSet
+    {
+        internal SqlServerReader(QueryOwner owner, SqlDataReader reader)
+        {
+            this.owner = owner;
+            this.reader = reader;
+        }
+
+        private QueryOwner owner;
+        private SqlDataReader reader;
+
+        public object this[int index] => reader?[index];
+        public object this[string name] => reader?[name];
+
+        public bool Read2()
+        {
+            return reader != null && reader.Read();
+        }
+
+        public bool IsClosed
+        {
+            // Returns HasRows despite the property name.
+            get { return reader != null && reader.HasRows; }
+        }
+
+        public void Close2()
+        {
+            if (reader != null)
+            {
+                if (!reader.IsClosed)
+                    reader.Close();
+                reader.Dispose();
+                reader = null;
+            }
+        }
+
+        public int FieldCount => reader != null ? reader.FieldCount : 0;
+    }
+}

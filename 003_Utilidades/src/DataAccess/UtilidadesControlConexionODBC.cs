@@ -1,0 +1,217 @@
+using System;
+using System.Data;
+using System.Data.Odbc;
+using System.Data.SqlClient;
+using Localization;
+using Utilidades;
+using Utilidades.ControlConexion;
+using static Utilidades.BD;
+
+namespace DataAccess
+{
+    /// <summary>
+    /// ODBC backend. It opens in a single attempt, and its readers do not own their command.
+    /// </summary>
+    internal class OdbcDatabase : IDatabaseConnection, IDisposable
+    {
+        internal OdbcDatabase(ConfiguracionBD conf)
+        {
+            this.conf = conf;
+            this.conexion = new OdbcConnection(conf.strConnection);
+            // The connection timeout takes the per-connection value, then the library default,
+            // else the driver default.
+            if (conf.segTimeOut > 0)
+                conexion.ConnectionTimeout = conf.segTimeOut;
+            else if (BD.segTimeOutDef > 0)
+                conexion.ConnectionTimeout = BD.segTimeOutDef;
+        }
+
+        private OdbcConnection conexion;
+        private ConfiguracionBD conf;
+        private OdbcTransaction trans;
+
+        public long GetLastInsertId()
+        {
+            return 0;
+        }
+
+        object IDatabaseConnection.Handle
+        {
+            get { return conexion; }
+        }
+
+        string IDatabaseConnection.ConnectionString
+        {
+            get { return conexion.ConnectionString; }
+        }
+
+        bool IDatabaseConnection.IsOpen()
+        {
+            // True when the state is Closed, the opposite of the method's name.
+            return conexion.State == ConnectionState.Closed;
+        }
+
+        bool IDatabaseConnection.Open2()
+        {
+            try
+            {
+                Log.Debug(StringTable.Text406() + conf?.ToString());
+                conexion.Open();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex);
+            }
+
+            return false;
+        }
+
+        void IDatabaseConnection.Disconnect()
+        {
+            if (conexion.State != ConnectionState.Closed)
+            {
+                Log.Debug(StringTable.Text409() + (conf != null ? conf.ToString() : ""));
+                conexion.Close();
+            }
+        }
+
+        void IDisposable.Dispose()
+        {
+            conexion.Dispose();
+            conexion = null;
+        }
+
+        void IDatabaseConnection.BeginTransaction(IsolationLevel isolationLevel)
+        {
+            trans = conexion.BeginTransaction(isolationLevel);
+        }
+
+        void IDatabaseConnection.Commit2()
+        {
+            trans.Commit();
+            trans.Dispose();
+            trans = null;
+        }
+
+        void IDatabaseConnection.RollbackAndDispose()
+        {
+            try
+            {
+                trans.Rollback();
+            }
+            catch (Exception ex) { Log.Error(ex); }
+            try
+            {
+                trans.Dispose();
+            }
+            catch (Exception ex) { Log.Error(ex); }
+            trans = null;
+        }
+
+        bool IDatabaseConnection.IsTransactionActive()
+        {
+            return trans != null;
+        }
+
+        private OdbcCommand GetCommand(string strQuery, params ParametroComando[] parametrosCompando)
+        {
+            var comm = new OdbcCommand(strQuery, conexion, trans);
+            comm.CommandTimeout = Conv.NullOrCero(conf.segTimeOutCommand, BD.segTimeOutCommandDef, comm.CommandTimeout);
+
+            if (parametrosCompando != null && parametrosCompando.Length > 0)
+            {
+                foreach (var parametroCompando in parametrosCompando)
+                {
+                    comm.Parameters.AddWithValue(parametroCompando.nombre, parametroCompando.valor);
+                }
+            }
+
+            return comm;
+        }
+
+        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosCompando)
+        {
+            var comm = GetCommand(str_query, parametrosCompando);
+            var reader = comm.ExecuteReader();
+            var readerBase = new OdbcReader(owner, reader);
+            // The command is disposed right after ExecuteReader; the reader is kept and used on
+            // its own.
+            comm.Dispose();
+
+            return readerBase;
+        }
+
+        public void Fill2(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        {
+            OdbcDataAdapter adap = new OdbcDataAdapter()
+            {
+                SelectCommand = GetCommand(str_query, parametrosCompando)
+            };
+            // If Fill throws, the command and adapter below are not disposed.
+            adap.Fill(tabla);
+            adap.SelectCommand.Dispose();
+            adap.Dispose();
+        }
+
+        public object ExecuteScalar2(string str_query, params ParametroComando[] parametrosCompando)
+        {
+            var comm = GetCommand(str_query, parametrosCompando);
+
+            var obj = comm.ExecuteScalar();
+
+            comm.Dispose();
+
+            return obj;
+        }
+
+        public int ExecuteNonQuery2(string str_query, params ParametroComando[] parametrosCompando)
+        {
+            var comm = GetCommand(str_query, parametrosCompando);
+            var to = comm.ExecuteNonQuery();
+
+            comm.Dispose();
+
+            return to;
+        }
+    }
+
+    internal class OdbcReader : IRowSet
+    {
+        internal OdbcReader(QueryOwner owner, OdbcDataReader reader)
+        {
+            this.owner = owner;
+            this.reader = reader;
+        }
+
+        private QueryOwner owner;
+        private OdbcDataReader reader;
+
+        public object this[int index] => reader?[index];
+        public object this[string name] => reader?[name];
+
+        public bool Read2()
+        {
+            return reader != null && reader.Read();
+        }
+
+        public bool IsClosed
+        {
+            // Returns HasRows, not whether the reader is closed.
+            get { return reader != null && reader.HasRows; }
+        }
+
+        public void Close2()
+        {
+            if (reader != null)
+            {
+                if (!reader.IsClosed)
+                    reader.Close();
+                reader.Dispose();
+                reader = null;
+            }
+        }
+
+        public int FieldCount => reader != null ? reader.FieldCount : 0;
+    }
+}
