@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Builds the solution and runs every test under Mono, in a virtual X display (xvfb-run) for the window tests.
-# Starts the servers the tests use, on 127.0.0.1 only, when they are installed (.ci/run installs them).
+# First it starts the servers the tests use (tests/servers/*.sh), on 127.0.0.1 only; .ci/run installs them.
 set -u
 cd "$(dirname "$0")/.."
+for servidor in tests/servers/*.sh; do [ -f "$servidor" ] && . "$servidor"; done
 dotnet build Utilidades.slnx -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
 export MONO_IOMAP=all
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
