@@ -601,12 +601,13 @@ namespace Utilidades {
           if (dic[key].Rows.Count > maxFilas) {
             DataTable tablaOriginal = dic[key];
             // With maxFilas 1000 and 2500 rows, blocks start at rows 1000 and 2000 and hold 1000
-            // and 500 rows. Each block goes into the file keyed by Conv.Tramo(i, maxFilas)+1, so
-            // blocks of different sheets with the same key share a file.
+            // and 500 rows. Each block goes into the file keyed by "." + Conv.Tramo(i, maxFilas),
+            // the continuation names the readers follow, so blocks of different sheets with the
+            // same key share a file.
             for (int i = maxFilas; i < tablaOriginal.Rows.Count; i += maxFilas) {
-              if (!dicParaExcels.TryGetValue((Conv.Tramo(i, maxFilas) + 1).ToString(), out Dictionary<string, DataTable> dicActualExcel)) {
+              if (!dicParaExcels.TryGetValue($".{Conv.Tramo(i, maxFilas)}", out Dictionary<string, DataTable> dicActualExcel)) {
                 dicActualExcel = new Dictionary<string, DataTable>();
-                dicParaExcels.Add((Conv.Tramo(i, maxFilas) + 1).ToString(), dicActualExcel);
+                dicParaExcels.Add($".{Conv.Tramo(i, maxFilas)}", dicActualExcel);
               }
               DataTable tabla = tablaOriginal.Clone();
               for (int j = i; j < i + maxFilas && j < tablaOriginal.Rows.Count; j++) {
@@ -635,8 +636,8 @@ namespace Utilidades {
           // LiberaPorHilo in the finally block.
           Bloqueos.EsperaPorHilo($"Excel_{rutaFichero}", 300);
           foreach (var par in dicParaExcels) {
-            // The suffix goes between the name and the extension, so "libro.xlsx" with key "2"
-            // becomes "libro2.xlsx".
+            // The suffix goes between the name and the extension, so "libro.xlsx" with key ".1"
+            // becomes "libro.1.xlsx".
             string rutaAbsolutaExcel = Files.GetRutaAbsoluta(Path.ChangeExtension(rutaFichero, null) + par.Key + Path.GetExtension(rutaFichero));
             if (nVuelta == 2) {
               Files.DeleteFile(rutaAbsolutaExcel, false);
@@ -699,7 +700,7 @@ namespace Utilidades {
                       // short date and long time patterns, left aligned. These styles are set
                       // before the load.
                       if (pestañaNueva) {
-                        int col = rowIni == 0 ? 1 : rowIni;
+                        int col = 1;
                         foreach (DataColumn dc in kvp.Value.Columns) {
                           if (dc.DataType == typeof(DateTime)) {
                             pestaña.Column(col).Style.Numberformat.Format = DateTimeFormatInfo.CurrentInfo.ShortDatePattern + " " + DateTimeFormatInfo.CurrentInfo.LongTimePattern;
@@ -714,8 +715,8 @@ namespace Utilidades {
                       for (int i = 0; i < kvp.Value.Rows.Count; i++) {
                         for (int j = 0; j < kvp.Value.Columns.Count; j++) {
                           if (kvp.Value.Rows[i][j] is DBNull) {
-                            if (pestaña.Cells[(rowIni == 0 ? 1 : rowIni) + i + 1, j + 1].Value != null) { //Hay que eliminar los valores anteriores
-                              pestaña.Cells[(rowIni == 0 ? 1 : rowIni) + i, j + 1].Value = null;
+                            if (pestaña.Cells[(rowIni == 0 ? 1 : rowIni) + i + (cabecera ? 1 : 0), j + 1].Value != null) { //Hay que eliminar los valores anteriores
+                              pestaña.Cells[(rowIni == 0 ? 1 : rowIni) + i + (cabecera ? 1 : 0), j + 1].Value = null;
                             }
                           }
                         }

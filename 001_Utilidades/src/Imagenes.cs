@@ -429,7 +429,10 @@ namespace Utilidades
                             Font f = null;
                             SizeF wtrmrkSize = new System.Drawing.SizeF();
                             if (font == default(Font)) {
-                                for (int i = Conv.Int(font.Size); i >= 10; i = i - 5) {
+                                // With no font, bold Arial is tried from a quarter of the image
+                                // height (10 at least) down in steps of 5 until the text fits the
+                                // width.
+                                for (int i = Math.Max(imgHeight / 4, 10); i >= 10; i = i - 5) {
                                     f = new Font("Arial", i, FontStyle.Bold);
                                     wtrmrkSize = g.MeasureString(text, f);
                                     if ((ushort)wtrmrkSize.Width < (ushort)imgWidth) break;
@@ -1084,8 +1087,9 @@ namespace Utilidades
                 if (IncrementY < 1 | ExactMatch) IncrementY = 1;
 
                 // Every pixel start in the origin buffer is tried in turn as the candidate
-                // top-left corner, row by row.
-                for (int OriginAddress = 0; OriginAddress <= OriginData.Length - 1; OriginAddress += 3) {
+                // top-left corner, row by row; after the last pixel of a row the row padding up
+                // to Stride is skipped.
+                for (int OriginAddress = 0; OriginAddress <= OriginData.Length - 1; OriginAddress += OriginAddress % bmDataOrigin.Stride < (bmpOrigin.Width - 1) * 3 ? 3 : bmDataOrigin.Stride - OriginAddress % bmDataOrigin.Stride) {
                     Match = true;
                     // Despite their names, PixelX walks the rows of the match image and PixelY its
                     // columns; each sample's origin offset is the candidate address plus that many
@@ -1109,17 +1113,11 @@ namespace Utilidades
                         }
                     }
                     if (Match) {
-                        // Turns the byte address back into coordinates by dividing by three bytes
-                        // per pixel per row: with a 100-pixel-wide origin, address 1530 gives
-                        // RowCalc 5.1, so column 10 and row 5.
-                        double RowCalc = (double)OriginAddress / (double)(bmpOrigin.Width * 3);
-                        double ColCalc = bmpOrigin.Width * (RowCalc % 1);
-                        // When the fractional part is at least 0.5 the row is lowered by one so
-                        // that the rounding in Convert.ToInt32 below does not push it to the next
-                        // row.
-                        if ((RowCalc % 1) >= .5) RowCalc -= 1;
-                        rect.X = Convert.ToInt32(ColCalc);
-                        rect.Y = Convert.ToInt32(RowCalc);
+                        // Turns the byte address back into coordinates with the row length
+                        // Stride and three bytes per pixel: with a 100-pixel-wide origin (Stride
+                        // 300), address 1530 gives row 5 and column 10.
+                        rect.X = OriginAddress % bmDataOrigin.Stride / 3;
+                        rect.Y = OriginAddress / bmDataOrigin.Stride;
                         rect.Width = bmpMatch.Width;
                         rect.Height = bmpMatch.Height;
                         break;

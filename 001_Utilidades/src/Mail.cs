@@ -365,7 +365,7 @@ namespace Utilidades
                 StreamReader SR = new StreamReader(TCPC.GetStream());
 
                 Log.Debug(SR.ReadLine());
-                RespServ = "EHLO" + CRLF;
+                RespServ = "EHLO " + System.Net.Dns.GetHostName() + CRLF;
                 BufferRS = Encoding.ASCII.GetBytes(RespServ.ToCharArray());
                 NS.Write(BufferRS, 0, BufferRS.Length);
                 Log.Debug(SR.ReadLine());
@@ -519,6 +519,14 @@ namespace Utilidades
 
             if (permitirEnviar)
             {
+                var param_cc = ccTemporal ?? cc;
+                var param_bcc = bccTemporal ?? bcc;
+                var param_from = fromTemporal ?? from;
+
+                ccTemporal = null;
+                bccTemporal = null;
+                fromTemporal = null;
+
                 int numIntentos = 0;
                 while (true)
                 {
@@ -528,14 +536,6 @@ namespace Utilidades
                     try
                     {
                         var email = new MimeMessage();
-                        var param_cc = ccTemporal ?? cc;
-                        var param_bcc = bccTemporal ?? bcc;
-                        var param_from = fromTemporal ?? from;
-
-                        ccTemporal = null;
-                        bccTemporal = null;
-                        fromTemporal = null;
-
                         if (Test.IsEmpty(destinatario) && Test.IsEmpty(param_cc) && Test.IsEmpty(param_bcc))
                         {
                             codigoRetorno = string.Empty;
