@@ -228,6 +228,7 @@ namespace ja
         internal static string dl() { return string.Empty; }
         internal static string dm() { return string.Empty; }
         internal static string dn() { return string.Empty; }
+        internal static string @do() { return string.Empty; }
         internal static string dp() { return string.Empty; }
         internal static string dq() { return string.Empty; }
         internal static string dr() { return string.Empty; }

@@ -238,7 +238,7 @@ namespace Utilidades {
       #endregion
       // The password is normalised with Conv.Empty before EPPlus receives it; the OLE DB path does
       // not use it.
-      password = Conv.Empty(password);
+      password = Conv.Empty(password, null);
       var dic = new Dictionary<string, DataTable>();
       try {
         // The check is case-sensitive, so only paths ending in lowercase ".xls" take the OLE DB
@@ -440,7 +440,7 @@ namespace Utilidades {
                               dr[j - 1] = value;
                             }
                             else {
-                              double cv = Conv.Num(value, min: double.MinValue);
+                              double cv = Conv.Num(value, alternativo: double.MinValue);
                               if (cv > 0)
                                 dr[j - 1] = DateTime.FromOADate(cv);
                               else
@@ -531,7 +531,7 @@ namespace Utilidades {
           }
         }
         else {
-          password = Conv.Empty(password);
+          password = Conv.Empty(password, null);
           using (var package = new ExcelPackage(new FileInfo(Files.GetRutaAbsoluta(rutaFichero)), password)) {
             for (int i = 1; i <= package.Workbook.Worksheets.Count; i++) {
               // Only visible sheets are listed, and each keeps its real position. For example,
@@ -794,7 +794,7 @@ namespace Utilidades {
     /// <returns></returns>
     public static string GetNombrePestaña(string nombre) {
       // Excel limits sheet names to 31 characters, so longer names are shortened with Conv.Remove.
-      return Conv.Remove(nombre, 31, useDots: true);
+      return Conv.Remove(nombre, 31, "...");
     }
     #endregion
   }

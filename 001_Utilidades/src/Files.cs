@@ -1116,10 +1116,7 @@ namespace Utilidades
                 }
                 var serializationContext = new SerializationContext();
                 // Map mode writes objects as maps keyed by member name instead of arrays.
-                // Dictionary keys go through LowerCamel, and null dictionary entries are omitted.
                 serializationContext.SerializationMethod = SerializationMethod.Map;
-                serializationContext.DictionarySerlaizationOptions.KeyTransformer = DictionaryKeyTransformers.LowerCamel;
-                serializationContext.DictionarySerlaizationOptions.OmitNullEntry = true;
                 // Because the serializer is cached, the man flag of the first call for a type
                 // decides its DateTime handling for every later call. That first call may come
                 // from SerializeMsgPack (true) or SerializeMsgPack2 (false).

@@ -21,7 +21,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
 using System.Windows.Input;
-using Util;
 using System.Runtime.InteropServices;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using System.Windows.Forms;

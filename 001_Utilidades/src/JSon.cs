@@ -37,7 +37,7 @@ namespace Utilidades
           foreach (string campo in paths)
           {
             // The walk stops on a null so that the next index is never applied to nothing; the
-            // null itself then goes to Conv.Get.
+            // null itself then goes to Conv.Generic.
             if (json == null)
               break;
             else
@@ -49,7 +49,7 @@ namespace Utilidades
 
       // If an index throws, the walk has already stopped, and the value reached so far is what
       // gets converted here.
-      return Conv.Get<T>(json, def);
+      return Conv.Generic<T>(json, def);
     }
 
     #endregion GET OBJECT

@@ -158,6 +158,9 @@ namespace Utilidades
         /// <param name="nombreFichero">Fichero de configuración log4net</param>
         public static void InicializaLog(string nombreFichero, string nombrePrograma, TipoLog tipo)
         {
+            // Setting up Log registers the CONFIG table of DTable's configuration accessors.
+            DTable.dicTablas = DTable.dicTablas ?? new Dictionary<string, System.Data.DataTable>();
+            DTable.GetDatatableConf(Key.tablaConfig);
             // After the first setup, a call without a config file is ignored when it asks for
             // another mode or gives no program name. For example, once log4net is running,
             // InicializaLog(TipoLog.Memoria) returns here and log4net stays in use.
@@ -225,6 +228,8 @@ namespace Utilidades
         /// </summary>
         public static void InicializaLog4NetDef(string modulo, bool usarUbicacion = false, bool? consola = null)
         {
+            DTable.dicTablas = DTable.dicTablas ?? new Dictionary<string, System.Data.DataTable>();
+            DTable.GetDatatableConf(Key.tablaConfig);
             lock (diLogs)
             {
                 // For a module that already exists only the thread binding changes, and consola is
@@ -644,8 +649,8 @@ namespace Utilidades
         /// </summary>
         internal static void AcumulaMail(string texto = null, bool urgente = false)
         {
-            // When Mail.urgente is true, every call is urgent.
-            urgente = urgente || Mail.urgente;
+            // When Mail.mailUrgente is true, every call is urgent.
+            urgente = urgente || Mail.mailUrgente;
             if (texto != null && !Test.IsEmpty(texto))
             {
                 // An urgent text never starts a deadline; it sends everything waiting, including

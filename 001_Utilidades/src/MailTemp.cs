@@ -79,7 +79,7 @@ namespace Utilidades
                                     id = id2,
                                     from = Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fx()]),
                                     subject = Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fY()]),
-                                    date = Conv.ToDateTime(Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fy()])),
+                                    date = Conv.Date(Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fy()])),
                                 });
                             }
                         }
@@ -129,7 +129,7 @@ namespace Utilidades
                         id = Llamar(typeof(JSon), ja.ju.fw(), m[ja.ju.fX()]),
                         from = Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fx()]),
                         subject = Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fY()]),
-                        date = Conv.ToDateTime(Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fy()])),
+                        date = Conv.Date(Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fy()])),
                         body = Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.X()]),
                         textBody = Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fz()]),
                         htmlBody = Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.GA()]),
