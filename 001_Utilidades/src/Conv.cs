@@ -683,7 +683,7 @@ namespace Utilidades
         /// Picks the converter from tipo's TypeCode like Generic&lt;T&gt; does, but has no Int64
         /// case; other codes throw.
         /// </summary>
-        public static Type Generic(object valor, Type tipo)
+        public static object Generic(object valor, Type tipo)
         {
             object resultado = null;
             switch (Type.GetTypeCode(tipo))
@@ -706,7 +706,7 @@ namespace Utilidades
                 default:
                     throw new Exception(ja.ju.ba() + tipo + ja.ju.bB());
             }
-            return (Type)resultado;
+            return resultado;
         }
 
         /// <summary>
@@ -1505,12 +1505,12 @@ namespace Utilidades
         }
 
         /// <summary>
-        /// Reads the file with the given encoding and hands the result to the four-argument
-        /// overload with buscaPrimeraRow set to true.
+        /// Reads the file's lines with the given encoding and hands them to the list overload with
+        /// buscaPrimeraRow set to true.
         /// </summary>
         public static DataTable CSVToTable(string file, char serparador, bool tieneCabecera, Encoding encode)
         {
-            return CSVToTable(Files.LeeArchivoContenido(file, encode), serparador, tieneCabecera, true);
+            return CSVToTable(Files.LeeArchivo(file, encode), serparador, tieneCabecera, true);
         }
 
         /// <summary>
@@ -2201,7 +2201,7 @@ namespace Utilidades
             if (tipo == TipoAleatorio.LetrasMayosculasMinusculasYNumeros)
                 letras += ja.ju.bW().ToLower();
 
-            if (tipo == TipoAleatorio.Numeros || tipo == TipoAleatorio.LetrasYNumeros)
+            if (tipo == TipoAleatorio.Numeros || tipo == TipoAleatorio.LetrasYNumeros || tipo == TipoAleatorio.LetrasMayosculasMinusculasYNumeros)
                 letras += ja.ju.bw();
 
             StringBuilder rd = new StringBuilder();

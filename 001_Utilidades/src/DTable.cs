@@ -834,9 +834,9 @@ namespace Utilidades
         /// <param name="index">AUTO</param>
         private static DataRow BuscaRow(DataTable dt, string[] nomColumnas, object[] valores, ref int index)
         {
-            // Scans the whole table: ini=1 starts at Rows[0], and fin=Rows.Count stops after the
-            // last row.
-            return BuscaRow(dt, 1, dt.Rows.Count, nomColumnas, valores, ref index);
+            // Scans from Rows[index] to the last row: with index 0, ini=1 starts at Rows[0], and
+            // BuscaRows moves index past each match to find the next one.
+            return BuscaRow(dt, index + 1, dt.Rows.Count, nomColumnas, valores, ref index);
         }
         private static DataRow BuscaRow(DataTable dt, int ini, int fin, string[] nomColumnas, object[] valores, ref int index)
         {

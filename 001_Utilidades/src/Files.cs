@@ -429,9 +429,10 @@ namespace Utilidades
             do
             {
                 // Each attempt inserts ja.ju.Di() and a new Rand.Next(10000, 99999) value before
-                // the last ja.ju.aN() of the unchanged fileName, and retries while that file
-                // exists.
-                fileName2 = fileName.Insert(fileName.LastIndexOf(ja.ju.aN()), ja.ju.Di() + Rand.Next(10000, 99999).ToString());
+                // the last ja.ju.aN() of the unchanged fileName, or at its end when there is none,
+                // and retries while that file exists.
+                int idxExt = fileName.LastIndexOf(ja.ju.aN());
+                fileName2 = fileName.Insert(idxExt == -1 ? fileName.Length : idxExt, ja.ju.Di() + Rand.Next(10000, 99999).ToString());
             } while (File.Exists(fileName2));
             // Only the file-name part is cleaned; the directory comes from fileName.
             return Files.LongitudMaxima(Path.Combine(Path.GetDirectoryName(fileName), Files.LimpiaNombreFichero(Path.GetFileName(fileName2))));

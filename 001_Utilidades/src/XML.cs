@@ -197,7 +197,7 @@ namespace Utilidades
             List<string> lsValores = new List<string>();
             if (nodo != null && nodo.NodeType != XmlNodeType.Comment)
             {
-                if (nodo.Attributes[nombreAtributo] != null)
+                if (nodo.Attributes != null && nodo.Attributes[nombreAtributo] != null)
                 {
                     // On this first check the list is still empty, so the node's own value is
                     // always added; duplicates are only filtered when the children's values are
@@ -272,8 +272,9 @@ namespace Utilidades
                 // No hace nada con los nodos de tipo comentario
                 if (node.NodeType != XPathNodeType.Comment)
                 {
-                    // Children are processed before the node's own value, so the node sees the
-                    // text already rewritten below it.
+                    // Children are processed before the node's own value. Only nodes without
+                    // children (text) are rewritten, so an element never rewrites again the text
+                    // already rewritten below it.
                     if (node.HasChildren)
                     {
                         node.MoveToFirstChild();
@@ -285,7 +286,7 @@ namespace Utilidades
                         // MoveToNext below continues with this node's siblings.
                         node.MoveToParent();
                     }
-                    if (esValor)
+                    if (esValor && !node.HasChildren)
                     {
                         // Pairs are applied in order against the freshly read value, so a later
                         // pair also sees the output of earlier ones: with origen ["a","b"] and
@@ -815,7 +816,7 @@ namespace Utilidades
                         int coincidenciasValoresAtributos = 0;
                         for (int i = 0; i < nombreAtributo.Length; i++)
                         {
-                            if (nodo.Attributes[nombreAtributo[i]] == null || !Test.Comparar(nodo.Attributes[nombreAtributo[i]].Value, valorAtributo[i], comparacion))
+                            if (nodo.Attributes == null || nodo.Attributes[nombreAtributo[i]] == null || !Test.Comparar(nodo.Attributes[nombreAtributo[i]].Value, valorAtributo[i], comparacion))
                             {
                                 break;
                             }
@@ -1237,7 +1238,7 @@ namespace Utilidades
             // missing, so the default or the child search applies.
             if (nodo != null)
             {
-                if (nodo.Attributes[nombreAtributo] != null && nodo.Attributes[nombreAtributo].Value != string.Empty)
+                if (nodo.Attributes != null && nodo.Attributes[nombreAtributo] != null && nodo.Attributes[nombreAtributo].Value != string.Empty)
                 {
                     return nodo.Attributes[nombreAtributo].Value;
                 }
