@@ -429,9 +429,10 @@ namespace Utilidades
             do
             {
                 // Each attempt inserts ja.ju.Di() and a new Rand.Next(10000, 99999) value before
-                // the last ja.ju.aN() of the unchanged fileName, and retries while that file
-                // exists.
-                fileName2 = fileName.Insert(fileName.LastIndexOf(ja.ju.aN()), ja.ju.Di() + Rand.Next(10000, 99999).ToString());
+                // the last ja.ju.aN() of the unchanged fileName, or at its end when there is none,
+                // and retries while that file exists.
+                int idxExt = fileName.LastIndexOf(ja.ju.aN());
+                fileName2 = fileName.Insert(idxExt == -1 ? fileName.Length : idxExt, ja.ju.Di() + Rand.Next(10000, 99999).ToString());
             } while (File.Exists(fileName2));
             // Only the file-name part is cleaned; the directory comes from fileName.
             return Files.LongitudMaxima(Path.Combine(Path.GetDirectoryName(fileName), Files.LimpiaNombreFichero(Path.GetFileName(fileName2))));
@@ -1116,10 +1117,7 @@ namespace Utilidades
                 }
                 var serializationContext = new SerializationContext();
                 // Map mode writes objects as maps keyed by member name instead of arrays.
-                // Dictionary keys go through LowerCamel, and null dictionary entries are omitted.
                 serializationContext.SerializationMethod = SerializationMethod.Map;
-                serializationContext.DictionarySerlaizationOptions.KeyTransformer = DictionaryKeyTransformers.LowerCamel;
-                serializationContext.DictionarySerlaizationOptions.OmitNullEntry = true;
                 // Because the serializer is cached, the man flag of the first call for a type
                 // decides its DateTime handling for every later call. That first call may come
                 // from SerializeMsgPack (true) or SerializeMsgPack2 (false).
