@@ -367,7 +367,12 @@ namespace Utilidades
                 RespServ = "EHLO " + System.Net.Dns.GetHostName() + CRLF;
                 BufferRS = Encoding.ASCII.GetBytes(RespServ.ToCharArray());
                 NS.Write(BufferRS, 0, BufferRS.Length);
-                Log.Debug(SR.ReadLine());
+                // The EHLO reply takes one line per extension ("250-...") and ends with "250 ...".
+                do
+                {
+                    RespServ = SR.ReadLine();
+                    Log.Debug(RespServ);
+                } while (RespServ != null && RespServ.Length > 3 && RespServ[3] == '-');
                 RespServ = "NOOP" + CRLF;
                 BufferRS = Encoding.ASCII.GetBytes(RespServ.ToCharArray());
                 NS.Write(BufferRS, 0, BufferRS.Length);

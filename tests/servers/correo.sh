@@ -8,6 +8,8 @@ correo_clave=clave-pruebas
 mkdir -p "$correo_dir/Maildir/new" "$correo_dir/Maildir/cur" "$correo_dir/Maildir/tmp" "$correo_dir/run"
 # Dovecot serves no mail as root: the Maildir belongs to nobody, and root (the SMTP server and the tests) writes into it.
 chown -R nobody:nogroup "$correo_dir/Maildir"
+# The tests find their messages by subject; messages older than a day are dropped.
+find "$correo_dir/Maildir/new" "$correo_dir/Maildir/cur" -type f -mmin +1440 -delete
 if /usr/bin/python3 -c "import aiosmtpd" 2>/dev/null && ! (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null; then
     # aiosmtpd's command line offers no authenticator, so its Controller is configured here: the Mailbox handler
     # stores each message, and AUTH is required and accepted without TLS for the one user and password.
@@ -21,7 +23,7 @@ def autentica(servidor, sesion, sobre, mecanismo, datos):
     return AuthResult(success=(datos.login, datos.password) == (usuario, clave))
 Controller(Mailbox(sys.argv[1]), hostname="127.0.0.1", port=int(sys.argv[2]), authenticator=autentica,
            auth_require_tls=False, auth_required=True).start()
-threading.Event().wait()' "$correo_dir/Maildir" 2525 "$correo_usuario" "$correo_clave" >"$correo_dir/smtp.log" 2>&1 &
+threading.Event().wait()' "$correo_dir/Maildir" 2525 "$correo_usuario" "$correo_clave" </dev/null >"$correo_dir/smtp.log" 2>&1 &
     for _ in $(seq 40); do (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null && break; sleep 0.25; done
 fi
 if command -v dovecot >/dev/null 2>&1 && ! (exec 3<>/dev/tcp/127.0.0.1/1143) 2>/dev/null; then
@@ -35,6 +37,7 @@ listen = 127.0.0.1
 ssl = no
 disable_plaintext_auth = no
 auth_mechanisms = plain login
+auth_failure_delay = 0
 passdb {
   driver = passwd-file
   args = scheme=PLAIN $correo_dir/usuarios
@@ -54,7 +57,7 @@ service imap-login {
   }
 }
 EOF
-    dovecot -c "$correo_dir/dovecot.conf"
+    dovecot -c "$correo_dir/dovecot.conf" </dev/null >/dev/null 2>&1
     for _ in $(seq 40); do (exec 3<>/dev/tcp/127.0.0.1/1143) 2>/dev/null && break; sleep 0.25; done
 fi
 export UTILIDADES_SMTP_PUERTO=2525 UTILIDADES_IMAP_PUERTO=1143 UTILIDADES_CORREO_USUARIO="$correo_usuario" \
