@@ -145,12 +145,13 @@ namespace Utilidades
         }
 
         /// <summary>
-        /// Calls the static JSon method named by metodo with one argument, found by reflection; the
+        /// Calls the static JSon method named by metodo with one argument, found by reflection, its
+        /// optional parameters taking their defaults (JSon's readers GetStr and GetInt have one); the
         /// dynamic result can be assigned to int or string fields.
         /// </summary>
         private static dynamic Llamar(Type tipo, string metodo, object valor)
         {
-            return tipo.InvokeMember(metodo, BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, null, new object[] { valor });
+            return tipo.InvokeMember(metodo, BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.OptionalParamBinding, null, null, new object[] { valor });
         }
 
         /// <summary>
