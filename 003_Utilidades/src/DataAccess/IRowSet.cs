@@ -1,6 +1,6 @@
 using System;
 using System.Data;
-using Utilidades.BD;
+using static Utilidades.BD;
 using Utilidades.ControlConexion;
 
 namespace DataAccess
@@ -42,7 +42,7 @@ namespace DataAccess
 
 		void Commit2();
 
-		void Rollback();
+		void RollbackAndDispose();
 
 		bool IsTransactionActive();
 

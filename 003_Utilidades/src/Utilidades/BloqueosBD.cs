@@ -1,8 +1,6 @@
 using System;
 using System.Data;
 using System.Threading;
-using BD;
-using Util;
 using Localization;
 
 namespace Utilidades

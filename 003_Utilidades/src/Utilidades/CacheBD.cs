@@ -1,7 +1,5 @@
 using System;
 using System.Text;
-using BD;
-using Util;
 using Localization;
 
 namespace Utilidades

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using BD;
-using Util;
 using Localization;
 
 namespace Utilidades
@@ -34,7 +32,7 @@ namespace Utilidades
                 {
                     bool ok = false;
                     string tabla = arrItemsNombre[0];
-                    DataTable dtExcel = Excel.ExcelToDataTable(file);
+                    DataTable dtExcel = Excel.ExcelToDataTable(file, true, 1);
                     // All rows share one transaction; any error rolls back the whole file, and a
                     // missing table also rolls back and skips the import.
                     BD.IniciaTransaccion(IsolationLevel.ReadUncommitted);
