@@ -297,10 +297,11 @@ namespace Utilidades
         /// </summary>
         public static DataTable GetDataTable(string sql, params object[] args)
         {
+            IDatabaseConnection db = Actual();
             ConfiguracionBD confBD = GetInfo();
             string consulta = Formato(sql, args);
             DataTable tabla = new DataTable();
-            Actual().Fill2(consulta, tabla);
+            db.Fill2(consulta, tabla);
             foreach (KeyValuePair<string, DataColumn[]> excepcion in confBD.tablaColumnasExcepciones)
             {
                 if (consulta.IndexOf(excepcion.Key, StringComparison.OrdinalIgnoreCase) < 0) { continue; }
@@ -375,9 +376,10 @@ namespace Utilidades
         /// </summary>
         public static void Truncate(string tabla)
         {
+            IDatabaseConnection db = Actual();
             ConfiguracionBD.TipoBD tipo = GetInfo().tipo;
             bool delete = tipo == ConfiguracionBD.TipoBD.SQLite || tipo == ConfiguracionBD.TipoBD.ODBC;
-            Actual().ExecuteNonQuery2((delete ? "DELETE FROM " : "TRUNCATE TABLE ") + tabla);
+            db.ExecuteNonQuery2((delete ? "DELETE FROM " : "TRUNCATE TABLE ") + tabla);
         }
 
         public static bool ExisteTabla(string tabla)
