@@ -46,6 +46,7 @@ namespace Tests
             Assert.False(Files.ExtensionPermitida(b, ".pdf"));
             Assert.True(Files.DeleteFile(b));
             Assert.False(File.Exists(b));
+            Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, Files.GetRutaAbsoluta());
         }
 
         [Fact]
