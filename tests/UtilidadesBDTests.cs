@@ -1,0 +1,108 @@
+using System;
+using System.Globalization;
+using System.IO;
+using NetworkCredential = System.Net.NetworkCredential;
+using System.Threading;
+using OfficeOpenXml;
+using Utilidades;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// ConvBD, BloqueosBD, CacheBD, ExcelBD and WebProxy: their SQL, table names and separators are
+    /// hidden strings (empty here), so these check what does not rest on them.
+    /// </summary>
+    public class UtilidadesBDTests
+    {
+        [Fact]
+        public void ConvBDDaNullYNumerosComoTextoSql()
+        {
+            Assert.Equal(BD.strNull, ConvBD.SqlNum(null));
+            Assert.Equal(BD.strNull, ConvBD.SqlNum(int.MinValue));
+            Assert.Equal(BD.strNull, ConvBD.SqlNum(double.NaN));
+            Assert.Equal("5", ConvBD.SqlNum(null, 5));
+            Assert.Equal("1", ConvBD.SqlNum(true));
+            Assert.Equal(BD.strNull, ConvBD.SqlStr(null));
+            Assert.Equal(BD.strNull, ConvBD.SqlBool("quizá"));
+            Assert.Equal(BD.strNull, ConvBD.SqlDate(DateTime.MinValue, null, "yyyy-MM-dd"));
+            CultureInfo cultura = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("es-ES");
+                Assert.Equal("1.5", ConvBD.SqlNum(1.5));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = cultura; }
+        }
+
+        [Fact]
+        public void BloqueosBDSinBDUsaLosBloqueosEnMemoria()
+        {
+            Assert.Equal(0, BloqueosBD.Espera(""));
+            Assert.Equal(1, BloqueosBD.Espera("bloqueosbd-prueba", 1));
+            Assert.False(Bloqueos.Espera("bloqueosbd-prueba", "otro", 0));
+            BloqueosBD.Libera("bloqueosbd-prueba");
+            Assert.True(Bloqueos.Espera("bloqueosbd-prueba", "otro", 0));
+            Bloqueos.Libera("bloqueosbd-prueba", "otro", false);
+        }
+
+        [Fact]
+        public void CacheBDSinBDDevuelveFalsoYElValorVacio()
+        {
+            BD.SetConexionBD((BD.ConfiguracionBD)null);
+            Assert.False(CacheBD.Exist("clave"));
+            Assert.Equal(int.MinValue, CacheBD.Get<int>("clave"));
+            Assert.Null(CacheBD.Get<string>("clave"));
+        }
+
+        [Fact]
+        public void ExcelBDSinTablaNoDejaTransaccionAbierta()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "excelbd-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                BD.SetConexionBD(new BD.ConfiguracionBD("Data Source=" + Path.Combine(dir, "datos.db")));
+                BD.SetUpdate("CREATE TABLE otra (n INT)");
+                // Without an extension, since the extension it takes is a hidden string.
+                string archivo = Path.Combine(dir, "inexistente-1");
+                using (ExcelPackage paquete = new ExcelPackage(new FileInfo(archivo)))
+                {
+                    ExcelWorksheet hoja = paquete.Workbook.Worksheets.Add("Hoja1");
+                    hoja.Cells[1, 1].Value = "n";
+                    hoja.Cells[2, 1].Value = 1;
+                    paquete.Save();
+                }
+                ExcelBD.ExcelToBD(archivo);
+                BD.Insert("otra", "n", 1);
+                BD.CancelaTransaccion();
+                Assert.Equal(1, BD.GetEscalar<int>("SELECT COUNT(*) FROM otra"));
+                BD.CierraConexion(BD.GetConexion());
+            }
+            finally
+            {
+                BD.SetConexionBD((BD.ConfiguracionBD)null);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void WebProxyRotaPorLosProxysCargados()
+        {
+            WebProxy.Inicializa(true, null, null, 1, 1, false);
+            try
+            {
+                WebProxy.CargaWebProxy("127.0.0.1:3128;usuario;clave", "127.0.0.1:3129;;");
+                WebProxy.indexProxy = -1;
+                System.Net.WebProxy primero = WebProxy.GetWebProxy();
+                Assert.Equal("127.0.0.1:3128", primero.Address.Authority);
+                Assert.Equal("usuario", ((NetworkCredential)primero.Credentials).UserName);
+                Assert.Equal("127.0.0.1:3129", WebProxy.GetWebProxy().Address.Authority);
+                Assert.Null(WebProxy.GetWebProxyActual().Credentials);
+                Assert.Same(primero, WebProxy.GetWebProxy());
+                Assert.Same(primero, WebProxy.GetWebProxy(false));
+            }
+            finally { WebProxy.Inicializa(false, null, null, 1, 1, true); }
+        }
+    }
+}
