@@ -110,6 +110,15 @@ namespace Tests
         }
 
         [Fact]
+        public void SQLServerSinServidorNoAbre()
+        {
+            // No SQL Server can be had here: the configuration is read as one and its open fails.
+            BD.ConfiguracionBD conf = new BD.ConfiguracionBD("Server=127.0.0.1,1;Initial Catalog=x;User Id=u;Password=p;Connect Timeout=2");
+            Assert.Equal(BD.ConfiguracionBD.TipoBD.SQLServer, conf.tipo);
+            Assert.False(BD.Open(conf));
+        }
+
+        [Fact]
         public void ConexionPorNombreDelArchivoDeConfiguracion()
         {
             BD.SetConexionBD("pruebas");
