@@ -342,7 +342,7 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
                                     {
                                        consoleLog = Utilidades.Log.GetLogMemoria();
                                     }
-                                    else if (Utilidades.Log.tipoLog == Utilidades.Log.TipoLog.Archivo)
+                                    else if (Utilidades.Log.tipoLog == Utilidades.Log.TipoLog.Log4Net)
                                     {
                                        var appPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), StringTable.GetString47());
                                        System.IO.Directory.CreateDirectory(appPath);
