@@ -33,7 +33,7 @@ namespace Auth
             try
             {
                 var conf = new BD.ConfiguracionBD(Read("ConexionBD"));
-                conf.tipo = (BD.TipoBD)Enum.Parse(typeof(BD.TipoBD), Read("TipoBD"));
+                conf.tipo = (BD.ConfiguracionBD.TipoBD)Enum.Parse(typeof(BD.ConfiguracionBD.TipoBD), Read("TipoBD"));
                 BD.SetConexionBD(conf);
                 if (BD.Open(conf))
                     return null;
