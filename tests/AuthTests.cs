@@ -37,8 +37,7 @@ namespace Tests
         public void ServicioArrancaConMonoServiceYTermina()
         {
             // The README's command in the foreground (--debug), traced so that the call of OnStart shows in its output.
-            string bloqueo = Path.Combine(Path.GetTempPath(), "auth-tests.lock");
-            File.Delete(bloqueo);
+            string bloqueo = Path.Combine(Path.GetTempPath(), "auth-tests-" + Process.GetCurrentProcess().Id + ".lock");
             ProcessStartInfo info = new ProcessStartInfo("mono-service", "--debug -l:" + bloqueo + " Auth.exe")
             {
                 WorkingDirectory = Path.GetDirectoryName(rutaConfig),
@@ -73,8 +72,7 @@ namespace Tests
         public void TestConnectionPreparaBDConLaConfiguracion()
         {
             string original = File.ReadAllText(rutaConfig);
-            string bd = Path.Combine(Path.GetTempPath(), "auth-tests.db");
-            File.Delete(bd);
+            string bd = Path.Combine(Path.GetTempPath(), "auth-tests-" + Process.GetCurrentProcess().Id + ".db");
             using (SQLiteConnection conexion = new SQLiteConnection("Data Source=" + bd))
             {
                 conexion.Open();
@@ -97,6 +95,7 @@ namespace Tests
             {
                 File.WriteAllText(rutaConfig, original);
                 BD.SetConexionBD((BD.ConfiguracionBD)null);
+                File.Delete(bd);
             }
         }
 
