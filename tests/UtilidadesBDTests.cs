@@ -41,6 +41,12 @@ namespace Tests
             Assert.Equal(0, BloqueosBD.Espera(""));
             Assert.Equal(1, BloqueosBD.Espera("bloqueosbd-prueba", 1));
             Assert.False(Bloqueos.Espera("bloqueosbd-prueba", "otro", 0));
+            // Another thread asking as the fallback does (no owner) is kept out too.
+            bool otroHilo = true;
+            Thread hilo = new Thread(() => otroHilo = Bloqueos.Espera("bloqueosbd-prueba", null, 0));
+            hilo.Start();
+            hilo.Join();
+            Assert.False(otroHilo);
             BloqueosBD.Libera("bloqueosbd-prueba");
             Assert.True(Bloqueos.Espera("bloqueosbd-prueba", "otro", 0));
             Bloqueos.Libera("bloqueosbd-prueba", "otro", false);

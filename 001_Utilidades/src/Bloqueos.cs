@@ -1,7 +1,7 @@
 /*
  * Named in-memory locks of the process. A token is held by one owner at a time; the same owner may
- * take it again (each Espera needs its Libera). The *PorHilo forms use the calling thread as the
- * owner.
+ * take it again (each Espera needs its Libera). A null owner, and the *PorHilo forms, mean the
+ * calling thread.
  */
 using System;
 using System.Collections.Generic;
@@ -26,6 +26,7 @@ namespace Utilidades
         public static bool Espera(string token, object propietario, int segEspera)
         {
             DateTime maxEspera = DateTime.Now.AddSeconds(segEspera);
+            propietario = propietario ?? Thread.CurrentThread.ManagedThreadId;
             lock (dicBloqueos)
             {
                 while (true)
@@ -58,6 +59,7 @@ namespace Utilidades
         /// </summary>
         public static void Libera(string token, object propietario, bool forzar)
         {
+            propietario = propietario ?? Thread.CurrentThread.ManagedThreadId;
             lock (dicBloqueos)
             {
                 Bloqueo b;
