@@ -132,7 +132,7 @@ namespace Tests
             // 101 pixels give rows of 303 bytes padded to 304; in 100 pixels, column 50 is half the width.
             using (var patron = Patron(4, 3))
             {
-                Assert.Equal(new Rectangle(7, 3, 4, 3), Imagenes.FindImageOnImage(Con(Lisa(101, 20, Color.White), patron, 7, 3), patron, true));
+                Assert.Equal(new Rectangle(7, 4, 4, 3), Imagenes.FindImageOnImage(Con(Lisa(101, 20, Color.White), patron, 7, 4), patron, true));
                 Assert.Equal(new Rectangle(50, 3, 4, 3), Imagenes.FindImageOnImage(Con(Lisa(100, 10, Color.White), patron, 50, 3), patron, true));
             }
         }
