@@ -36,13 +36,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// The message of the Maildir with that subject, or null.
+        /// The one message of the Maildir with that subject.
         /// </summary>
         private static MimeMessage Recibido(string asunto)
         {
             string maildir = Environment.GetEnvironmentVariable("UTILIDADES_CORREO_DIR");
             return Directory.GetFiles(Path.Combine(maildir, "new")).Concat(Directory.GetFiles(Path.Combine(maildir, "cur")))
-                .Select(f => MimeMessage.Load(f)).FirstOrDefault(m => m.Subject == asunto);
+                .Select(f => MimeMessage.Load(f)).Single(m => m.Subject == asunto);
         }
 
         [Fact]
