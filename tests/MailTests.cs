@@ -87,6 +87,13 @@ namespace Tests
             Assert.Equal("copia@localhost", m.Cc.Mailboxes.Single().Address);
             Assert.Equal("adjunto.txt", ((MimePart)m.Attachments.Single()).FileName);
             Assert.Null(Mail.ccTemporal);
+
+            // The token picks the settings of the queue: InicializaMailOpcionesError files them under the administrator.
+            Mail.dicOpciones.Clear();
+            Mail.InicializaMailOpcionesError("admin@localhost", usuario, clave, "127.0.0.1", puertoSmtp);
+            asunto = "cola admin " + Guid.NewGuid();
+            Mail.EnviarMailFromCola("aviso", "admin@localhost", "nadie@localhost", asunto, "por la cola", "destino@localhost");
+            Assert.Equal(usuario, Recibido(asunto).From.Mailboxes.Single().Address);
         }
 
         [Fact]
