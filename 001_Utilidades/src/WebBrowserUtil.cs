@@ -1478,7 +1478,7 @@ namespace Utilidades
 
                 foreach (string id in ids)
                 {
-                    foreach (var tagE in doc.GetElementsByTagName("img"))
+                    foreach (var tagE in doc.GetElementsByTagName(tag))
                     {
                         if (((HtmlElement)tagE).GetAttribute("Id") == id)
                         {
@@ -2371,6 +2371,23 @@ namespace Utilidades
                 return null;
         }
         #endregion
+    }
+
+    /// <summary>
+    /// Fija la versión del IE con la que muestra páginas el WebBrowser de este programa
+    /// </summary>
+    public static class WebBrowserHelper
+    {
+        /// <summary>
+        /// Resultado de FixBrowserVersion
+        /// </summary>
+        public enum RespuestaFixBrowserVersion
+        {
+            /// <summary>La versión ya estaba fijada</summary>
+            NoCambio,
+            /// <summary>Se ha fijado la versión</summary>
+            Cambio
+        }
 
         #region MachineName
         /// <summary>
@@ -2379,44 +2396,50 @@ namespace Utilidades
         /// <param name="appName">Nombre de la clave</param>
         /// <param name="valueName">Valor de la clave</param>
         /// <param name="value">Valor a guardar</param>
-        void CrearClaveHKCU(string appName, string valueName, uint value)
+        /// <returns>NoCambio si la clave ya tenía ese valor</returns>
+        static RespuestaFixBrowserVersion CrearClaveHKCU(string appName, string valueName, uint value)
         {
             // The key is created if it is missing and written as a DWORD under the current user,
             // so no administrator rights are needed.
             using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Internet Explorer\Main\FeatureControl\" + appName, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
+                if (Equals(key.GetValue(valueName), (int)value))
+                    return RespuestaFixBrowserVersion.NoCambio;
+
                 key.SetValue(valueName, value, Microsoft.Win32.RegistryValueKind.DWord);
             }
+
+            return RespuestaFixBrowserVersion.Cambio;
         }
 
         /// <summary>
         /// Establece el IE a instalado
         /// </summary>
         /// <param name="rendering">Versión del IE</param>
-        void BrowserInstalado(uint rendering = 0)
+        public static RespuestaFixBrowserVersion FixBrowserVersion(int rendering = 0)
         {
             string appName = System.IO.Path.GetFileName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
 
             // The emulation setting is skipped when the process is the browser itself, since it is
             // keyed by the executable file name.
             if (String.Compare(appName, "iexplore.exe", true) == 0 || String.Compare(appName, "iexplore.com", true) == 0)
-                return;
+                return RespuestaFixBrowserVersion.NoCambio;
 
             // 0 means the value is derived from the installed browser version through
             // GetBrowserVersion.
             if (rendering == 0)
-                rendering = GetBrowserVersion();
+                rendering = (int)GetBrowserVersion();
 
             // The value name is the executable's file name, so the setting applies to this program
             // wherever it runs from.
-            CrearClaveHKCU(@"FEATURE_BROWSER_EMULATION\", appName, rendering);
+            return CrearClaveHKCU(@"FEATURE_BROWSER_EMULATION\", appName, (uint)rendering);
         }
 
         /// <summary>
         /// Extrae la versión del IE de la pc
         /// </summary>
         /// <returns>Identificador versión</returns>
-        uint GetBrowserVersion()
+        static uint GetBrowserVersion()
         {
             int version = 7; // por defecto 7
 

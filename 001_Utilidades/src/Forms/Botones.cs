@@ -120,11 +120,18 @@ namespace Utilidades.Forms {
                             }
                         }
                     } else {
-                        if (boton.BackgroundImage == imagenOrigen) {
+                        // The button never shows the stored clone itself, so the faded copy is
+                        // marked with it in Tag, and only an image not yet faded is replaced.
+                        if (boton.BackgroundImage != null && boton.BackgroundImage.Tag != imagenOrigen) {
                             // The copy has the same size and resolution as the original, so it is
                             // drawn at 1:1.
                             Bitmap imgDesaturada = new Bitmap(imagenOrigen.Width, imagenOrigen.Height);
-                            imgDesaturada.SetResolution(imagenOrigen.HorizontalResolution, imagenOrigen.VerticalResolution);
+                            imgDesaturada.Tag = imagenOrigen;
+                            // Under Mono, libgdiplus gives bitmaps made in memory 0 dpi, which
+                            // SetResolution refuses; both copies then have it already.
+                            if (imagenOrigen.HorizontalResolution > 0 && imagenOrigen.VerticalResolution > 0) {
+                                imgDesaturada.SetResolution(imagenOrigen.HorizontalResolution, imagenOrigen.VerticalResolution);
+                            }
                             using (Graphics g = Graphics.FromImage(imgDesaturada)) {
                                 var atributes = new ImageAttributes();
                                 ColorMatrix matrix = new ColorMatrix();

@@ -270,13 +270,13 @@ namespace Utilidades.Forms {
 						};
 						control = num;
 						try {
-							num.Minimum = (decimal)Conv.Null((double?)conf.min);
+							num.Minimum = (decimal)Conv.Null((double?)conf.min, 0);
 						}
 						catch {
 							// ignored
 						}
 						try {
-							num.Maximum = (decimal)Conv.Null((double?)conf.min, 99999);
+							num.Maximum = (decimal)Conv.Null((double?)conf.max, 99999);
 						}
 						catch {
 							// ignored
@@ -284,7 +284,7 @@ namespace Utilidades.Forms {
 						if(conf.tamaño > 0 || tamañoNumeros > 0) {
 							num.MaximumSize = new Size(Math.Max(conf.tamaño, tamañoNumeros), 999);
 						}
-						num.Value = (decimal)Conv.Num(conf.valor);
+						num.Value = (decimal)Conv.Num(conf.valor, (double)num.Minimum);
 						break;
 					case TipoElemento.comboBox:
 						ComboboxAuto comb = new ComboboxAuto() {
@@ -294,7 +294,7 @@ namespace Utilidades.Forms {
 						if(!String.IsNullOrEmpty(conf.valor)) {
 							comb.setSelectedValue = conf.valor;
 						}
-						comb.Inicializa(conf.list);
+						comb.Inicializa(conf.list, false);
 						if(conf.aceptar) {
 							comb.aceptar += btnAceptar_parameterizado;
 						}

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Windows.Forms;
+using Utilidades;
+using Xunit;
+
+namespace Tests
+{
+    public class WebBrowserUtilTests
+    {
+        // One instance for the class: each one starts a hook that never ends without Internet Explorer.
+        static readonly WebBrowserUtil web = new WebBrowserUtil(new WebBrowser());
+
+        [Fact]
+        public void EsperasAleatoriasAlrededorDeSuBase()
+        {
+            List<int> esperas = new List<int>();
+            WebBrowserUtil.delegadoMiliEspera anotar = m => esperas.Add(m);
+            web.MiliEspera += anotar;
+            try
+            {
+                web.SetEspera(40, "corta");
+                web.Esperar("corta");
+                // Randomised twice: 20 to 60, then half to one and a half of that.
+                Assert.InRange(esperas[0], 10, 90);
+                web.EsperarFijo(30);
+                web.EsperarFijo(0);
+                Assert.Equal(new List<int> { esperas[0], 30 }, esperas);
+            }
+            finally
+            {
+                web.MiliEspera -= anotar;
+            }
+            Assert.InRange(web.GetEspera(1000, 1200), 1200, 1500);
+            Assert.Equal(2000, web.GetEspera(1000, 2000));
+            Assert.Equal(300, web.GetEspera("desconocida", 300));
+        }
+
+        [Fact]
+        public void EsperaDescargaTerminaCuandoElFicheroNoCambia()
+        {
+            string fichero = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(fichero, "descargado");
+                DateTime inicio = DateTime.Now;
+                Assert.True(web.EsperaDescarga(fichero));
+                Assert.InRange((DateTime.Now - inicio).TotalSeconds, 1, 5);
+            }
+            finally
+            {
+                File.Delete(fichero);
+            }
+        }
+
+        [Fact]
+        public void GetResponseContentLeeElCuerpoOLoGuarda()
+        {
+            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            string url = "http://127.0.0.1:" + puerto + "/";
+            using (HttpListener servidor = new HttpListener())
+            {
+                servidor.Prefixes.Add(url);
+                servidor.Start();
+                Func<HttpWebResponse> pedir = () => {
+                    var respuesta = servidor.BeginGetContext(r => {
+                        HttpListenerContext contexto = servidor.EndGetContext(r);
+                        byte[] cuerpo = Encoding.UTF8.GetBytes("cuerpo de la respuesta");
+                        contexto.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
+                        contexto.Response.Close();
+                    }, null);
+                    return (HttpWebResponse)WebRequest.Create(url).GetResponse();
+                };
+
+                Assert.Equal("cuerpo de la respuesta", web.GetResponseContent(pedir()));
+
+                string fichero = Path.GetTempFileName();
+                Assert.Null(web.GetResponseContent(pedir(), fichero));
+                Assert.Equal("cuerpo de la respuesta", File.ReadAllText(fichero));
+                File.Delete(fichero);
+            }
+        }
+    }
+}
