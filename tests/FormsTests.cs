@@ -13,13 +13,14 @@ namespace Tests
 {
     public class FormsTests
     {
-        // Pumps the window messages until the condition holds or 5 seconds pass.
+        // Waits until the condition holds or 5 seconds pass. It doesn't pump the window messages:
+        // ComboboxAuto drives the control from its own thread, and two threads on one X display at
+        // once can block each other.
         static bool Esperar(Func<bool> condicion)
         {
             DateTime fin = DateTime.Now.AddSeconds(5);
             while (!condicion() && DateTime.Now < fin)
             {
-                Application.DoEvents();
                 Thread.Sleep(20);
             }
             return condicion();
@@ -198,6 +199,49 @@ namespace Tests
                 Assert.Equal("<2> archivo(s)", Campo(form, "ficheros").Text);
             }
             File.Delete(FormFormulario.pathConf + Utilidades.Propiedades.ExtAppConfigUsuarioNoTransferible);
+        }
+
+        [Fact]
+        public void FormFormularioNoAceptaUnCampoObligatorioVacio()
+        {
+            FormFormulario.pathConf = Path.Combine(Path.GetTempPath(), "formulario_" + Guid.NewGuid());
+            var elementos = new List<ConfiguracionElementos> {
+                new ConfiguracionElementos { id = "nombre", texto = "Nombre", tipoElemento = TipoElemento.textBox, obligatorio = true },
+            };
+            using (FormFormulario form = new FormFormulario(FormFormulario.Aspecto.Eje, 400, "Obligatorio", null, elementos))
+            {
+                string tituloMensaje = null;
+                bool abiertoTrasAceptar = false;
+                System.Windows.Forms.Timer cerrarMensaje = new System.Windows.Forms.Timer { Interval = 400 };
+                cerrarMensaje.Tick += (s, e) => {
+                    cerrarMensaje.Stop();
+                    Form mensaje = Application.OpenForms.Cast<Form>().First(f => f != form);
+                    tituloMensaje = mensaje.Text;
+                    mensaje.Close();
+                };
+                System.Windows.Forms.Timer pulsar = new System.Windows.Forms.Timer { Interval = 600 };
+                pulsar.Tick += (s, e) => {
+                    pulsar.Stop();
+                    cerrarMensaje.Start();
+                    // Waits in the message box until cerrarMensaje closes it.
+                    Todos(form).OfType<Button>().First(b => b.Text == "Aceptar").PerformClick();
+                    abiertoTrasAceptar = form.Visible && form.DialogResult == DialogResult.None;
+                    Todos(form).OfType<Button>().First(b => b.Text == "Cancelar").PerformClick();
+                };
+                // Never leaves a window waiting.
+                System.Windows.Forms.Timer cerrar = new System.Windows.Forms.Timer { Interval = 10000 };
+                cerrar.Tick += (s, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close());
+                pulsar.Start();
+                cerrar.Start();
+                DialogResult resultado = form.ShowDialog();
+                cerrar.Stop();
+
+                Assert.Equal(DialogResult.Cancel, resultado);
+                Assert.True(abiertoTrasAceptar);
+                Assert.Equal("Obligatorio", tituloMensaje);
+                Assert.Null(form.GetValor("nombre"));
+                Assert.False(File.Exists(FormFormulario.pathConf + Utilidades.Propiedades.ExtAppConfigUsuarioNoTransferible));
+            }
         }
     }
 }

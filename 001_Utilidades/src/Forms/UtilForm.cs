@@ -1,6 +1,7 @@
 /*
  * Helpers for windows driven from other threads.
  */
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Utilidades {
@@ -20,8 +21,11 @@ namespace Utilidades {
         }
 
         class FiltroEntrada : IMessageFilter {
+            // Mono keeps one filter list for all threads, so only this thread's input is dropped.
+            readonly Thread hilo = Thread.CurrentThread;
+
             // WM_KEYFIRST..WM_KEYLAST and WM_MOUSEFIRST..WM_MOUSELAST
-            public bool PreFilterMessage(ref Message m) => (m.Msg >= 0x100 && m.Msg <= 0x109) || (m.Msg >= 0x200 && m.Msg <= 0x20E);
+            public bool PreFilterMessage(ref Message m) => Thread.CurrentThread == hilo && ((m.Msg >= 0x100 && m.Msg <= 0x109) || (m.Msg >= 0x200 && m.Msg <= 0x20E));
         }
 
         /// <summary>
