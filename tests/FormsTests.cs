@@ -135,7 +135,6 @@ namespace Tests
             }
         }
 
-        // A check box is left out: its remembered "True" goes through Conv.Bool, whose text rules are hidden strings.
         static List<ConfiguracionElementos> Elementos()
         {
             return new List<ConfiguracionElementos> {
@@ -154,7 +153,11 @@ namespace Tests
         {
             FormFormulario.pathConf = Path.Combine(Path.GetTempPath(), "formulario_" + Guid.NewGuid());
             FormFormulario.confFormulario = null;
-            using (FormFormulario form = new FormFormulario(FormFormulario.Aspecto.Eje, 400, "Prueba", "Datos", Elementos()))
+            // The check box is in the first dialog only: its remembered "True" goes through Conv.Bool,
+            // whose text rules are hidden strings.
+            List<ConfiguracionElementos> elementos = Elementos();
+            elementos.Add(new ConfiguracionElementos { id = "activo", texto = "Activo", tipoElemento = TipoElemento.checkBox });
+            using (FormFormulario form = new FormFormulario(FormFormulario.Aspecto.Eje, 400, "Prueba", "Datos", elementos))
             {
                 // After the combo's 250 ms start on its own thread, which fails once the dialog is gone.
                 System.Windows.Forms.Timer rellenar = new System.Windows.Forms.Timer { Interval = 600 };
@@ -163,6 +166,7 @@ namespace Tests
                     Campo(form, "nombre").Text = "Ana";
                     ((ComboboxAuto)Campo(form, "mes")).SelectedValue = "Febrero";
                     ((NumericUpDown)Campo(form, "edad")).Value = 200;
+                    ((CheckBox)Campo(form, "activo")).Checked = true;
                     Todos(form).OfType<RadioButton>().First(r => r.Text == "Lento").PerformClick();
                     Todos(form).OfType<Button>().First(b => b.Text == "Dos").PerformClick();
                     Todos(form).OfType<Button>().First(b => b.Text == "Aceptar").PerformClick();
@@ -182,6 +186,7 @@ namespace Tests
                 Assert.Equal("0", form.GetValor("sinValor"));
                 Assert.Equal("Febrero", form.GetValor("mes"));
                 Assert.Equal("1", form.GetValor("mes_INDEX"));
+                Assert.Equal("True", form.GetValor("activo"));
                 Assert.Equal("/tmp/a.txt;/tmp/b.txt", form.GetValor("ficheros"));
                 Assert.Equal("Lento", form.GetValor("modo"));
                 Assert.Equal("Dos", form.GetValor("accion"));

@@ -41,6 +41,19 @@ namespace Tests
         }
 
         [Fact]
+        public void FixBrowserVersionSoloEscribeUnaVersionNueva()
+        {
+            WebBrowserHelper.FixBrowserVersion(11000);
+            Assert.Equal(WebBrowserHelper.RespuestaFixBrowserVersion.Cambio, WebBrowserHelper.FixBrowserVersion(11001));
+            Assert.Equal(WebBrowserHelper.RespuestaFixBrowserVersion.NoCambio, WebBrowserHelper.FixBrowserVersion(11001));
+            string appName = Path.GetFileName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            using (var clave = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION"))
+            {
+                Assert.Equal(11001, clave.GetValue(appName));
+            }
+        }
+
+        [Fact]
         public void EsperaDescargaTerminaCuandoElFicheroNoCambia()
         {
             string fichero = Path.GetTempFileName();
@@ -70,7 +83,7 @@ namespace Tests
                 servidor.Prefixes.Add(url);
                 servidor.Start();
                 Func<HttpWebResponse> pedir = () => {
-                    var respuesta = servidor.BeginGetContext(r => {
+                    servidor.BeginGetContext(r => {
                         HttpListenerContext contexto = servidor.EndGetContext(r);
                         byte[] cuerpo = Encoding.UTF8.GetBytes("cuerpo de la respuesta");
                         contexto.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
