@@ -8,8 +8,9 @@ dotnet build Utilidades.slnx -nologo -v q || { echo "0 passed, 1 failed"; exit 1
 export MONO_IOMAP=all
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 cd tests/bin/Debug/net48
-xvfb-run -a mono "$runner" Tests.dll -noshadow "$@" 2>&1 | tee /tmp/xunit-salida.txt
-linea=$(grep -E "Total: [0-9]+" /tmp/xunit-salida.txt | tail -1)
+salida=$(mktemp)
+xvfb-run -a mono "$runner" Tests.dll -noshadow "$@" 2>&1 | tee "$salida"
+linea=$(grep -E "Total: [0-9]+" "$salida" | tail -1)
 total=$(echo "$linea" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 errores=$(echo "$linea" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
 fallos=$(echo "$linea" | sed -E 's/.*Failed: ([0-9]+).*/\1/')
