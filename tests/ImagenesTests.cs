@@ -106,8 +106,8 @@ namespace Tests
             using (var bmp = new Bitmap(recortada))
                 Assert.True(bmp.Width >= 180 && bmp.Height >= 86 && bmp.Width * bmp.Height < 200 * 100);
 
-            // Under Mono only a PNG read from a file has a resolution, which RotateImage copies.
-            using (var bmp = new Bitmap(Guardar(Lisa(30, 10, Color.Green), "barra.png", ImageFormat.Png)))
+            // Under Mono a bitmap made in memory has no resolution for RotateImage to copy.
+            using (var bmp = Lisa(30, 10, Color.Green))
             using (var girada = Imagenes.RotateImage(bmp, 90))
                 Assert.Equal(new Size(10, 30), girada.Size);
         }

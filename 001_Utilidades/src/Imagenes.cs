@@ -377,7 +377,10 @@ namespace Utilidades
             // rotating, and translating back, so the image turns in place instead of around the
             // corner.
             var originPoint = new PointF(returnBitmap.Width / 2f, returnBitmap.Height / 2f);
-            returnBitmap.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+            // Under Mono, libgdiplus gives bitmaps made in memory 0 dpi, which SetResolution
+            // refuses; both then have it already.
+            if (image.HorizontalResolution > 0 && image.VerticalResolution > 0)
+                returnBitmap.SetResolution(image.HorizontalResolution, image.VerticalResolution);
 
             using (Graphics g = Graphics.FromImage(returnBitmap)) {
                 g.TranslateTransform(originPoint.X, originPoint.Y);
