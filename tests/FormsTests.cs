@@ -142,6 +142,7 @@ namespace Tests
                 new ConfiguracionElementos { id = "edad", texto = "Edad", tipoElemento = TipoElemento.numericUpDown, min = 1, max = 500 },
                 new ConfiguracionElementos { id = "sinValor", texto = "Sin valor", tipoElemento = TipoElemento.numericUpDown },
                 new ConfiguracionElementos { id = "mes", texto = "Mes", tipoElemento = TipoElemento.comboBox, list = new List<string> { "Enero", "Febrero" } },
+                new ConfiguracionElementos { id = "seccion", texto = "Sección", tipoElemento = TipoElemento.comboBox, list = new List<string> { "Ventas/Enero", "Compras/Enero" } },
                 new ConfiguracionElementos { id = "ficheros", texto = "Ficheros", tipoElemento = TipoElemento.file, valor = "/tmp/a.txt;/tmp/b.txt" },
                 new ConfiguracionElementos { id = "modo", texto = "Modo", tipoElemento = TipoElemento.radioButton, list = new List<string> { "Rápido", "Lento" } },
                 new ConfiguracionElementos { id = "accion", tipoElemento = TipoElemento.boton, list = new List<string> { "Uno", "Dos" } },
@@ -165,6 +166,7 @@ namespace Tests
                     rellenar.Stop();
                     Campo(form, "nombre").Text = "Ana";
                     ((ComboboxAuto)Campo(form, "mes")).SelectedValue = "Febrero";
+                    ((ComboboxAuto)Campo(form, "seccion")).SelectedValue = "Compras/Enero";
                     ((NumericUpDown)Campo(form, "edad")).Value = 200;
                     ((CheckBox)Campo(form, "activo")).Checked = true;
                     Todos(form).OfType<RadioButton>().First(r => r.Text == "Lento").PerformClick();
@@ -186,6 +188,7 @@ namespace Tests
                 Assert.Equal("0", form.GetValor("sinValor"));
                 Assert.Equal("Febrero", form.GetValor("mes"));
                 Assert.Equal("1", form.GetValor("mes_INDEX"));
+                Assert.Equal("Enero", form.GetValor("seccion"));
                 Assert.Equal("True", form.GetValor("activo"));
                 Assert.Equal("/tmp/a.txt;/tmp/b.txt", form.GetValor("ficheros"));
                 Assert.Equal("Lento", form.GetValor("modo"));
@@ -198,10 +201,25 @@ namespace Tests
             {
                 Assert.Equal("Ana", Campo(form, "nombre").Text);
                 Assert.True(Todos(form).OfType<RadioButton>().First(r => r.Text == "Lento").Checked);
-                // Selected at once where the combo is bound, else pending until it binds.
-                ComboboxAuto mes = (ComboboxAuto)Campo(form, "mes");
-                Assert.Equal("Febrero", mes.SelectedValue ?? mes.setSelectedValue);
                 Assert.Equal("<2> archivo(s)", Campo(form, "ficheros").Text);
+                // Once loaded, the combos show the remembered rows, and accepted as they are they give the same values.
+                object mes = null, seccion = null;
+                System.Windows.Forms.Timer aceptar = new System.Windows.Forms.Timer { Interval = 600 };
+                aceptar.Tick += (s, e) => {
+                    aceptar.Stop();
+                    mes = ((ComboboxAuto)Campo(form, "mes")).SelectedValue;
+                    seccion = ((ComboboxAuto)Campo(form, "seccion")).SelectedValue;
+                    Todos(form).OfType<Button>().First(b => b.Text == "Aceptar").PerformClick();
+                };
+                System.Windows.Forms.Timer cerrar = new System.Windows.Forms.Timer { Interval = 10000 };
+                cerrar.Tick += (s, e) => form.Close();
+                aceptar.Start();
+                cerrar.Start();
+                Assert.Equal(DialogResult.OK, form.ShowDialog());
+                cerrar.Stop();
+                Assert.Equal("Febrero", mes);
+                Assert.Equal("Compras/Enero", seccion);
+                Assert.Equal("Enero", form.GetValor("seccion"));
             }
             File.Delete(FormFormulario.pathConf + Utilidades.Propiedades.ExtAppConfigUsuarioNoTransferible);
         }

@@ -10,7 +10,6 @@ namespace Tests
 {
     public class ImagenesTests : IDisposable
     {
-        // The conversions build their paths with '\\' (Windows): GDI+ saves them beside the folder, inside raiz.
         private readonly string raiz = Path.Combine(Path.GetTempPath(), "imagenes_" + Guid.NewGuid());
         private readonly string dir;
         private readonly string foto;
@@ -115,12 +114,16 @@ namespace Tests
         [Fact]
         public void ConvierteFormatosYABase64()
         {
-            using (var bmp = new Bitmap(Imagenes.ConviertePngAJpg(marca)))
+            // Each one is written beside its source, in the same folder.
+            Assert.Equal(Path.Combine(dir, "marca.jpg"), Imagenes.ConviertePngAJpg(marca));
+            using (var bmp = new Bitmap(Path.Combine(dir, "marca.jpg")))
                 Assert.Equal(ImageFormat.Jpeg, bmp.RawFormat);
-            using (var bmp = new Bitmap(Imagenes.ConvierteJpgAPng(foto)))
+            Assert.Equal(Path.Combine(dir, "foto.png"), Imagenes.ConvierteJpgAPng(foto));
+            using (var bmp = new Bitmap(Path.Combine(dir, "foto.png")))
                 Assert.Equal(ImageFormat.Png, bmp.RawFormat);
             string bmpOri = Guardar(Lisa(10, 10, Color.Green), "lisa.bmp", ImageFormat.Bmp);
-            using (var bmp = new Bitmap(Imagenes.ConvierteJpg(bmpOri)))
+            Assert.Equal(Path.Combine(dir, "lisa.jpg"), Imagenes.ConvierteJpg(bmpOri));
+            using (var bmp = new Bitmap(Path.Combine(dir, "lisa.jpg")))
                 Assert.Equal(ImageFormat.Jpeg, bmp.RawFormat);
             Assert.Null(Imagenes.ConvierteJpg(foto));
             Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(foto)), Imagenes.ConvertToBase64String(foto));

@@ -49,7 +49,8 @@ namespace Tests
         public void EnviaPorSmtpHtmlConAdjuntoYSinCopia()
         {
             string asunto = "html " + Guid.NewGuid();
-            Mail.EnviarMail(asunto, "<p>hola</p>", "destino@localhost", true, new List<string> { adjunto });
+            // The server answers "250 2.0.0 OK queued as ...": a good send returns no error text.
+            Assert.Equal("", Mail.EnviarMail(asunto, "<p>hola</p>", "destino@localhost", true, new List<string> { adjunto }));
             MimeMessage m = Recibido(asunto);
             Assert.Contains("<p>hola</p>", m.HtmlBody);
             Assert.Equal(usuario, m.From.Mailboxes.Single().Address);

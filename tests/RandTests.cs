@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Utilidades;
@@ -18,6 +19,14 @@ namespace Tests
                 Assert.NotEqual(anterior, valor);
                 anterior = valor;
             }
+        }
+
+        [Fact]
+        public void NextConDecimalesQuedaEnElRango()
+        {
+            List<double> valores = Enumerable.Range(0, 50).Select(i => Rand.Next(1.5, 2.5)).ToList();
+            Assert.All(valores, v => Assert.InRange(v, 1.5, 2.5));
+            Assert.Contains(valores, v => v != Math.Floor(v));
         }
 
         [Fact]

@@ -611,7 +611,7 @@ namespace Utilidades
                 string path = Path.GetDirectoryName(file);
                 Image imgPng = Image.FromFile(file);
                 // Guardar resultado en jpg
-                string imgDest = path + '\\' + nombreIni + ".jpg";
+                string imgDest = Path.Combine(path, nombreIni + ".jpg");
                 imgPng.Save(imgDest, ImageFormat.Jpeg);
                 imgPng.Dispose();
                 return imgDest;
@@ -634,7 +634,7 @@ namespace Utilidades
                 string path = Path.GetDirectoryName(file);
                 Image imgJpg = Image.FromFile(file);
                 // Guardar resultado en png
-                string imgDest = path + '\\' + nombreIni + ".png";
+                string imgDest = Path.Combine(path, nombreIni + ".png");
                 imgJpg.Save(imgDest, ImageFormat.Png);
                 imgJpg.Dispose();
                 return imgDest;
@@ -655,7 +655,7 @@ namespace Utilidades
                 string path = Path.GetDirectoryName(file);
                 Image imgJpg = Image.FromFile(file);
                 // Guardar resultado en jpg
-                string imgDest = path + '\\' + nombreIni + ".jpg";
+                string imgDest = Path.Combine(path, nombreIni + ".jpg");
                 imgJpg.Save(imgDest, ImageFormat.Jpeg);
                 imgJpg.Dispose();
                 return imgDest;

@@ -672,7 +672,7 @@ namespace Utilidades
                             smtp.Send(email);
                             smtp.Disconnect(true);
 
-                            if (codigoRetorno != null && (codigoRetorno.Contains("Queued mail for delivery") || codigoRetorno.Contains("250 2.0.0 OK") || codigoRetorno.Contains("250 OK id=")))
+                            if (codigoRetorno != null && (codigoRetorno.Contains("Queued mail for delivery") || codigoRetorno.Contains("2.0.0 OK") || codigoRetorno.Contains("OK id=")))
                             {
                                 // Te aseguras de que el mail ha sido enviado, y lo devuelves
                                 codigoRetorno = BuilderCr.ToString();

@@ -165,9 +165,9 @@ namespace Utilidades
 		/// <summary> Random con decimales que funciona mucho mejor que el normal, pues este no cabría la posibilidad de repestir números seguidos </summary>
 		/// <param name="ini">Límite inferior, admite 3 decimales</param>
 		/// <param name="fin">Límite superior, admite 3 decimales</param>
-		public static int Next(double ini, double fin)
+		public static double Next(double ini, double fin)
 		{
-			return Next((int)(ini * 1000), (int)(fin * 1000)) / 1000;
+			return Next((int)(ini * 1000), (int)(fin * 1000)) / 1000.0;
 		}
 
 		/// <summary> Obtiene un número aleatorio no repetido </summary>

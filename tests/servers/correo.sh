@@ -12,16 +12,21 @@ chown -R nobody:nogroup "$correo_dir/Maildir"
 find "$correo_dir/Maildir/new" "$correo_dir/Maildir/cur" -type f -mmin +1440 -delete
 if /usr/bin/python3 -c "import aiosmtpd" 2>/dev/null && ! (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null; then
     # aiosmtpd's command line offers no authenticator, so its Controller is configured here: the Mailbox handler
-    # stores each message, and AUTH is required and accepted without TLS for the one user and password.
+    # stores each message and answers DATA as real servers do ("250 2.0.0 OK queued as ..."), and AUTH is required
+    # and accepted without TLS for the one user and password.
     /usr/bin/python3 -c '
 import sys, threading
 from aiosmtpd.controller import Controller
 from aiosmtpd.handlers import Mailbox
 from aiosmtpd.smtp import AuthResult
 usuario, clave = sys.argv[3].encode(), sys.argv[4].encode()
+class Buzon(Mailbox):
+    async def handle_DATA(self, servidor, sesion, sobre):
+        await super().handle_DATA(servidor, sesion, sobre)
+        return "250 2.0.0 OK queued as %x" % id(sobre)
 def autentica(servidor, sesion, sobre, mecanismo, datos):
     return AuthResult(success=(datos.login, datos.password) == (usuario, clave))
-Controller(Mailbox(sys.argv[1]), hostname="127.0.0.1", port=int(sys.argv[2]), authenticator=autentica,
+Controller(Buzon(sys.argv[1]), hostname="127.0.0.1", port=int(sys.argv[2]), authenticator=autentica,
            auth_require_tls=False, auth_required=True).start()
 threading.Event().wait()' "$correo_dir/Maildir" 2525 "$correo_usuario" "$correo_clave" </dev/null >"$correo_dir/smtp.log" 2>&1 &
     for _ in $(seq 40); do (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null && break; sleep 0.25; done

@@ -84,6 +84,14 @@ namespace Utilidades.Forms {
         }
 
         public void OnLoad() {
+            // Before the form loaded the control had no binding context, so a pending value is
+            // applied now.
+            if (setSelectedValue != null) {
+                SelectedValue = setSelectedValue;
+                if (SelectedValue != null) {
+                    setSelectedValue = null;
+                }
+            }
             if (MA_Gerarquia == null) {
                 MA_Gerarquia = new Thread(VigilarTexto);
                 MA_Gerarquia.Start();

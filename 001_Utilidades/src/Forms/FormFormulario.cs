@@ -576,6 +576,7 @@ namespace Utilidades.Forms {
 			// Every tagged control was registered here while the form was built.
 			ConfiguracionElementos confElemento = dicControlConfElementos[control];
 			string valor = null;
+			string texto = null;
 			// Their value was already stored in dicValores when clicked or prefilled.
 			if((confElemento.tipoElemento == TipoElemento.boton || confElemento.tipoElemento == TipoElemento.radioButton)) {
 				//Valor prerellenado...
@@ -596,11 +597,11 @@ namespace Utilidades.Forms {
 			else if(control is ComboboxAuto) {
 				ComboboxAuto comb = control as ComboboxAuto;
 				// Stores the position in the original list, then keeps only the part after the
-				// last separadorLista as the value.
+				// last separadorLista as the value; the whole item is remembered for the next time.
 				int index = comb.listOriginal.IndexOf((string)comb.SelectedValue);
 				if(index != -1) {
 					Util.SetValorDic(dicValores, (control.Tag as string) + "_INDEX", index.ToString());
-					valor = comb.listOriginal[index];
+					valor = texto = comb.listOriginal[index];
 					if(valor.Contains(ComboboxAuto.separadorLista)) {
 						valor = valor.Substring(valor.LastIndexOf(ComboboxAuto.separadorLista) + ComboboxAuto.separadorLista.Length);
 					}
@@ -622,7 +623,7 @@ namespace Utilidades.Forms {
 				return false;
 			}
 			Util.SetValorDic(dicValores, control.Tag as string, valor);
-			Util.SetValorDic(dicTextos, confElemento.id, valor);
+			Util.SetValorDic(dicTextos, confElemento.id, texto ?? valor);
 			return true;
 		}
 
