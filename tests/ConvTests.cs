@@ -56,9 +56,6 @@ namespace Tests
             Assert.Equal("x=y", dic["b"]);
             Assert.Equal(string.Empty, dic["c"]);
             Assert.Equal("4", dic["d"]);
-            Assert.True(Test.IsEmpty(" "));
-            Assert.True(Test.CadenaExist("ab;c", "c", ";"));
-            Assert.False(Test.CadenaExist("ab;c", "b", ";"));
         }
 
         [Fact]

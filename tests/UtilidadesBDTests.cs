@@ -1,8 +1,11 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using NetworkCredential = System.Net.NetworkCredential;
 using System.Threading;
+using System.Threading.Tasks;
 using OfficeOpenXml;
 using Utilidades;
 using Xunit;
@@ -109,6 +112,40 @@ namespace Tests
                 Assert.Same(primero, WebProxy.GetWebProxy(false));
             }
             finally { WebProxy.Inicializa(false, null, null, 1, 1, true); }
+        }
+
+        [Fact]
+        public void WebProxyInactivoDescargaDirectamente()
+        {
+            // A local server: /no gives 404, any other path its page.
+            TcpListener libre = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            libre.Start();
+            string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)libre.LocalEndpoint).Port + "/";
+            libre.Stop();
+            System.Net.HttpListener servidor = new System.Net.HttpListener();
+            servidor.Prefixes.Add(url);
+            servidor.Start();
+            Task.Run(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    System.Net.HttpListenerContext c = servidor.GetContext();
+                    c.Response.StatusCode = c.Request.Url.AbsolutePath == "/no" ? 404 : 200;
+                    byte[] pagina = Encoding.UTF8.GetBytes("<html>hola</html>");
+                    c.Response.OutputStream.Write(pagina, 0, pagina.Length);
+                    c.Response.Close();
+                }
+            });
+            try
+            {
+                WebProxy.Inicializa(false, null, null, 1, 1, true);
+                Exception ex;
+                Assert.Equal("<html>hola</html>", WebProxy.GetHTML(url + "pagina", 10, 1, out ex));
+                Assert.Null(ex);
+                Assert.Null(WebProxy.GetHTML(url + "no", 10, 1, out ex));
+                Assert.IsType<System.Net.WebException>(ex);
+            }
+            finally { servidor.Stop(); }
         }
     }
 }
