@@ -4,7 +4,6 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Xml;
 using Auth;
@@ -120,13 +119,7 @@ namespace Tests
         [Fact]
         public void GetTokensEnviaElPerfilYTerminaConLaBanderaDeParada()
         {
-            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)libre.LocalEndpoint).Port + "/";
-            libre.Stop();
-            HttpListener servidor = new HttpListener();
-            servidor.Prefixes.Add(url);
-            servidor.Start();
+            HttpListener servidor = ServidorLocal.Iniciar(out string url);
             string baseUrl = TokenProvider.BaseUrl;
             string perfil = ConnectionConfig.ProfileName;
             try

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Net.Sockets;
 using System.Text;
 using NetworkCredential = System.Net.NetworkCredential;
 using System.Threading;
@@ -118,13 +117,7 @@ namespace Tests
         public void WebProxyInactivoDescargaDirectamente()
         {
             // A local server: /no gives 404, any other path its page.
-            TcpListener libre = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            libre.Start();
-            string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)libre.LocalEndpoint).Port + "/";
-            libre.Stop();
-            System.Net.HttpListener servidor = new System.Net.HttpListener();
-            servidor.Prefixes.Add(url);
-            servidor.Start();
+            System.Net.HttpListener servidor = ServidorLocal.Iniciar(out string url);
             Task.Run(() =>
             {
                 for (int i = 0; i < 2; i++)

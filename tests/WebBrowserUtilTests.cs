@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
 using Utilidades;
@@ -73,15 +72,8 @@ namespace Tests
         [Fact]
         public void GetResponseContentLeeElCuerpoOLoGuarda()
         {
-            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
-            string url = "http://127.0.0.1:" + puerto + "/";
-            using (HttpListener servidor = new HttpListener())
+            using (HttpListener servidor = ServidorLocal.Iniciar(out string url))
             {
-                servidor.Prefixes.Add(url);
-                servidor.Start();
                 Func<HttpWebResponse> pedir = () => {
                     servidor.BeginGetContext(r => {
                         HttpListenerContext contexto = servidor.EndGetContext(r);
