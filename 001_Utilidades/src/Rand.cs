@@ -185,7 +185,8 @@ namespace Utilidades
 					do
 					{
 						intentos++;
-						retorno = rand.Next(0, aleatorio.numValores);
+						lock (rand)
+							retorno = rand.Next(0, aleatorio.numValores);
 					} while (aleatorio.valores[retorno] != aleatorio.nums && intentos < intentosLimite);
 					aleatorio.valores[retorno]++;
 					aleatorio.nums = aleatorio.valores[0];
@@ -208,7 +209,8 @@ namespace Utilidades
 					DateTime limite = DateTime.Now.AddSeconds(3);
 					while (true)
 					{
-						retorno = rand.Next(aleatorio.iniAct, aleatorio.finAct + 1);
+						lock (rand)
+							retorno = rand.Next(aleatorio.iniAct, aleatorio.finAct + 1);
 						if (aleatorio.numsUsados.Contains(retorno))
 						{
 							// If no unused value turns up within 3 seconds, the last draw is
