@@ -18,6 +18,7 @@ namespace Tests
             Assert.Equal(new[] { "b", "2" }, todos[1]);
             Assert.Equal(42, ExpresionRegular.GetInt("pedido 42"));
             Assert.Equal(int.MinValue, ExpresionRegular.GetInt("sin numero"));
+            Assert.Equal(int.MinValue, ExpresionRegular.GetInt("cuenta 12345678901"));
         }
     }
 }

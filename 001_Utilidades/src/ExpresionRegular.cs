@@ -115,8 +115,9 @@ namespace Utilidades
             if (expresion == null)
                 expresion = @"(\d+)";
             string val = GetResultadoUnico(expresion, cadena);
-            if (val != null)
-                return Int32.Parse(val);
+            int resultado;
+            if (val != null && Int32.TryParse(val, out resultado))
+                return resultado;
             return int.MinValue;
         }
         #endregion
