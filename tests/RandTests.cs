@@ -38,6 +38,8 @@ namespace Tests
             Rand.Inicializar("RandTests.cuenta", 3, true);
             List<int> cuenta = Enumerable.Range(0, 6).Select(i => Rand.Next("RandTests.cuenta")).ToList();
             Assert.All(Enumerable.Range(0, 3), x => Assert.Equal(2, cuenta.Count(y => y == x)));
+            Rand.Inicializar("RandTests.negativo", -5, 0, true);
+            Assert.Equal(Enumerable.Range(-5, 6), Enumerable.Range(0, 6).Select(i => Rand.Next("RandTests.negativo")).OrderBy(x => x));
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace Utilidades
 	public class Rand
 	{
 		/// <summary>
-		/// State of one named generator: fin == 0 selects count mode, which uses valores and nums;
+		/// State of one named generator: valores set selects count mode, which uses valores and nums;
 		/// otherwise range mode uses numsUsados and the narrowing bounds iniAct to finAct.
 		/// </summary>
 		private class ClaseRand
@@ -178,7 +178,7 @@ namespace Utilidades
 			int retorno = -1;
 			lock (aleatorio)
 			{
-				if (aleatorio.fin == 0)
+				if (aleatorio.valores != null)
 				{
 					int intentos = 0;
 					int intentosLimite = aleatorio.valores.Length * 5;
