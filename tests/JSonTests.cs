@@ -22,6 +22,7 @@ namespace Tests
             Assert.Null(JSon.GetDynamic("no es json"));
             Assert.Equal("null", JSon.SetStr(null));
             Assert.Equal("\"a''b\"", JSon.SetStr("a\"b"));
+            Assert.Equal("C:\\temp\tfin\\", (string)JSon.GetDynamic(JSon.SetStr("C:\\temp\tfin\\")));
             Assert.Equal("true", JSon.SetBool(1));
             Assert.Equal("null", JSon.SetInt(DBNull.Value));
         }

@@ -231,11 +231,12 @@ namespace Utilidades
     {
       // Buscamos nulo
       string texto = Conv.Str(valor, null);
-      // A double quote becomes two single quotes, a line feed becomes "<br>", and a carriage
-      // return becomes a backslash followed by r. For example, a"b turns into a''b.
+      // A backslash is doubled, a double quote becomes two single quotes, a line feed becomes
+      // "<br>", and a carriage return or a tab becomes a backslash followed by r or t. For
+      // example, a"b turns into a''b.
       if (texto == null || texto == A.STR_NULL) return A.STR_NULL;
       // Pasamos default (en json si no ponemos un valor por defecto nos pasa cual cadena vacia), reemplazamos comillas por unsigned
-      return texto.Replace("\"", "''").Replace("\n", "<br>").Replace("\r", "\\" + "r") ?? A.STR_BLANCO;
+      return texto.Replace("\\", "\\\\").Replace("\"", "''").Replace("\n", "<br>").Replace("\r", "\\" + "r").Replace("\t", "\\" + "t") ?? A.STR_BLANCO;
     }
 
     /// <summary>
