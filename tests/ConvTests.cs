@@ -34,6 +34,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ConversionesDeTextoYDBNullNoPierdenElValor()
+        {
+            Assert.Equal(0, Conv.Int("-5", int.MinValue, true));
+            Assert.Equal(9007199254740993L, Conv.Int64("9007199254740993"));
+            Assert.Null(Conv.Generic<int?>(DBNull.Value));
+            Assert.Equal(Conv.SqlTime(null), Conv.SqlTime("no es fecha"));
+        }
+
+        [Fact]
         public void GenericConTipoDevuelveElValorConvertido()
         {
             Assert.Equal(12, Conv.Generic(12L, typeof(int)));

@@ -439,12 +439,11 @@ namespace Utilidades
         {
             valor = GetFromJValue(valor);
 
-            if (valor is string)
-            { return (int)Math.Round(StringToNum(valor, alternativo)); }
-
             int resultado = alternativo;
 
-            if (!Test.IsNull(valor))
+            if (valor is string)
+            { resultado = (int)Math.Round(StringToNum(valor, alternativo)); }
+            else if (!Test.IsNull(valor))
             {
                 try
                 { resultado = Convert.ToInt32(valor); }
@@ -470,14 +469,16 @@ namespace Utilidades
         }
 
         /// <summary>
-        /// Same steps as Int for 64-bit values, without the negative clamp. For strings the
-        /// fallback travels through StringToNum as a double, which is exact for the default
-        /// long.MinValue.
+        /// Same steps as Int for 64-bit values, without the negative clamp. Integer text is read
+        /// exactly; other strings travel through StringToNum as a double, which is exact for the
+        /// default long.MinValue.
         /// </summary>
         public static long Int64(object valor, long alternativo = long.MinValue)
         {
             valor = GetFromJValue(valor);
 
+            if (valor is string && long.TryParse((string)valor, out long entero))
+            { return entero; }
             if (valor is string)
             { return (long)Math.Round(StringToNum(valor, alternativo)); }
 
@@ -618,10 +619,9 @@ namespace Utilidades
 
             if (valor is DBNull)
             {
-                // When T is a non-primitive type and def is null, DBNull is returned as the value
-                // itself, which only a T able to hold DBNull, such as object, accepts. Otherwise
-                // DBNull is treated as null and def is returned.
-                if (Type.GetTypeCode(typeof(T)) == TypeCode.Object && def == null)
+                // When T can hold DBNull, such as object, and def is null, DBNull is returned as
+                // the value itself. Otherwise DBNull is treated as null and def is returned.
+                if (typeof(T).IsAssignableFrom(typeof(DBNull)) && def == null)
                 { return (T)valor; }
                 else
                 { valor = null; }
@@ -2127,7 +2127,7 @@ namespace Utilidades
         }
 
         /// <summary>
-        /// A null format makes DateTime.ToString use its general format.
+        /// A null format makes DateTime.ToString use its general format and skips the exact parses.
         /// </summary>
         public static string SqlTime(object valor, object alternativo = null)
         {
@@ -2171,11 +2171,11 @@ namespace Utilidades
                 {
                     resultado = string.Format(ja.ju.bR(), fechaRetorno.ToString(formato).Replace(ja.ju.aN(), ja.ju.be()));
                 }
-                else if (DateTime.TryParseExact((string)valor, formato, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out fechaRetorno))
+                else if (formato != null && DateTime.TryParseExact((string)valor, formato, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out fechaRetorno))
                 {
                     resultado = string.Format(ja.ju.bR(), fechaRetorno.ToString(formato));
                 }
-                else if (DateTime.TryParseExact((string)valor, formato.Remove(formato.IndexOf(ja.ju.BX())), System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out fechaRetorno))
+                else if (formato != null && DateTime.TryParseExact((string)valor, formato.Remove(formato.IndexOf(ja.ju.BX())), System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out fechaRetorno))
                 {
                     resultado = string.Format(ja.ju.bR(), fechaRetorno.ToString(formato));
                 }
@@ -2575,8 +2575,8 @@ namespace Utilidades
         /// Wraps text into pieces of at most max characters, returned as alternating entries: even
         /// indexes hold text and odd indexes the break that followed it. Breaks are sought in this
         /// order: the first saltoObligatorio, then the later of ja.ju.bj() and ja.ju.aN(), then the
-        /// last ja.ju.BX(). When no break point is found, the current piece is added with an empty
-        /// break and the loop ends.
+        /// last ja.ju.BX(). When no break point is found, text longer than max is cut at max;
+        /// otherwise the current piece is added with an empty break and the loop ends.
         /// </summary>
         public static List<string> Split(object texto, int max, string saltoObligatorio = null)
         {
@@ -2624,7 +2624,7 @@ namespace Utilidades
                         m = ja.ju.BX();
                 }
 
-                if(pos == -1 && v.Length > max)
+                if(pos == -1 && t.Trim().Length > max)
                 { pos = max; }
 
                 if (pos != -1)
