@@ -2632,9 +2632,9 @@ namespace Utilidades
                     if (v.Length > pos)
                         v = v.Remove(pos);
 
-                    // The remaining text drops both the piece and its break, so the break
-                    // characters do not reappear in the next piece.
-                    t = t.Substring(v.Length + m.Length);
+                    // The remaining text drops the whitespace Left trimmed, the piece and its
+                    // break, so the break characters do not reappear in the next piece.
+                    t = t.Substring(t.Length - t.TrimStart().Length + v.Length + m.Length);
                     string sp;
                     string sp2;
 
