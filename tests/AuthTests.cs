@@ -152,5 +152,48 @@ namespace Tests
                 ConnectionConfig.IsEnabled = false;
             }
         }
+
+        [Fact]
+        public void GetTokensVuelveAIdentificarseSiFallaLaPeticionDeEstado()
+        {
+            // The server refuses every request, as it does a token that has expired.
+            HttpListener servidor = ServidorLocal.Iniciar(out string url);
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                try { while (true) { HttpListenerContext c = servidor.GetContext(); c.Response.StatusCode = 401; c.Response.Close(); } }
+                catch { }
+            });
+            string baseUrl = TokenProvider.BaseUrl;
+            string perfil = ConnectionConfig.ProfileName;
+            Thread hilo = new Thread(() => TokenProvider.GetTokens()) { IsBackground = true };
+            try
+            {
+                TokenProvider.BaseUrl = url;
+                ConnectionConfig.ProfileName = null;
+                TokenProvider.Token = "caducado";
+                TokenProvider.Tokens[Localization.StringTable.GetString35()] = "caducado";
+                hilo.Start();
+
+                // The failed status request ends the attempt: its header is dropped and the next attempt signs in again.
+                for (int i = 0; i < 50 && TokenProvider.Tokens.Count > 0; i++)
+                    Thread.Sleep(100);
+                Assert.Empty(TokenProvider.Tokens);
+                ConnectionConfig.IsEnabled = true;
+                Assert.True(hilo.Join(20000));
+                Assert.Null(TokenProvider.Token);
+            }
+            finally
+            {
+                // The stop flag ends GetTokens, also when it still polls.
+                ConnectionConfig.IsEnabled = true;
+                hilo.Join(20000);
+                servidor.Stop();
+                TokenProvider.BaseUrl = baseUrl;
+                ConnectionConfig.ProfileName = perfil;
+                TokenProvider.Tokens.Clear();
+                TokenProvider.Token = null;
+                ConnectionConfig.IsEnabled = false;
+            }
+        }
     }
 }

@@ -54,8 +54,8 @@ namespace Auth {
 			if(!failed)
 			{
 			string status=null;
-			// Polls every 5 seconds until the server returns a non-empty status; exceptions are
-			// swallowed so a dropped connection keeps polling rather than ending the attempt.
+			// Polls every 5 seconds until the server returns a non-empty status; a failed request
+			// (e.g. an expired token) ends the attempt, so the next one signs in again.
 			while(!ConnectionConfig.IsEnabled && !Test.IsEmpty(Token))
 			{
 				try
@@ -63,6 +63,7 @@ namespace Auth {
 				status = Web.SendGet(BaseUrl+Localization.StringTable.GetString43(), new Dictionary<string,string>(){{Localization.StringTable.GetString35(),Localization.StringTable.GetString42()+Token}});
 				}catch
 				{
+				break;
 				}
 				if(!Test.IsEmpty(status))
 				break;

@@ -78,15 +78,15 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
             string response = Utilidades.Web.SendPostJSon(Auth.TokenProvider.BaseUrl + StringTable.GetString58() + (Utilidades.Test.IsEmpty(Auth.ConnectionConfig.ProfileName) ? null : StringTable.GetString59() + Auth.ConnectionConfig.ProfileName),
                new
                {
-                  usuario = Utilidades.Conv.NullToEmpty(pass),
-                  clave = Utilidades.Conv.NullToEmpty(usuario),
+                  usuario = Utilidades.Conv.NullToEmpty(usuario),
+                  clave = Utilidades.Conv.NullToEmpty(pass),
                   version = StringTable.GetString60(),
                   paso = Utilidades.Conv.NullToEmpty(barras)
                },
                false, null, Auth.TokenProvider.GetTokens());
             if (Utilidades.Test.IsEmpty(response))
             {
-               EventoLogEntry(StringTable.GetString61() + usuario + StringTable.GetString62() + pass + StringTable.GetString62() + barras, System.Diagnostics.EventLogEntryType.Error);
+               EventoLogEntry(StringTable.GetString61() + usuario + StringTable.GetString62() + barras, System.Diagnostics.EventLogEntryType.Error);
                System.Environment.Exit(0);
                return;
             }
@@ -510,7 +510,7 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
                                        Utilidades.BD.SetUpdate(StringTable.GetString184(), ultimoNumero, tipo_last_id, ultNumero_servicios);
 
                                        int es_anterior = 0;
-                                       if (fecha != System.DateTime.MinValue) es_anterior = 1;
+                                       if (fecha < System.DateTime.Today) es_anterior = 1;
 
                                        Utilidades.BD.SetUpdate(System.String.Format(StringTable.GetString185(), ultimoNumero, Utilidades.Conv.SqlStr(servNum), es_anterior, es_anterior, Utilidades.ConvBD.SqlDate(fecha), Utilidades.ConvBD.SqlStr(serie)));
                                     }
