@@ -28,6 +28,8 @@ namespace Tests
             Assert.Equal(BD.strNull, ConvBD.SqlStr(null));
             Assert.Equal(BD.strNull, ConvBD.SqlBool("quizá"));
             Assert.Equal(BD.strNull, ConvBD.SqlDate(DateTime.MinValue, null, "yyyy-MM-dd"));
+            // No format, as SqlTimeGenerico passes, and text that is no date.
+            Assert.Equal(BD.strNull, ConvBD.SqlDate("mañana", null, null));
             CultureInfo cultura = Thread.CurrentThread.CurrentCulture;
             try
             {
@@ -51,6 +53,12 @@ namespace Tests
             Assert.False(otroHilo);
             BloqueosBD.Libera("bloqueosbd-prueba");
             Assert.True(Bloqueos.Espera("bloqueosbd-prueba", "otro", 0));
+            // Held by another: the wait ends after the seconds asked for.
+            int espera = -1;
+            Thread corta = new Thread(() => espera = BloqueosBD.Espera("bloqueosbd-prueba", 1)) { IsBackground = true };
+            corta.Start();
+            Assert.True(corta.Join(10000));
+            Assert.Equal(0, espera);
             Bloqueos.Libera("bloqueosbd-prueba", "otro", false);
         }
 
@@ -139,6 +147,51 @@ namespace Tests
                 Assert.IsType<System.Net.WebException>(ex);
             }
             finally { servidor.Stop(); }
+        }
+
+        [Fact]
+        public void WebProxyCargadoDeTextoSoportaElFalloDeUnProxy()
+        {
+            System.Net.HttpListener servidor = ServidorLocal.Iniciar(out string url);
+            Task.Run(() =>
+            {
+                System.Net.HttpListenerContext c = servidor.GetContext();
+                c.Response.StatusCode = 404;
+                c.Response.Close();
+            });
+            WebProxy.Inicializa(true, null, null, 1, 1, false);
+            try
+            {
+                // Past the errors allowed, a proxy given as text has no database row to flag.
+                WebProxy.CargaWebProxy("127.0.0.1:1;;");
+                Exception ex;
+                Assert.Null(WebProxy.GetHTML(url + "no", 10, 1, out ex));
+                Assert.IsType<System.Net.WebException>(ex);
+            }
+            finally
+            {
+                WebProxy.Inicializa(false, null, null, 1, 1, true);
+                servidor.Stop();
+            }
+        }
+
+        [Fact]
+        public void WebProxyDevuelveLaConexionSiFallaLaConsultaDeProxys()
+        {
+            BD.ConfiguracionBD propia = new BD.ConfiguracionBD("Data Source=:memory:");
+            BD.SetConexionBD(propia);
+            WebProxy.Inicializa(true, null, "pruebas", 1, 1, false);
+            try
+            {
+                // The query of the proxys is made of hidden strings, so it fails here.
+                Assert.ThrowsAny<Exception>(() => WebProxy.CargaWebProxy(true, false));
+                Assert.Same(propia, BD.GetInfo());
+            }
+            finally
+            {
+                WebProxy.Inicializa(false, null, null, 1, 1, true);
+                BD.SetConexionBD((BD.ConfiguracionBD)null);
+            }
         }
     }
 }

@@ -9,7 +9,7 @@ using static Utilidades.BD;
 namespace DataAccess
 {
     /// <summary>
-    /// SQL Server backend. It opens once with no retry, and a failure during commit is ignored.
+    /// SQL Server backend. It opens once with no retry.
     /// </summary>
     internal class SqlServerDatabase : IDatabaseConnection, IDisposable
     {
@@ -82,14 +82,8 @@ namespace DataAccess
 
         void IDatabaseConnection.Commit2()
         {
-            // An exception from Commit is swallowed, so the caller cannot tell a failed commit
-            // from a successful one; trans is cleared either way.
-            try
-            {
-                trans.Commit();
-                trans.Dispose();
-            }
-            catch { }
+            trans.Commit();
+            trans.Dispose();
             trans = null;
         }
 

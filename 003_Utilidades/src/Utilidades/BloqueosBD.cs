@@ -158,9 +158,8 @@ namespace Utilidades
         {
             int idToken = 0;
             if (String.IsNullOrEmpty(token)) { return idToken; }
-            // The in-memory fallback always waits 120 seconds, whatever segEspera was passed, and
-            // returns 1 or 0 instead of a row id.
-            if (!BloqueoBD()) { return Bloqueos.Espera(token, null, 120) ? 1 : 0; }
+            // The in-memory fallback returns 1 or 0 instead of a row id.
+            if (!BloqueoBD()) { return Bloqueos.Espera(token, null, segEspera) ? 1 : 0; }
 
             DateTime maxEspera = DateTime.Now.AddSeconds(segEspera);
             Log.Debug(string.Format(StringTable.Text229(), token, segEspera));

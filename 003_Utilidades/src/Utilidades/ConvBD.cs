@@ -71,7 +71,7 @@ namespace Utilidades
                 double d = 0;
                 // Text that still does not parse as a number is emitted only if it matches one of
                 // the fixed words, otherwise the null literal is kept.
-                if (double.TryParse(dec, out d)) { strValor = dec; } else if (dec == StringTable.Text266() || ((string)valor).Equals(StringTable.Text267(), StringComparison.OrdinalIgnoreCase)) { strValor = StringTable.Text268(); } else if (((string)valor).Equals(StringTable.Text269(), StringComparison.OrdinalIgnoreCase)) { strValor = StringTable.Text270(); }
+                if (double.TryParse(dec, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d)) { strValor = dec; } else if (dec == StringTable.Text266() || ((string)valor).Equals(StringTable.Text267(), StringComparison.OrdinalIgnoreCase)) { strValor = StringTable.Text268(); } else if (((string)valor).Equals(StringTable.Text269(), StringComparison.OrdinalIgnoreCase)) { strValor = StringTable.Text270(); }
             }
             else if (valor is bool)
             {
@@ -239,7 +239,7 @@ namespace Utilidades
                     DateTime dt = DateTime.MinValue;
                     // Tries a general parse, then the exact format, then the format cut at a
                     // marker; unparseable non-empty text is logged and yields the null literal.
-                    if (!DateTime.TryParse((string)valor, out dt) && !DateTime.TryParseExact((string)valor, formato, CultureInfo.CurrentCulture, DateTimeStyles.None, out dt) && !DateTime.TryParseExact((string)valor, formato.Remove(formato.IndexOf(StringTable.Text112())), CultureInfo.CurrentCulture, DateTimeStyles.None, out dt) && (string)valor != string.Empty) { Log.Error(StringTable.Text282() + (string)valor + StringTable.Text283(), false); }
+                    if (!DateTime.TryParse((string)valor, out dt) && !DateTime.TryParseExact((string)valor, formato, CultureInfo.CurrentCulture, DateTimeStyles.None, out dt) && !DateTime.TryParseExact((string)valor, formato?.Remove(formato.IndexOf(StringTable.Text112())), CultureInfo.CurrentCulture, DateTimeStyles.None, out dt) && (string)valor != string.Empty) { Log.Error(StringTable.Text282() + (string)valor + StringTable.Text283(), false); }
                     if (!Test.IsNull(dt)) { strValor = string.Format(StringTable.Text274(), dt.ToString(formato).Replace(StringTable.Text38(), StringTable.Text151())); }
                 }
             }

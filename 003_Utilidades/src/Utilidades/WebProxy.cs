@@ -53,6 +53,7 @@ namespace Utilidades
         {
             WebProxy.proxys.Clear();
             erroresWebProxy.Clear();
+            tablaProxys = null;
             for (int i = 0; i < proxys.Length; i++)
             {
                 string[] ips = proxys[i].Split(';');
@@ -94,13 +95,15 @@ namespace Utilidades
                 // the caller's connection setting is unchanged afterwards.
                 BD.ConfiguracionBD antiguaConf = BD.GetInfo();
                 BD.SetConexionBD(nomConexionWebProxy);
-                tablaProxys = BD.GetDataTable(StringTable.Text294()         + select
-                  + StringTable.Text295() + numPorxy.ToString() + StringTable.Text5()
-                  );
+                try
+                {
+                    tablaProxys = BD.GetDataTable(StringTable.Text294()         + select
+                      + StringTable.Text295() + numPorxy.ToString() + StringTable.Text5()
+                      );
 
-                BD.CierraConexion(BD.GetConexion());
-
-                BD.SetConexionBD(antiguaConf);
+                    BD.CierraConexion(BD.GetConexion());
+                }
+                finally { BD.SetConexionBD(antiguaConf); }
 
                 // The lists are cleared only after the query succeeds; if the query throws, the
                 // previous pool stays in place.
@@ -217,8 +220,8 @@ namespace Utilidades
             try
             {
                 wp = GetWebProxy();
-                // The index is captured straight after selection so logs name the proxy that was
-                // tried, even if a retry advances it.
+                // The index is captured straight after selection so logs and the removal below name
+                // the proxy that was tried, even if a retry or another thread advances it.
                 indexAntiguo = indexProxy;
                 html = GetHTML(url, wp, segTimeOut);
                 if(activo)
@@ -241,42 +244,44 @@ namespace Utilidades
                 if (activo == true && connect == false)
                 {
                     erroresWebProxy[wp]++;
-                    if (erroresWebProxy[wp] >= numErroresPermitidos)
+                    if (erroresWebProxy[wp] >= numErroresPermitidos && tablaProxys != null)
                     {
                         lock (proxys)
                         {
                             // Relies on tablaProxys rows lining up one-to-one with proxys, so both
                             // are removed at the same index.
-                            DataRow row = tablaProxys.Rows[indexProxy];
+                            DataRow row = tablaProxys.Rows[indexAntiguo];
 
                             // Only proxies with no value in this column are removed and flagged in
                             // the database.
                             if (Test.IsNull(row[StringTable.Text297()]) == true)
                             {
-                                proxys.RemoveAt(indexProxy);
+                                proxys.RemoveAt(indexAntiguo);
 
                                 BD.ConfiguracionBD antiguaConf = BD.GetInfo();
 
                                 BD.SetConexionBD(nomConexionWebProxy);
 
-                                // At a threshold of 10 or more, two extra columns are also written
-                                // besides the flag.
-                                if (numErroresPermitidos >= 10)
+                                try
                                 {
-                                    BD.Update(StringTable.Text304()
-                                            , new object[] { StringTable.Text236(), row[StringTable.Text236()] }
-                                            , new object[] { StringTable.Text305(), DateTime.Now, StringTable.Text306(), 0, StringTable.Text307(), 1 });
+                                    // At a threshold of 10 or more, two extra columns are also written
+                                    // besides the flag.
+                                    if (numErroresPermitidos >= 10)
+                                    {
+                                        BD.Update(StringTable.Text304()
+                                                , new object[] { StringTable.Text236(), row[StringTable.Text236()] }
+                                                , new object[] { StringTable.Text305(), DateTime.Now, StringTable.Text306(), 0, StringTable.Text307(), 1 });
+                                    }
+                                    else
+                                    {
+                                        BD.Update(StringTable.Text304()
+                                                , new object[] { StringTable.Text236(), row[StringTable.Text236()] }
+                                                , new object[] { StringTable.Text307(), 1 });
+                                    }
                                 }
-                                else
-                                {
-                                    BD.Update(StringTable.Text304()
-                                            , new object[] { StringTable.Text236(), row[StringTable.Text236()] }
-                                            , new object[] { StringTable.Text307(), 1 });
-                                }
+                                finally { BD.SetConexionBD(antiguaConf); }
 
-                                BD.SetConexionBD(antiguaConf);
-
-                                tablaProxys.Rows.RemoveAt(indexProxy);
+                                tablaProxys.Rows.RemoveAt(indexAntiguo);
 
                                 Log.Error(StringTable.Text308() + indexAntiguo.ToString());
 
