@@ -40,8 +40,7 @@ namespace DataAccess
 
         bool IDatabaseConnection.IsOpen()
         {
-            // True when the state is Closed, the opposite of the method's name.
-            return conexion.State == ConnectionState.Closed;
+            return conexion.State != ConnectionState.Closed;
         }
 
         bool IDatabaseConnection.Open2()
@@ -190,8 +189,7 @@ namespace DataAccess
 
         public bool IsClosed
         {
-            // Returns HasRows despite the property name.
-            get { return reader != null && reader.HasRows; }
+            get { return reader == null || reader.IsClosed; }
         }
 
         public void Close2()

@@ -42,8 +42,7 @@ namespace DataAccess
 
         bool IDatabaseConnection.IsOpen()
         {
-            // True when the state is Closed, the opposite of the method's name.
-            return conexion.State == ConnectionState.Closed;
+            return conexion.State != ConnectionState.Closed;
         }
 
         /// <summary>
@@ -220,8 +219,7 @@ namespace DataAccess
 
         public bool IsClosed
         {
-            // Returns HasRows, not the reader's closed state.
-            get { return reader != null && reader.HasRows; }
+            get { return reader == null || reader.IsClosed; }
         }
 
         public void Close2()

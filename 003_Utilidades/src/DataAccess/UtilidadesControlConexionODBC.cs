@@ -47,8 +47,7 @@ namespace DataAccess
 
         bool IDatabaseConnection.IsOpen()
         {
-            // True when the state is Closed, the opposite of the method's name.
-            return conexion.State == ConnectionState.Closed;
+            return conexion.State != ConnectionState.Closed;
         }
 
         bool IDatabaseConnection.Open2()
@@ -197,8 +196,7 @@ namespace DataAccess
 
         public bool IsClosed
         {
-            // Returns HasRows, not whether the reader is closed.
-            get { return reader != null && reader.HasRows; }
+            get { return reader == null || reader.IsClosed; }
         }
 
         public void Close2()

@@ -39,13 +39,9 @@ namespace DataAccess
             get { return conexion.ConnectionString; }
         }
 
-        /// <summary>
-        /// True when the state is Closed, the opposite of the method's name; callers rely on this
-        /// value as it stands.
-        /// </summary>
         bool IDatabaseConnection.IsOpen()
         {
-            return conexion.State == ConnectionState.Closed;
+            return conexion.State != ConnectionState.Closed;
         }
 
         /// <summary>
@@ -221,8 +217,7 @@ namespace DataAccess
 
         public bool IsClosed
         {
-            // Returns HasRows despite its name; it is false once the reader has been released.
-            get { return reader != null && reader.HasRows; }
+            get { return reader == null || reader.IsClosed; }
         }
 
         public void Close2()

@@ -175,8 +175,7 @@ namespace Utilidades
             try
             {
                 IDatabaseConnection db = GetConexion(confBD).db;
-                // IsOpen is true when the connection is closed.
-                return !db.IsOpen() || db.Open2();
+                return db.IsOpen() || db.Open2();
             }
             catch (Exception e) { Log.Error(e); }
             return false;
@@ -223,7 +222,7 @@ namespace Utilidades
         private static IDatabaseConnection Actual()
         {
             Conexion conexion = GetConexion();
-            if (conexion.db.IsOpen() && !conexion.db.Open2()) { throw new InvalidOperationException("No se pudo abrir la conexión " + conexion.confBD); }
+            if (!conexion.db.IsOpen() && !conexion.db.Open2()) { throw new InvalidOperationException("No se pudo abrir la conexión " + conexion.confBD); }
             return conexion.db;
         }
 
@@ -265,8 +264,7 @@ namespace Utilidades
             IRowSet rs = Actual().Query(Formato(sql, args), new QueryOwner());
             try
             {
-                // IsClosed tells whether there are rows.
-                if (rs.IsClosed && rs.Read2())
+                if (!rs.IsClosed && rs.Read2())
                 {
                     valores = new object[rs.FieldCount];
                     for (int i = 0; i < valores.Length; i++) { valores[i] = rs[i]; }
@@ -285,7 +283,7 @@ namespace Utilidades
             IRowSet rs = Actual().Query(Formato(sql, args), new QueryOwner());
             try
             {
-                if (rs.IsClosed) { while (rs.Read2()) { lista.Add(Conv.Generic<T>(rs[0])); } }
+                if (!rs.IsClosed) { while (rs.Read2()) { lista.Add(Conv.Generic<T>(rs[0])); } }
             }
             finally { rs.Close2(); }
             return lista;
