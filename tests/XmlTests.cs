@@ -47,6 +47,48 @@ namespace Tests
             Assert.NotNull(XML.GetPrimerNodo("Extra"));
             Assert.Null(XML.GetPrimerNodo("Viejo"));
             Assert.Single(XML.GetNodosPorTag("Modulo", "Configuracion"));
+
+            // An update with only an add section adds without the other two sections.
+            File.WriteAllText(Ruta("PropiedadesAplicacionUpdate.xml"),
+                "<PropiedadesAplicacion><Añadir><Configuracion><Solo /></Configuracion></Añadir></PropiedadesAplicacion>");
+            Assert.NotEmpty(XML.RepositorioUpdate());
+            XML.CargaRepositorio(true);
+            Assert.NotNull(XML.GetPrimerNodo("Solo"));
+        }
+
+        [Fact]
+        public void RepositorioDeOtroFicheroYNodoAusente()
+        {
+            string otro = Path.Combine(Path.GetTempPath(), "repositorio_" + Guid.NewGuid() + ".xml");
+            File.WriteAllText(otro, "<?xml version=\"1.0\"?><PropiedadesAplicacion><Configuracion><Otro valor=\"5\" /></Configuracion></PropiedadesAplicacion>");
+            try
+            {
+                Assert.Equal("5", XML.GetValorAtributo(XML.CargaRepositorio(otro).GetElementsByTagName("Otro")[0], "valor"));
+                Assert.Equal("5", XML.GetValorAtributo(XML.GetPrimerNodo("Otro"), "valor"));
+            }
+            finally
+            {
+                XML.CargaRepositorio(Ruta("PropiedadesAplicacion.xml"));
+                File.Delete(otro);
+            }
+            // A mandatory attribute of a missing node logs its error and gives the default, or null.
+            Assert.Null(XML.GetValorAtributoObligatorio("NoExiste", "valor", null));
+            Assert.Equal("7", XML.GetValorAtributoObligatorio("NoExiste", "valor", "7"));
+        }
+
+        [Fact]
+        public void TablaConFilasRepetidasEnArbol()
+        {
+            System.Data.DataTable tabla = new System.Data.DataTable();
+            foreach (string columna in new[] { "K1", "T1", "K2", "T2", "K3", "T3" })
+            {
+                tabla.Columns.Add(columna);
+            }
+            tabla.Rows.Add("A", "Alfa", "B", "Beta", null, null);
+            tabla.Rows.Add("A", "Alfa", "B", "Beta", null, null);
+            tabla.Rows.Add("A", "Alfa", "B", "Beta", "C", "Gamma");
+            XmlElement raiz = XML.TransformaTablaEnArbol(tabla, false, false).DocumentElement;
+            Assert.Equal("<Nodo nivel=\"1\" key=\"A\" titulo=\"Alfa\"><Nodo nivel=\"2\" key=\"B\" titulo=\"Beta\"><Nodo nivel=\"3\" key=\"C\" titulo=\"Gamma\" /></Nodo></Nodo>", raiz.InnerXml);
         }
 
         [Fact]

@@ -30,9 +30,9 @@ namespace Utilidades
         private static XmlDocument xmlPropiedadesAplicación;
 
         /// <summary>
-        /// Set only the first time CargaRepositorio runs and never cleared, so the file chosen
-        /// then, main or default, is the one every later load and save uses, even if the main file
-        /// appears afterwards.
+        /// Set the first time CargaRepositorio runs and never cleared, so the file chosen then, main
+        /// or default, is the one every later load and save uses, even if the main file appears
+        /// afterwards, until CargaRepositorio(string) names another file.
         /// </summary>
         private static string rutaPropiedadesAplicación;
         /// <summary>
@@ -62,8 +62,9 @@ namespace Utilidades
         {
             rutaRepositorio = Files.GetRutaAbsoluta(rutaRepositorio);
             Log.Info("Cargando repositorio del XML: " + rutaRepositorio);
-            // Forces a reread from the stored repository path, so the caller receives the file's
-            // current content rather than a cached copy.
+            // The given file becomes the stored repository path and is reread, so the caller
+            // receives its current content rather than a cached copy, and later saves go to it.
+            rutaPropiedadesAplicación = rutaRepositorio;
             CargaRepositorio(true);
             return xmlPropiedadesAplicación;
         }
@@ -366,7 +367,7 @@ namespace Utilidades
                 docAppXML.Load(rutaAplicacionXML);
 
                 // Se borran nodos marcados
-                foreach (XmlNode nodoBorrar in docUpdateXML[Properties.Settings.Default.ASPropiedadesAplicacionRaiz][Properties.Settings.Default.ASPropiedadesAplicacionUpdateBorradoTag])
+                foreach (XmlNode nodoBorrar in (System.Collections.IEnumerable)docUpdateXML[Properties.Settings.Default.ASPropiedadesAplicacionRaiz][Properties.Settings.Default.ASPropiedadesAplicacionUpdateBorradoTag] ?? new XmlNode[0])
                 {
                     // Each entry under the delete section names a dot-separated path to its parent
                     // nodes, optionally narrowed by the entry's attributes; the entry's first
@@ -402,7 +403,7 @@ namespace Utilidades
                 }
 
                 // Se reemplazan nodos marcados
-                foreach (XmlNode nodoReemplazar in docUpdateXML[Properties.Settings.Default.ASPropiedadesAplicacionRaiz][Properties.Settings.Default.ASPropiedadesAplicacionUpdateReemplazoTag])
+                foreach (XmlNode nodoReemplazar in (System.Collections.IEnumerable)docUpdateXML[Properties.Settings.Default.ASPropiedadesAplicacionRaiz][Properties.Settings.Default.ASPropiedadesAplicacionUpdateReemplazoTag] ?? new XmlNode[0])
                 {
                     // Deletions run before replacements and additions, so an item deleted and
                     // re-added in the same update ends with only the new copy.
@@ -440,7 +441,7 @@ namespace Utilidades
                 }
 
                 // Se añaden nodos marcados
-                foreach (XmlNode nodoAñadir in docUpdateXML[Properties.Settings.Default.ASPropiedadesAplicacionRaiz][Properties.Settings.Default.ASPropiedadesAplicacionUpdateAñadeTag])
+                foreach (XmlNode nodoAñadir in (System.Collections.IEnumerable)docUpdateXML[Properties.Settings.Default.ASPropiedadesAplicacionRaiz][Properties.Settings.Default.ASPropiedadesAplicacionUpdateAñadeTag] ?? new XmlNode[0])
                 {
                     List<XmlNode> lsNodosPadreEncontrados = UpdatePathNavegaNodos(docAppXML, nodoAñadir);
                     if (lsNodosPadreEncontrados != null && lsNodosPadreEncontrados.Count > 0)
@@ -1013,12 +1014,12 @@ namespace Utilidades
         /// <summary>
         /// Reloads the repository under the document lock, finds the node by XPath, sets each named
         /// attribute, creating it when absent, and saves. The reload discards unsaved changes made
-        /// to the shared document elsewhere. Names and values are parallel arrays. A null path or a
-        /// node not found only logs an error naming the first attribute.
+        /// to the shared document elsewhere. Names and values are parallel arrays. A null or empty
+        /// path (a null node) or a node not found only logs an error naming the first attribute.
         /// </summary>
         public static void GuardaRepositorio(string xPathNodo, string[] nombresAtributoCambio, string[] valoresAtributoCambio)
         {
-            if (xPathNodo != null)
+            if (xPathNodo != null && xPathNodo != string.Empty)
             {
                 lock (xmlPropiedadesAplicación)
                 {
@@ -1181,7 +1182,7 @@ namespace Utilidades
                 }
                 else
                 {
-                    Log.Error(string.Format("No existe el atributo \"{0}\" obligatorio en el nodo: \"{1}\"", nombreAtributo, nodo.Name), false);
+                    Log.Error(string.Format("No existe el atributo \"{0}\" obligatorio en el nodo: \"{1}\"", nombreAtributo, nodo?.Name), false);
                 }
             }
             return valorAtributoDevuelto;
@@ -1430,8 +1431,9 @@ namespace Utilidades
             XmlNode nodoAgrupadorTemp = null;
             foreach (DataRowView row in tabla.DefaultView)
             {
-                // Tells whether this row has already created a node, so the next new node goes
-                // under that node rather than beside the one last compared.
+                // Tells whether this row has already created a node, or reused one without
+                // children, so the next new node goes under that node rather than beside the one
+                // last compared.
                 bool añadeNodoAgrupador = false;
 
                 for (int col = 0; col < tabla.Columns.Count; col = col + 2)
@@ -1451,10 +1453,18 @@ namespace Utilidades
                                 // node's key; object.Equals matches only when the cell holds a
                                 // string equal to the attribute value. On a match the node is
                                 // reused and its last child becomes the candidate for the next
-                                // level.
+                                // level; a node without children stays the current node, as the
+                                // parent of the next level, as after a creation.
                                 if (!buscarPadre && object.Equals(nodoAgrupadorTemp.Attributes[Properties.Settings.Default.TAsArbolNodoKeyTag].Value, row[col]))
                                 {
-                                    nodoAgrupadorTemp = nodoAgrupadorTemp.LastChild;
+                                    if (nodoAgrupadorTemp.HasChildNodes)
+                                    {
+                                        nodoAgrupadorTemp = nodoAgrupadorTemp.LastChild;
+                                    }
+                                    else
+                                    {
+                                        añadeNodoAgrupador = true;
+                                    }
                                     reutilizado = true;
                                 }
 #endregion
