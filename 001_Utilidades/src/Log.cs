@@ -81,7 +81,7 @@ namespace Utilidades
         /// <summary>
         /// Maps a module name to its sink: an ILog in log4net mode or a StringBuilder in memory
         /// mode, which the readers cast according to the mode. It is also the lock object that
-        /// serialises module creation.
+        /// serialises module creation and guards reads of the table and of the memory text.
         /// </summary>
         private static Dictionary<string, object> diLogs = new Dictionary<string, object>();
         /// <summary>
@@ -173,11 +173,14 @@ namespace Utilidades
             nombrePrograma = Conv.Empty(nombrePrograma, ja.ju.en());
             // A module that is already registered is only bound to the calling thread, and its
             // sink is left unchanged.
-            if (diLogs.ContainsKey(nombrePrograma))
+            lock (diLogs)
             {
-                AsignaModulo(nombrePrograma);
-                iniciado = true;
-                return;
+                if (diLogs.ContainsKey(nombrePrograma))
+                {
+                    AsignaModulo(nombrePrograma);
+                    iniciado = true;
+                    return;
+                }
             }
             nombreFichero = Files.GetRutaAbsoluta(nombreFichero);
             //log4net
@@ -203,13 +206,17 @@ namespace Utilidades
             if (tipo == TipoLog.Ninguno || tipo == TipoLog.Memoria)
             {
                 // In memory mode the module's sink is a StringBuilder, and Escribe appends
-                // formatted lines to it.
-                var txtMem = new StringBuilder();
-                if (moduloPrincipal == null) { moduloPrincipal = nombrePrograma; }
-                Util.SetValorDic(diLogs, nombrePrograma, txtMem);
-                AsignaModulo(nombrePrograma);
-                Debug(string.Format(ja.ju.eo(), nombrePrograma, Process.GetCurrentProcess().Id));
-                tipoLog = TipoLog.Memoria;
+                // formatted lines to it. As in the log4net initialisers, the module is checked and
+                // created under the diLogs lock, so a module registered meanwhile keeps its text.
+                lock (diLogs)
+                {
+                    var txtMem = new StringBuilder();
+                    if (moduloPrincipal == null) { moduloPrincipal = nombrePrograma; }
+                    if (!diLogs.ContainsKey(nombrePrograma)) { Util.SetValorDic(diLogs, nombrePrograma, txtMem); }
+                    AsignaModulo(nombrePrograma);
+                    Debug(string.Format(ja.ju.eo(), nombrePrograma, Process.GetCurrentProcess().Id));
+                    tipoLog = TipoLog.Memoria;
+                }
             }
             // tipoLog is still Ninguno here only when log4net was asked for alone and failed, or
             // when tipo matched neither branch; after that, Invalido sends entries only to
@@ -434,9 +441,12 @@ namespace Utilidades
         public static void AsignaModulo(string nombreModulo, string lugar = null)
         {
             nombreModulo = Conv.Empty(nombreModulo, ja.ju.en());
-            if (!diLogs.ContainsKey(nombreModulo))
+            lock (diLogs)
             {
-                throw new Exception(ja.ju.eU() + nombreModulo + ja.ju.bB());
+                if (!diLogs.ContainsKey(nombreModulo))
+                {
+                    throw new Exception(ja.ju.eU() + nombreModulo + ja.ju.bB());
+                }
             }
             Util.SetValorDic(diModulos, Thread.CurrentThread.ManagedThreadId, nombreModulo);
             // A null lugar leaves the thread's current place as it is; AsignaLugar() with no
@@ -651,28 +661,39 @@ namespace Utilidades
         {
             // When Mail.mailUrgente is true, every call is urgent.
             urgente = urgente || Mail.mailUrgente;
-            if (texto != null && !Test.IsEmpty(texto))
+            // The batch and its deadline are read and changed only under the batch's lock, so
+            // texts from several threads are neither lost nor mixed; the mail, which may log, is
+            // sent outside it.
+            string lote = null;
+            lock (sbErrores)
             {
-                // An urgent text never starts a deadline; it sends everything waiting, including
-                // earlier non-urgent texts.
-                if (!urgente && proximoEnvio == DateTime.MinValue)
+                if (texto != null && !Test.IsEmpty(texto))
                 {
-                    proximoEnvio = DateTime.Now.AddMinutes(20);
+                    // An urgent text never starts a deadline; it sends everything waiting,
+                    // including earlier non-urgent texts.
+                    if (!urgente && proximoEnvio == DateTime.MinValue)
+                    {
+                        proximoEnvio = DateTime.Now.AddMinutes(20);
+                    }
+                    sbErrores.AppendLine(texto);
                 }
-                sbErrores.AppendLine(texto);
+                if (sbErrores.Length > 0)
+                {
+                    if (urgente || proximoEnvio < DateTime.Now)
+                    {
+                        // The batch is taken, cleared and the deadline reset as it is handed
+                        // over, so the next non-urgent text starts a new deadline.
+                        lote = sbErrores.ToString();
+                        sbErrores.Clear();
+                        proximoEnvio = DateTime.MinValue;
+                    }
+                }
             }
-            if (sbErrores.Length > 0)
+            if (lote != null)
             {
-                if (urgente || proximoEnvio < DateTime.Now)
-                {
-                    // The whole batch goes as one body, prefixed by Mail.mailNombreProceso,
-                    // together with Mail.mailServidor and Mail.mailAdministrador.
-                    Mail.EnviarMailFromCola(ja.ju.eV(), null, Mail.mailServidor, ja.ju.ey(), Mail.mailNombreProceso + ja.ju.bj() + sbErrores.ToString(), Mail.mailAdministrador, false, null, false);
-                    // The batch is cleared and the deadline reset after it is handed over, so the
-                    // next non-urgent text starts a new deadline.
-                    sbErrores.Clear();
-                    proximoEnvio = DateTime.MinValue;
-                }
+                // The whole batch goes as one body, prefixed by Mail.mailNombreProceso, together
+                // with Mail.mailServidor and Mail.mailAdministrador.
+                Mail.EnviarMailFromCola(ja.ju.eV(), null, Mail.mailServidor, ja.ju.ey(), Mail.mailNombreProceso + ja.ju.bj() + lote, Mail.mailAdministrador, false, null, false);
             }
         }
 
@@ -792,14 +813,19 @@ namespace Utilidades
                 else if (tipoLog == TipoLog.Memoria)
                 {
                     if (ex != null) { texto += Environment.NewLine + ex.Message + GetStackTrace(ex); }
-                    var txtMem = diLogs[modulo] as StringBuilder;
-                    if (txtMem != null)
+                    // The table and the module's text are used under the diLogs lock, as modules
+                    // are created under it.
+                    lock (diLogs)
                     {
-                        // Memory is capped at 150,000,000 characters per module. Reaching the cap
-                        // clears everything and starts again with a marker line, so older entries
-                        // are lost rather than trimmed.
-                        if (txtMem.Length >= 150000000) { txtMem.Clear(); txtMem.AppendLine(ja.ju.FC()); }
-                        txtMem.AppendLine(string.Format(ja.ju.Fc(), DateTime.Now, log, Thread.CurrentThread.ManagedThreadId, texto));
+                        var txtMem = diLogs[modulo] as StringBuilder;
+                        if (txtMem != null)
+                        {
+                            // Memory is capped at 150,000,000 characters per module. Reaching the
+                            // cap clears everything and starts again with a marker line, so older
+                            // entries are lost rather than trimmed.
+                            if (txtMem.Length >= 150000000) { txtMem.Clear(); txtMem.AppendLine(ja.ju.FC()); }
+                            txtMem.AppendLine(string.Format(ja.ju.Fc(), DateTime.Now, log, Thread.CurrentThread.ManagedThreadId, texto));
+                        }
                     }
                 }
             }
@@ -841,11 +867,21 @@ namespace Utilidades
             bool segundaVuelta = false;
             while (true)
             {
+                // Each table is read under the lock it is written under.
                 if (modulo == null)
                 {
-                    if (!diModulos.TryGetValue(Thread.CurrentThread.ManagedThreadId, out modulo)) { modulo = moduloPrincipal; }
+                    lock (diModulos)
+                    {
+                        if (!diModulos.TryGetValue(Thread.CurrentThread.ManagedThreadId, out modulo)) { modulo = moduloPrincipal; }
+                    }
                 }
-                else if (!diLogs.ContainsKey(modulo)) { modulo = moduloPrincipal; }
+                else
+                {
+                    lock (diLogs)
+                    {
+                        if (!diLogs.ContainsKey(modulo)) { modulo = moduloPrincipal; }
+                    }
+                }
                 if (modulo == null)
                 {
                     if (segundaVuelta)//tb ha entrado en el else, no se ha encontrado nada
@@ -872,7 +908,8 @@ namespace Utilidades
             // unknown module, goes to Consola.
             try
             {
-                var log = diLogs[modulo] as ILog;
+                ILog log;
+                lock (diLogs) { log = diLogs[modulo] as ILog; }
                 if (log == null) { return; }
                 switch (tipo)
                 {
@@ -979,14 +1016,14 @@ namespace Utilidades
             // be a StringBuilder as in memory mode.
             modulo = GetModulo(modulo);
             if (modulo == null) { return; }
-            (diLogs[modulo] as StringBuilder).Clear();
+            lock (diLogs) { (diLogs[modulo] as StringBuilder).Clear(); }
         }
 
         private static StringBuilder GetTxtMemoria(string modulo = null)
         {
             modulo = GetModulo(modulo);
             if (modulo == null) { return null; }
-            return diLogs[modulo] as StringBuilder;
+            lock (diLogs) { return diLogs[modulo] as StringBuilder; }
         }
         public static string GetLogMemoria(string modulo = null)
         {
@@ -994,7 +1031,7 @@ namespace Utilidades
             // StringBuilder, as in log4net mode.
             var txtMem = GetTxtMemoria(modulo);
             if (txtMem == null) { return null; }
-            return txtMem.ToString();
+            lock (diLogs) { return txtMem.ToString(); }
         }
 
         /// <summary>
