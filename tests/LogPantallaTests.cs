@@ -32,6 +32,10 @@ namespace Tests
                     Assert.Equal(Color.Red.ToArgb(), caja.SelectionColor.ToArgb());
                     caja.Select(caja.Text.IndexOf("en azul"), 7);
                     Assert.Equal(Color.Blue.ToArgb(), caja.SelectionColor.ToArgb());
+                    // Every message is shown in the one same font, not a new one each time.
+                    Font fuenteAzul = caja.SelectionFont;
+                    caja.Select(caja.Text.IndexOf("en rojo"), 7);
+                    Assert.Same(fuenteAzul, caja.SelectionFont);
 
                     // Once the window is closed, messages only go to Log.
                     form.Close();

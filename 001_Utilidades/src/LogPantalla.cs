@@ -24,6 +24,11 @@ namespace Utilidades
 			}
 		}
 		private static RichTextBox _rTextBox = null;
+		/// <summary>
+		/// One font, made for the first message shown, serves every message, so none is created
+		/// per message and left undisposed.
+		/// </summary>
+		private static Font fuente = null;
 
 		public static Form form = null;
 		public static bool añadirFechaPorDefecto = false;
@@ -87,7 +92,7 @@ namespace Utilidades
 				return;
 			if (_rTextBox.IsDisposed)
 				return;
-			_rTextBox.SelectionFont = new Font("Consolas", 12, FontStyle.Regular);
+			_rTextBox.SelectionFont = fuente ?? (fuente = new Font("Consolas", 12, FontStyle.Regular));
 
 
 			// An explicit añadirFecha always wins; añadirFechaPorDefecto decides only when the
