@@ -49,6 +49,31 @@ namespace Tests
         }
 
         [Fact]
+        public void StartSinEsperarNoBloqueaLaSalida()
+        {
+            // A stand-in cmd.exe on the PATH runs the joined commands with sh.
+            File.WriteAllText(Path.Combine(dir, "cmd.exe"), "#!/bin/sh\nshift\nexec sh -c \"$*\"\n");
+            Process.Start("chmod", "+x " + Path.Combine(dir, "cmd.exe")).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try
+            {
+                // More output than a pipe holds, then a file that shows the commands ended.
+                Assert.Null(Procesos.Start(dir, false, 0, "head -c 1000000 /dev/zero", "touch hecho"));
+                DateTime limite = DateTime.Now.AddSeconds(10);
+                while (DateTime.Now < limite && !File.Exists(Path.Combine(dir, "hecho")))
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.True(File.Exists(Path.Combine(dir, "hecho")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
         public void MideLaRamYRecogeLaBasura()
         {
             int[] ram = Procesos.RamLibre();

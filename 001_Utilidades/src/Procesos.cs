@@ -695,6 +695,10 @@ namespace Utilidades
 							// is proc.
 							if (proceso.Id == idProcesoActual)
 								continue;
+							// A process started before its listed parent had another parent, whose
+							// id was later reused, so it is not a child.
+							if (proceso.StartTime < lista[x].procesoHijo.StartTime)
+								continue;
 							lista.Add(new ConfiguracionProcesosHijos()
 							{
 								procesoPadre = lista[x].procesoHijo,
@@ -847,7 +851,7 @@ namespace Utilidades
 		/// Runs the commands through cmd.exe /C joined with " &amp;&amp; ", so each one runs only
 		/// if the previous one succeeded. Standard output is redirected. When esperar is positive,
 		/// all of the output is read and returned, and the call then waits up to esperar seconds;
-		/// otherwise null is returned at once.
+		/// otherwise the output is read and dropped in the background and null is returned at once.
 		/// </summary>
 		public static string Start(string workingDirectory, bool visible, int esperar, params string[] compandos)
 		{
@@ -871,6 +875,11 @@ namespace Utilidades
 				// only after that.
 				resultado = p.StandardOutput.ReadToEnd();
 				p.WaitForExit(esperar * 1000);
+			}
+			else
+			{
+				// Unread, a full output pipe would block cmd forever.
+				p.BeginOutputReadLine();
 			}
 			return resultado;
 		}
