@@ -32,6 +32,9 @@ namespace Tests
             Assert.Equal(Log.TipoLog.Log4Net, Log.tipoLog);
             Assert.Equal(Path.Combine(Log.dirLog, "LogTests.log"), Log.fileLog);
             Assert.True(File.Exists(Log.fileLog));
+            // With log4net there is no memory text: clearing it does nothing.
+            Log.ClearMemoria();
+            Assert.Null(Log.GetLogMemoria());
         }
     }
 }

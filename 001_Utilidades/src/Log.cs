@@ -1012,11 +1012,11 @@ namespace Utilidades
 
         public static void ClearMemoria(string modulo = null)
         {
-            // Finds the module the same way Escribe does and empties its text, which it expects to
-            // be a StringBuilder as in memory mode.
+            // Finds the module the same way Escribe does and empties its text, a StringBuilder as in
+            // memory mode; a module whose sink is not one, as in log4net mode, is left alone.
             modulo = GetModulo(modulo);
             if (modulo == null) { return; }
-            lock (diLogs) { (diLogs[modulo] as StringBuilder).Clear(); }
+            lock (diLogs) { (diLogs[modulo] as StringBuilder)?.Clear(); }
         }
 
         private static StringBuilder GetTxtMemoria(string modulo = null)
