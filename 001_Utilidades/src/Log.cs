@@ -748,8 +748,8 @@ namespace Utilidades
         }
         public static string GetLugar()
         {
-            // Reads the calling thread's place from diLugares.
-            return Util.GetValorDic(diLugares, Thread.CurrentThread.ManagedThreadId);
+            // Reads the calling thread's place from diLugares, under the lock it is written under.
+            lock (diLugares) { return Util.GetValorDic(diLugares, Thread.CurrentThread.ManagedThreadId); }
         }
 
         /// <param name="lugar">Si es null busca en la propiedad estática Lugar</param>
