@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml;
 using MimeKit;
 using Utilidades;
 using Xunit;
@@ -76,6 +80,47 @@ namespace Tests
             Mail.EnviarMailSocket("127.0.0.1", puertoSmtp, usuario, Encriptador.Encriptar(null, clave), usuario, "destino@localhost", asunto,
                 "Content-type: text/plain" + Util.CRLF() + Util.CRLF() + "por socket");
             Assert.Equal("por socket", Recibido(asunto).TextBody.Trim());
+        }
+
+        [Fact]
+        public void EnviaPorSocketCierraLaConexionAunqueFalle()
+        {
+            TcpListener servidor = new TcpListener(IPAddress.Loopback, 0);
+            servidor.Start();
+            int puerto = ((IPEndPoint)servidor.LocalEndpoint).Port;
+            // With no password the dialog fails after the user name.
+            Thread envio = new Thread(() => Mail.EnviarMailSocket("127.0.0.1", puerto, usuario, null, usuario, "destino@localhost", "sin clave", "texto"));
+            envio.Start();
+            using (TcpClient cliente = servidor.AcceptTcpClient())
+            using (StreamReader lector = new StreamReader(cliente.GetStream()))
+            using (StreamWriter escritor = new StreamWriter(cliente.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+            {
+                cliente.ReceiveTimeout = 5000;
+                escritor.WriteLine("220 hola");
+                while (lector.ReadLine() != null)
+                    escritor.WriteLine("250 ok");
+            }
+            servidor.Stop();
+            envio.Join();
+        }
+
+        [Fact]
+        public void EnviarMailUsaLaConfiguracionDelXmlConSuFromYSuCopia()
+        {
+            // No MaxMailsDia: the daily maximum is 0.
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<ConfMail><MailCC>copia@localhost</MailCC><MailFrom>remitente@localhost</MailFrom><MailServer>127.0.0.1</MailServer>"
+                + "<MailUserName>" + usuario + "</MailUserName><MailPassword>" + clave + "</MailPassword><MailPort>" + puertoSmtp + "</MailPort></ConfMail>");
+            Mail.maxCorreosDia = 5;
+            Mail.Inicializa(doc.DocumentElement);
+            Assert.Equal(0, Mail.maxCorreosDia);
+
+            string asunto = "from " + Guid.NewGuid();
+            Assert.Equal("", Mail.EnviarMail(asunto, "con copia", "destino@localhost"));
+            MimeMessage m = Recibido(asunto);
+            Assert.Equal("remitente@localhost", m.From.Mailboxes.Single().Address);
+            Assert.Equal("copia@localhost", m.Cc.Mailboxes.Single().Address);
+            Mail.cc = null;
         }
 
         [Fact]

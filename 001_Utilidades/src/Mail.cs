@@ -310,7 +310,7 @@ namespace Utilidades
         {
             if (nodoConfMail != null)
             {
-                maxCorreosDia = int.Parse(nodoConfMail["MaxMailsDia"].InnerText);
+                maxCorreosDia = int.Parse(XML.GetValorNodo(nodoConfMail, "MaxMailsDia", "0"));
 
                 Inicializa
                 (
@@ -419,6 +419,10 @@ namespace Utilidades
             {
                 Log.Error(e);
             }
+            finally
+            {
+                TCPC.Close();
+            }
         }
 
         /// <summary>
@@ -499,7 +503,7 @@ namespace Utilidades
         /// <param name="listAdjuntos">Lista de path de ficheros adjuntos.</param>
         public static string EnviarMail(string asunto, string mensaje, string destinatario, bool isHtml = false, List<string> listAdjuntos = null)
         {
-            return EnviarMailFrom(dicOpciones.Keys.FirstOrDefault(), asunto, mensaje, destinatario, isHtml, listAdjuntos);
+            return EnviarMailFrom(from != null && dicOpciones.ContainsKey(from) ? from : dicOpciones.Keys.FirstOrDefault(), asunto, mensaje, destinatario, isHtml, listAdjuntos);
         }
 
         /// <summary>
