@@ -141,6 +141,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SoloBuscaDondeLaImagenCabeEntera()
+        {
+            using (var fila = Patron(4, 1))
+            using (var patron = Patron(4, 3))
+            {
+                // Half a row at the right edge and the other half at the start of the next row are no match.
+                Assert.Equal(new Rectangle(5, 6, 4, 1), Imagenes.FindImageOnImage(Con(Con(Con(Lisa(20, 10, Color.White), fila, 18, 0), fila, -2, 1), fila, 5, 6), fila, true));
+                // Only the first row shows at the bottom: no match, and the pattern can be searched again.
+                Assert.Equal(Rectangle.Empty, Imagenes.FindImageOnImage(Con(Lisa(20, 10, Color.White), patron, 3, 9), patron, true));
+                Assert.Equal(new Rectangle(2, 1, 4, 3), Imagenes.FindImageOnImage(Con(Lisa(20, 10, Color.White), patron, 2, 1), patron, true));
+            }
+        }
+
+        [Fact]
         public void EncuentraUnaVentanaEnLaPantalla()
         {
             using (var patron = Patron(8, 6))

@@ -685,19 +685,21 @@ namespace Utilidades
 
                     BitmapEncoder encoder = null;
                     var ext = Path.GetExtension(filename)?.ToLower();
-                    // The encoder is chosen by the lowercase extension, and only .png, .jpg and
-                    // .tiff are listed; any other extension leaves encoder null and ends in the
-                    // catch below, leaving the file untouched.
+                    // The encoder is chosen by the lowercase extension, and only .png, .jpg/.jpeg
+                    // and .tiff/.tif are listed; any other extension leaves encoder null and ends
+                    // in the catch below, leaving the file untouched.
                     switch (ext) {
                         case ".png":
                             encoder = new PngBitmapEncoder();
                             break;
 
                         case ".jpg":
+                        case ".jpeg":
                             encoder = new JpegBitmapEncoder();
                             break;
 
                         case ".tiff":
+                        case ".tif":
                             encoder = new TiffBitmapEncoder();
                             break;
                     }
@@ -952,9 +954,9 @@ namespace Utilidades
                             }
                             Log.Debug("Fondo eliminado correctamente de " + imgOri + " a " + imgDest);
                         } else {
-                            // On a non-success status the body is logged and imgDest is still
-                            // returned, so only an exception produces null here.
+                            // On a non-success status the body is logged and null is returned.
                             Log.Error("Fondo eliminado correctamente de " + imgOri + ": " + response.Content.ReadAsStringAsync().Result, false);
+                            imgDest = null;
                         }
                     }
                 }
@@ -1027,7 +1029,7 @@ namespace Utilidades
 
                             Log.Debug("Fondo eliminado correctamente de " + imgOri + " a " + imgDest);
                         } else {
-                            // Unlike Designyfy, a non-success status here returns null after
+                            // As in Designyfy, a non-success status here returns null after
                             // logging the response body.
                             Log.Error("Fondo eliminado correctamente de " + imgOri + ": " + response.Content.ReadAsStringAsync().Result, false);
                             imgDest = null;
@@ -1092,6 +1094,8 @@ namespace Utilidades
                 // top-left corner, row by row; after the last pixel of a row the row padding up
                 // to Stride is skipped.
                 for (int OriginAddress = 0; OriginAddress <= OriginData.Length - 1; OriginAddress += OriginAddress % bmDataOrigin.Stride < (bmpOrigin.Width - 1) * 3 ? 3 : bmDataOrigin.Stride - OriginAddress % bmDataOrigin.Stride) {
+                    // Only corners where the whole match fits inside the origin are tried.
+                    if (OriginAddress % bmDataOrigin.Stride / 3 > bmpOrigin.Width - bmpMatch.Width || OriginAddress / bmDataOrigin.Stride > bmpOrigin.Height - bmpMatch.Height) continue;
                     Match = true;
                     // Despite their names, PixelX walks the rows of the match image and PixelY its
                     // columns; each sample's origin offset is the candidate address plus that many
