@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Utilidades;
@@ -37,6 +38,25 @@ namespace Tests
             Assert.InRange(web.GetEspera(1000, 1200), 1200, 1500);
             Assert.Equal(2000, web.GetEspera(1000, 2000));
             Assert.Equal(300, web.GetEspera("desconocida", 300));
+        }
+
+        [Fact]
+        public void FiltroDeCargasConAsteriscoCuentaLasUrlsQueEmpiezanPorElResto()
+        {
+            MethodInfo capturaCarga = typeof(WebBrowserUtil).GetMethod("CapturaCarga", BindingFlags.NonPublic | BindingFlags.Instance);
+            web.filtroCompletas = new[] { "*http://ejemplo.example/fin" };
+            try
+            {
+                web.ResetNumCargas();
+                capturaCarga.Invoke(web, new object[] { "http://ejemplo.example/fin?pagina=2" });
+                capturaCarga.Invoke(web, new object[] { "http://otro.example/http://ejemplo.example/fin" });
+                Assert.Equal(1, web.numCargasCompletas);
+                Assert.Equal(1, web.numCargasCompletasSinFiltro);
+            }
+            finally
+            {
+                web.filtroCompletas = null;
+            }
         }
 
         [Fact]

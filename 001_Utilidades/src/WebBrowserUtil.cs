@@ -330,8 +330,8 @@ namespace Utilidades
                 {
                     // With no filter every URL matches. Otherwise the first entry that matches
                     // wins: an entry that begins with an asterisk is tested with StartsWith using
-                    // the entry as written, and any other entry is tested with Contains.
-                    if (filtroCompletas == null || filtroCompletas.FirstOrDefault(s => s.StartsWith("*") ? ruta.StartsWith(s) : ruta.Contains(s)) != null)
+                    // the rest of the entry, and any other entry is tested with Contains.
+                    if (filtroCompletas == null || filtroCompletas.FirstOrDefault(s => s.StartsWith("*") ? ruta.StartsWith(s.Substring(1)) : ruta.Contains(s)) != null)
                     {
                         ultimaUrl = ruta;
                         listUrl.Add(ruta);
@@ -744,7 +744,7 @@ namespace Utilidades
                 {
                     // This is the same first-match filter used in Navegando. A matching URL also
                     // becomes ultimaUrlCompleta, which Navegando never sets.
-                    if (filtroCompletas == null || filtroCompletas.FirstOrDefault(s => s.StartsWith("*") ? ruta.StartsWith(s) : ruta.Contains(s)) != null)
+                    if (filtroCompletas == null || filtroCompletas.FirstOrDefault(s => s.StartsWith("*") ? ruta.StartsWith(s.Substring(1)) : ruta.Contains(s)) != null)
                     {
                         ultimaUrl = ruta;
                         ultimaUrlCompleta = ruta;
@@ -857,7 +857,7 @@ namespace Utilidades
             {
                 // Only filter matches update fechaActividad and numCargasCompletas. Espera
                 // compares numCargasCompletas against the requested number of loads.
-                if (filtroCompletas == null || filtroCompletas.FirstOrDefault(s => s.StartsWith("*") ? url.StartsWith(s) : url.Contains(s)) != null)
+                if (filtroCompletas == null || filtroCompletas.FirstOrDefault(s => s.StartsWith("*") ? url.StartsWith(s.Substring(1)) : url.Contains(s)) != null)
                 {
                     fechaActividad = DateTime.Now;
                     numCargasCompletas++;
