@@ -13,14 +13,14 @@ namespace Tests
 {
     public class FormsTests
     {
-        // Waits until the condition holds or 5 seconds pass. It doesn't pump the window messages:
-        // ComboboxAuto drives the control from its own thread, and two threads on one X display at
-        // once can block each other.
+        // Waits until the condition holds or 5 seconds pass, pumping the window messages:
+        // ComboboxAuto's thread has the control's work done on the UI thread.
         static bool Esperar(Func<bool> condicion)
         {
             DateTime fin = DateTime.Now.AddSeconds(5);
             while (!condicion() && DateTime.Now < fin)
             {
+                Application.DoEvents();
                 Thread.Sleep(20);
             }
             return condicion();
@@ -62,6 +62,12 @@ namespace Tests
             Assert.Equal(255, Alfa(boton));
             boton.Enabled = false;
             Assert.InRange(Alfa(boton), 120, 135);
+
+            // Disposing the button releases its stored image.
+            var imagenes = (Dictionary<object, Image>)typeof(Botones).GetField("imagenesOriginales", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True(imagenes.ContainsKey(boton));
+            boton.Dispose();
+            Assert.False(imagenes.ContainsKey(boton));
         }
 
         [Fact]
@@ -74,9 +80,18 @@ namespace Tests
             Assert.False(activoDurante);
             Assert.True(boton.Enabled);
 
-            // Inline, an action that throws leaves the control disabled.
+            // Inline, an action that throws still enables the control again.
             Assert.Null(Botones.Activar(boton, () => throw new InvalidOperationException(), null, false));
-            Assert.False(boton.Enabled);
+            Assert.True(boton.Enabled);
+
+            // A button without image keeps a single EnabledChanged handler however often it is toggled.
+            for (int i = 0; i < 5; i++)
+            {
+                Botones.Activar(boton, () => { }, null, false);
+            }
+            object evento = typeof(Control).GetField("EnabledChangedEvent", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var eventos = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component).GetProperty("Events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(boton);
+            Assert.Single(eventos[evento].GetInvocationList());
         }
 
         [Fact]
@@ -227,10 +242,16 @@ namespace Tests
         [Fact]
         public void FormFormularioNoAceptaUnCampoObligatorioVacio()
         {
+            NoAcepta(new ConfiguracionElementos { id = "nombre", texto = "Nombre", tipoElemento = TipoElemento.textBox, obligatorio = true });
+            // Nor a required radio group or button with none chosen.
+            NoAcepta(new ConfiguracionElementos { id = "nombre", texto = "Modo", tipoElemento = TipoElemento.radioButton, list = new List<string> { "Rápido", "Lento" }, obligatorio = true });
+            NoAcepta(new ConfiguracionElementos { id = "nombre", tipoElemento = TipoElemento.boton, list = new List<string> { "Uno", "Dos" }, obligatorio = true });
+        }
+
+        static void NoAcepta(ConfiguracionElementos elemento)
+        {
             FormFormulario.pathConf = Path.Combine(Path.GetTempPath(), "formulario_" + Guid.NewGuid());
-            var elementos = new List<ConfiguracionElementos> {
-                new ConfiguracionElementos { id = "nombre", texto = "Nombre", tipoElemento = TipoElemento.textBox, obligatorio = true },
-            };
+            var elementos = new List<ConfiguracionElementos> { elemento };
             using (FormFormulario form = new FormFormulario(FormFormulario.Aspecto.Eje, 400, "Obligatorio", null, elementos))
             {
                 string tituloMensaje = null;

@@ -18,8 +18,8 @@ using System.Windows.Forms;
 namespace Utilidades.Forms {
     public class Botones {
         /// <summary>
-        /// Holds the cloned original background image for each control instance; nothing in this
-        /// class ever removes an entry.
+        /// Holds the cloned original background image for each control instance; the entry and its
+        /// clone are released when the control is disposed.
         /// </summary>
         static Dictionary<object, Image> imagenesOriginales = new Dictionary<object, Image>();
 
@@ -95,9 +95,15 @@ namespace Utilidades.Forms {
                         Bitmap imagenClonada = new Bitmap(imagenOrigen);
                         Util.SetValorDic(imagenesOriginales, boton, imagenClonada);
                         imagenOrigen = imagenClonada;
+                        boton.Disposed += (s, e) => {
+                            Util.DelValorDic(imagenesOriginales, s);
+                            imagenClonada.Dispose();
+                        };
                     }
                     // With this hook, any later Enabled assignment made elsewhere routes back
-                    // through Activar.
+                    // through Activar. A control without image is never stored, so removing first
+                    // keeps a single subscription.
+                    boton.EnabledChanged -= BotonEnabledChanged;
                     boton.EnabledChanged += BotonEnabledChanged;
                 }
                 if (activar == null) {
@@ -179,8 +185,7 @@ namespace Utilidades.Forms {
 
         /// <summary>
         /// Returns the started thread, or null when the work ran inline, an argument was null, or
-        /// setup failed. On the thread, the control is enabled again in finally; inline, it is
-        /// enabled again only if funcion does not throw.
+        /// setup failed. The control is enabled again in finally, on the thread or inline.
         /// </summary>
         public static Thread Activar(object boton, Action funcion, string origen = null, bool enHilo = true) {
             Thread thread = null;
@@ -210,8 +215,11 @@ namespace Utilidades.Forms {
                     });
                     thread.Start(boton);
                 } else {
-                    funcion.Invoke();
-                    Activar2(boton, true);
+                    try {
+                        funcion.Invoke();
+                    } finally {
+                        Activar2(boton, true);
+                    }
                 }
             } catch (Exception e) {
                 Log.Error(e);

@@ -209,93 +209,96 @@ namespace Utilidades.Forms {
         private void VigilarTexto() {
             try {
                 do {
-                    if (fechaEvento <= DateTime.Now) {
-                        fechaEvento = DateTime.MaxValue;
-                        var text = Text.Trim().ToLower();
+                    // The pass runs on the UI thread; this thread only keeps the time.
+                    this.Invoke(new MethodInvoker(delegate {
+                        if (fechaEvento <= DateTime.Now) {
+                            fechaEvento = DateTime.MaxValue;
+                            var text = Text.Trim().ToLower();
 
-                        List<string> items = new List<string>();
-                        if (text != string.Empty) {
-                            string texto = separadorLista + text;
-                            // l1 holds items that start with the text, or contain the separator
-                            // followed by the text (a level starting with it); l2 holds items
-                            // containing the text elsewhere. For "ven", "Ventas" goes to l1 and
-                            // "Inventario" to l2.
-                            var l1 = listOriginal.Where(m => Test.Comparar(m, text, Test.TipoComparacion.EmpiezaPor, StringComparison.OrdinalIgnoreCase) || Test.Comparar(m, texto, Test.TipoComparacion.Contiene, StringComparison.OrdinalIgnoreCase)).ToArray();
-                            var l2 = listOriginal.Where(m => Test.Comparar(m, text, Test.TipoComparacion.Contiene, StringComparison.OrdinalIgnoreCase) && !l1.Contains(m)).ToArray();
-                            int nL1 = l1.Length;
-                            int nL2 = l2.Length;
-                            items.AddRange(l1);
-                            if (nL1 > 0 && nL2 > 0) {
-                                // RA.F is inserted between the groups only when both are
-                                // non-empty.
-                                items.Add(RA.F);
+                            List<string> items = new List<string>();
+                            if (text != string.Empty) {
+                                string texto = separadorLista + text;
+                                // l1 holds items that start with the text, or contain the separator
+                                // followed by the text (a level starting with it); l2 holds items
+                                // containing the text elsewhere. For "ven", "Ventas" goes to l1 and
+                                // "Inventario" to l2.
+                                var l1 = listOriginal.Where(m => Test.Comparar(m, text, Test.TipoComparacion.EmpiezaPor, StringComparison.OrdinalIgnoreCase) || Test.Comparar(m, texto, Test.TipoComparacion.Contiene, StringComparison.OrdinalIgnoreCase)).ToArray();
+                                var l2 = listOriginal.Where(m => Test.Comparar(m, text, Test.TipoComparacion.Contiene, StringComparison.OrdinalIgnoreCase) && !l1.Contains(m)).ToArray();
+                                int nL1 = l1.Length;
+                                int nL2 = l2.Length;
+                                items.AddRange(l1);
+                                if (nL1 > 0 && nL2 > 0) {
+                                    // RA.F is inserted between the groups only when both are
+                                    // non-empty.
+                                    items.Add(RA.F);
+                                }
+
+                                items.AddRange(l2);
+                                // More than one l1 match, or one l1 match plus any l2, opens the
+                                // filtered list. Exactly one match in total selects it over the full
+                                // list and disables the control for 1 s. Only l2 matches open the
+                                // filtered list. No match shows and opens the full list.
+                                if (nL1 > 1 || (nL1 == 1 && nL2 > 0)) {
+                                    fechaDroppedDown = DateTime.Now.AddSeconds(0);
+                                } else if (nL1 + nL2 == 1) {
+                                    fechaDroppedDown = DateTime.MaxValue;
+
+                                    items = listOriginal;
+                                    setSelectedValue = l1.FirstOrDefault() ?? l2.FirstOrDefault();
+                                    Enabled = false;
+                                    fechaEnabled = DateTime.Now.AddSeconds(1);
+                                } else if (nL2 > 0) {
+                                    fechaDroppedDown = DateTime.Now.AddSeconds(0);
+                                } else {
+                                    items = listOriginal;
+                                    fechaDroppedDown = DateTime.Now.AddSeconds(0);
+                                }
+                            } else {
+                                fechaDroppedDown = DateTime.Now.AddSeconds(0);
+                                items = listOriginal;
                             }
 
-                            items.AddRange(l2);
-                            // More than one l1 match, or one l1 match plus any l2, opens the
-                            // filtered list. Exactly one match in total selects it over the full
-                            // list and disables the control for 1 s. Only l2 matches open the
-                            // filtered list. No match shows and opens the full list.
-                            if (nL1 > 1 || (nL1 == 1 && nL2 > 0)) {
-                                fechaDroppedDown = DateTime.Now.AddSeconds(0);
-                            } else if (nL1 + nL2 == 1) {
-                                fechaDroppedDown = DateTime.MaxValue;
-
-                                items = listOriginal;
-                                setSelectedValue = l1.FirstOrDefault() ?? l2.FirstOrDefault();
-                                Enabled = false;
-                                fechaEnabled = DateTime.Now.AddSeconds(1);
-                            } else if (nL2 > 0) {
-                                fechaDroppedDown = DateTime.Now.AddSeconds(0);
+                            // Compares references: the full list is rebound only if a filtered one is
+                            // bound; otherwise any pending value is applied directly.
+                            if (items == listOriginal) {
+                                this.tokenGerarquia = null;
+                                if (listGerarquiaActual != listGerarquiaOriginal) {
+                                    listGerarquiaActual = listGerarquiaOriginal;
+                                    AsignarLista();
+                                } else {
+                                    // Reasignar texto si está listed directamente					
+                                    if (setSelectedValue != null) {
+                                        SelectedValue = setSelectedValue;
+                                        setSelectedValue = null;
+                                    }
+                                }
                             } else {
-                                items = listOriginal;
-                                fechaDroppedDown = DateTime.Now.AddSeconds(0);
-                            }
-                        } else {
-                            fechaDroppedDown = DateTime.Now.AddSeconds(0);
-                            items = listOriginal;
-                        }
-
-                        // Compares references: the full list is rebound only if a filtered one is
-                        // bound; otherwise any pending value is applied directly.
-                        if (items == listOriginal) {
-                            this.tokenGerarquia = null;
-                            if (listGerarquiaActual != listGerarquiaOriginal) {
-                                listGerarquiaActual = listGerarquiaOriginal;
-                                AsignarLista();
-                            } else {
-                                // Reasignar texto si está listed directamente					
-                                if (setSelectedValue != null) {
-                                    SelectedValue = setSelectedValue;
-                                    setSelectedValue = null;
+                                // Rebinds only when the filtered set changed, which keeps the
+                                // selection and caret through repeated passes that give the same
+                                // result.
+                                string tokenGerarquia = string.Join(Str.Tab, items);
+                                if (this.tokenGerarquia != tokenGerarquia) {
+                                    this.tokenGerarquia = tokenGerarquia;
+                                    listGerarquiaActual = Conv.ListToGerarquiaDic(separadorLista, RAT.Abrir.separadorAuto, items, RAT.Abrir.rowIgnore);
+                                    AsignarLista();
                                 }
                             }
-                        } else {
-                            // Rebinds only when the filtered set changed, which keeps the
-                            // selection and caret through repeated passes that give the same
-                            // result.
-                            string tokenGerarquia = string.Join(Str.Tab, items);
-                            if (this.tokenGerarquia != tokenGerarquia) {
-                                this.tokenGerarquia = tokenGerarquia;
-                                listGerarquiaActual = Conv.ListToGerarquiaDic(separadorLista, RAT.Abrir.separadorAuto, items, RAT.Abrir.rowIgnore);
-                                AsignarLista();
-                            }
                         }
-                    }
 
-                    // Ends the 1 s single-match pause; focus is restored on the UI thread.
-                    if (fechaEnabled <= DateTime.Now) {
-                        fechaEnabled = DateTime.MaxValue;
-                        fechaDroppedDown = DateTime.MaxValue;
-                        Enabled = true;
-                        this.BeginInvoke(new MethodInvoker(delegate {
-                            Focus();
-                        }));
-                    }
+                        // Ends the 1 s single-match pause; focus is restored on the UI thread.
+                        if (fechaEnabled <= DateTime.Now) {
+                            fechaEnabled = DateTime.MaxValue;
+                            fechaDroppedDown = DateTime.MaxValue;
+                            Enabled = true;
+                            this.BeginInvoke(new MethodInvoker(delegate {
+                                Focus();
+                            }));
+                        }
 
-                    if (fechaDroppedDown <= DateTime.Now) {
-                        Desplegar();
-                    }
+                        if (fechaDroppedDown <= DateTime.Now) {
+                            Desplegar();
+                        }
+                    }));
 
                     // Waits about 100 ms between passes; the loop stops once the control is
                     // disposed.
@@ -381,7 +384,14 @@ namespace Utilidades.Forms {
         private void ActivarEnter() {
             // After 250 ms, the text selection is cleared and OnEnter may start opening the list.
             System.Threading.Thread.Sleep(250);
-            this.Select(0, 0);
+            try {
+                this.Invoke(new MethodInvoker(delegate {
+                    this.Select(0, 0);
+                }));
+            } catch (Exception e) {
+                // As in AbrirLista: a control already gone can no longer be invoked.
+                Log.Error(e);
+            }
             this.enterActivo = true;
         }
 
@@ -390,12 +400,14 @@ namespace Utilidades.Forms {
                 // A 200 ms pause, then the list opens only if nothing is selected; all text is
                 // selected whenever the list was closed.
                 ventana.WaitOne(200);
-                if (!DroppedDown) {
-                    if (SelectedItem == null) {
-                        DroppedDown = true;
+                this.Invoke(new MethodInvoker(delegate {
+                    if (!DroppedDown) {
+                        if (SelectedItem == null) {
+                            DroppedDown = true;
+                        }
+                        SelectAll();
                     }
-                    SelectAll();
-                }
+                }));
             } catch (Exception e) {
                 Log.Error(e);
             }

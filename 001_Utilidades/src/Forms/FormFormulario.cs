@@ -559,8 +559,9 @@ namespace Utilidades.Forms {
 
 		/// <summary>Añade los valores de los Controles recursivamente del contenedor</summary>
 		private bool btnAceptar_ControlRecursivo(Dictionary<string, string> dicTextos, Control control) {
-			// A radio group is a GroupBox, so its children are visited instead of the box itself.
-			if(control is GroupBox) {
+			// A radio group is a GroupBox holding a TableLayoutPanel, so the radios inside are
+			// visited instead of the boxes themselves.
+			if(control is GroupBox || control is TableLayoutPanel) {
 				//Si es un grupo de Radios
 				foreach (Control subControl in control.Controls) {
 					if(!btnAceptar_ControlRecursivo(dicTextos, subControl)) {
@@ -577,10 +578,13 @@ namespace Utilidades.Forms {
 			ConfiguracionElementos confElemento = dicControlConfElementos[control];
 			string valor = null;
 			string texto = null;
-			// Their value was already stored in dicValores when clicked or prefilled.
+			// Their value was already stored in dicValores when clicked or prefilled; a required
+			// one with none goes on to the check below.
 			if((confElemento.tipoElemento == TipoElemento.boton || confElemento.tipoElemento == TipoElemento.radioButton)) {
 				//Valor prerellenado...
-				return true;
+				if(!confElemento.obligatorio || !Test.IsEmpty(Util.GetValorDic(dicValores, control.Tag as string, null))) {
+					return true;
+				}
 			}
 			else if(control is TextBox) {
 				TextBox tb = control as TextBox;
