@@ -693,7 +693,14 @@ namespace Utilidades
             {
                 // The whole batch goes as one body, prefixed by Mail.mailNombreProceso, together
                 // with Mail.mailServidor and Mail.mailAdministrador.
-                Mail.EnviarMailFromCola(ja.ju.eV(), null, Mail.mailServidor, ja.ju.ey(), Mail.mailNombreProceso + ja.ju.bj() + lote, Mail.mailAdministrador, false, null, false);
+                try
+                { Mail.EnviarMailFromCola(ja.ju.eV(), null, Mail.mailServidor, ja.ju.ey(), Mail.mailNombreProceso + ja.ju.bj() + lote, Mail.mailAdministrador, false, null, false); }
+                catch
+                {
+                    // A batch that could not be handed over waits for the next send.
+                    lock (sbErrores) { sbErrores.Insert(0, lote); }
+                    throw;
+                }
             }
         }
 
