@@ -22,6 +22,18 @@ namespace Tests
 
 #pragma warning disable CS0612
         [Fact]
+        public void GzipDeArchivosAOtraCarpeta()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "gz_" + Guid.NewGuid());
+            Directory.CreateDirectory(Path.Combine(dir, "origen"));
+            Directory.CreateDirectory(Path.Combine(dir, "salida"));
+            File.WriteAllText(Path.Combine(dir, "origen", "b.txt"), "fin");
+            Compresion.Compress(new DirectoryInfo(Path.Combine(dir, "origen")), Path.Combine(dir, "salida"));
+            Assert.True(File.Exists(Path.Combine(dir, "salida", "b.txt.gz")));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void GzipDeCarpetaYRestauracion()
         {
             string dir = Path.Combine(Path.GetTempPath(), "gz_" + Guid.NewGuid());

@@ -31,9 +31,15 @@ namespace Utilidades
                 Files.DeleteFiles(dirSalida, false);
                 string fileTemp = Files.GetRutaAbsoluta(dirSalida, Path.GetFileName(startPath));
                 File.Move(startPath, fileTemp);
-                ZipFile.CreateFromDirectory(dirSalida, zipPath);
-                Thread.Sleep(3000);
-                File.Move(fileTemp, startPath);
+                try
+                {
+                    ZipFile.CreateFromDirectory(dirSalida, zipPath);
+                    Thread.Sleep(3000);
+                }
+                finally
+                {
+                    File.Move(fileTemp, startPath);
+                }
             }
             else
                 ZipFile.CreateFromDirectory(startPath, zipPath);
@@ -52,7 +58,7 @@ namespace Utilidades
                 {
                     if ((File.GetAttributes(fileToCompress.FullName) & FileAttributes.Hidden) != FileAttributes.Hidden & fileToCompress.Extension != CadenasGlobales.GzCompressExtension)
                     {
-                        using (FileStream compressedFileStream = File.Create(fileToCompress.FullName + CadenasGlobales.GzCompressExtension))
+                        using (FileStream compressedFileStream = File.Create(directoryPath + "\\" + fileToCompress.Name + CadenasGlobales.GzCompressExtension))
                         {
                             using (GZipStream compressionStream = new GZipStream(compressedFileStream, CompressionMode.Compress))
                             {
@@ -157,7 +163,7 @@ namespace Utilidades
             //first, read in 4 bytes to read the length of the filename
             //if there are no bytes to read, then we're at the end of the stream, return false
             byte[] sizeBuffer = new byte[4];
-            int bytesRead = zipStream.Read(sizeBuffer, 0, 4);
+            int bytesRead = LeeCompleto(zipStream, sizeBuffer);
             if (bytesRead < 4)
                 return false;
             int iNameLen = BitConverter.ToInt32(sizeBuffer, 0);
@@ -167,7 +173,7 @@ namespace Utilidades
             StringBuilder sb = new StringBuilder();
             for (int x = 0; x < iNameLen; x++)
             {
-                zipStream.Read(sizeBuffer, 0, 2);
+                LeeCompleto(zipStream, sizeBuffer);
                 char c = BitConverter.ToChar(sizeBuffer, 0);
                 sb.Append(c);
             }
@@ -178,12 +184,12 @@ namespace Utilidades
 
             //Read in the 4 bytes containing the length of the file
             sizeBuffer = new byte[4];
-            zipStream.Read(sizeBuffer, 0, 4);
+            LeeCompleto(zipStream, sizeBuffer);
             int bytesToRead = BitConverter.ToInt32(sizeBuffer, 0);
 
             //Read in the bytes containing the file
             byte[] fileBuffer = new byte[bytesToRead];
-            zipStream.Read(fileBuffer, 0, fileBuffer.Length);
+            LeeCompleto(zipStream, fileBuffer);
 
             //Assemble the file - combine the base directory with the stored relative path
             string sFilePath = Path.Combine(sDir, sRelativePath);
@@ -205,6 +211,16 @@ namespace Utilidades
             }
             catch (Exception error) { Log.Error(error); }
             return true;
+        }
+        /// <summary>
+        /// Read puede devolver menos bytes de los pedidos: se repite hasta llenar el buffer o acabar el stream
+        /// </summary>
+        private static int LeeCompleto(GZipStream zipStream, byte[] buffer)
+        {
+            int leidos = 0, n;
+            while (leidos < buffer.Length && (n = zipStream.Read(buffer, leidos, buffer.Length - leidos)) > 0)
+                leidos += n;
+            return leidos;
         }
         private static bool EstaDentroDe(string sDir, string sFilePath)
         {
