@@ -79,6 +79,14 @@ namespace Tests
         }
 
         [Fact]
+        public void LongitudMaximaCuentaSeparadorYExtension()
+        {
+            string largo = Files.LongitudMaxima(Path.Combine(new string('d', 200), new string('n', 100) + ".pdf"));
+            Assert.Equal(255, largo.Length);
+            Assert.EndsWith(".pdf", largo);
+        }
+
+        [Fact]
         public void ComprimeEnZip()
         {
             // Descomprimir tells zip from gzip by a hidden suffix (ja.ju), so the archive is read

@@ -392,12 +392,12 @@ namespace Utilidades
                 return file;
             }
             // Only the full path length is checked against 255. The base name is shortened through
-            // Conv.Remove with 255 - path.Length, e.g. 55 for a 200-character folder, and then the
-            // extension is added back.
+            // Conv.Remove to what the folder, its separator and the extension leave of 255, e.g. 50
+            // for a 200-character folder and ".pdf", and then the extension is added back.
             if (file.Length > 255)
             {
                 string path = Path.GetDirectoryName(file);
-                file = Path.Combine(path, Files.LimpiaNombreFichero(Conv.Remove(Path.GetFileNameWithoutExtension(file), 255 - path.Length)) + Path.GetExtension(file));
+                file = Path.Combine(path, Files.LimpiaNombreFichero(Conv.Remove(Path.GetFileNameWithoutExtension(file), 255 - path.Length - 1 - Path.GetExtension(file).Length)) + Path.GetExtension(file));
             }
             return file;
         }
@@ -1461,6 +1461,8 @@ namespace Utilidades
                                                 nombre = nuevoDestino;
                                             }
                                         }
+                                        // Zips often list no separate entry for a file's folder.
+                                        Directory.CreateDirectory(Path.GetDirectoryName(nombre));
                                         using (FileStream fw = File.Create(nombre))
                                         {
                                             // Copies in 2048-byte blocks until Read returns 0,
