@@ -20,6 +20,7 @@ namespace Tests
         public void Dispose()
         {
             Excel.maxFilas = 0;
+            Excel.excelPorPestañaLimiteFilas = 0;
             Directory.Delete(dir, true);
         }
 
@@ -59,6 +60,18 @@ namespace Tests
             DataTable leida = Excel.ExcelToDataTable(libro, true, 1);
             Assert.Equal(5, leida.Rows.Count);
             Assert.Equal("fila 5", leida.Rows[4]["Nombre"]);
+        }
+
+        [Fact]
+        public void PorPestañaNoLeeDosVecesLasContinuaciones()
+        {
+            string libro = Path.Combine(dir, "libro.xlsx");
+            Excel.maxFilas = 2;
+            Assert.True(Excel.DataTableToExcel(libro, Tabla(3)));
+            Excel.maxFilas = 0;
+            Excel.excelPorPestañaLimiteFilas = 1;
+            Dictionary<string, DataTable> todas = Excel.ExcelToDataTable(libro, true);
+            Assert.Equal(3, Assert.Single(todas).Value.Rows.Count);
         }
 
         [Fact]

@@ -62,6 +62,7 @@ namespace Utilidades {
       Dictionary<string, DataTable> tablas = null;
       int nPagina = 1;
       string nuevaRuta = null;
+      var leidas = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       // Five rounds at most. For "C:\d\libro.xlsx" the paths tried are libro.xlsx, libro.1.xlsx,
       // libro.2.xlsx, libro.3.xlsx and libro.4.xlsx. The chain stops at the first file that is
       // missing or reads as empty.
@@ -73,6 +74,7 @@ namespace Utilidades {
         // the file.
         var tblsP = ExcelToDataTable(nuevaRuta, tieneCabecera, null, -1, 0, 0, asignarTipos, password);
         if (tblsP == null || tblsP.Count == 0) break;
+        leidas.Add(Path.GetFileName(nuevaRuta));
         if (tablas == null)
           tablas = tblsP;
         else
@@ -86,14 +88,15 @@ namespace Utilidades {
               tablas.Add(kvp.Key, kvp.Value);
           }
       }
-      // Per-sheet mode: every file matching name.*.ext in the same folder is read, and its sheets
-      // are merged into the result.
+      // Per-sheet mode: every file matching name.*.ext in the same folder, but the continuation
+      // files the chain has read, is read, and its sheets are merged into the result.
       if (excelPorPestañaLimiteFilas > 0) {
         string dirPath = Path.GetDirectoryName(rutaFichero);
         string filenameFirstPass = Path.GetFileNameWithoutExtension(rutaFichero);
         string ext = Path.GetExtension(rutaFichero);
         var files = Directory.GetFiles(dirPath, $"{filenameFirstPass}.*{ext}");
         foreach (string file in files) {
+          if (leidas.Contains(Path.GetFileName(file))) continue;
           try {
             var newTablas = ExcelToDataTable(file, tieneCabecera, null, -1, 0, 0, asignarTipos, password);
             if (newTablas == null || newTablas.Count == 0) continue;
