@@ -24,6 +24,7 @@ namespace Tests
             DataTable tabla = Tabla();
             Assert.Equal(typeof(double), tabla.Columns["Importe"].DataType);
             Assert.Equal(typeof(string), tabla.Columns["Nombre"].DataType);
+            Assert.Equal("Importe", tabla.Columns["Importe"].Caption);
             Assert.Equal("uno", DTable.GetColFirstRow<string>(tabla, "nombre"));
             Assert.Equal("dos", DTable.GetCol<string>(tabla.Rows[1], "NoExiste", "Nombre"));
             Assert.Equal(int.MinValue, DTable.GetCol<int>(tabla.Rows[1], "NoExiste"));
@@ -42,6 +43,7 @@ namespace Tests
             Assert.Equal(new[] { "uno", "tres" }, filas.Select(r => r["Nombre"]));
             Assert.Equal("tres", DTable.BuscaRow(tabla, "Nombre", "*es")["Nombre"]);
             Assert.Equal("dos", DTable.BuscaRow(tabla, "Nombre", "d*")["Nombre"]);
+            Assert.Equal("tres", DTable.BuscaRow(tabla, "Nombre", "*r*")["Nombre"]);
             Assert.Equal(2, DTable.IndexRow(tabla, "Importe", 3.0));
             Assert.Null(DTable.BuscaRow(tabla, 1, 2, "Nombre", "tres"));
             Assert.Equal(1, DTable.FindTextInCol(tabla, "nom"));
@@ -57,6 +59,12 @@ namespace Tests
             Assert.Same(tabla.DefaultView, vista);
             tabla.TableName = "T";
             Assert.Equal("dos", DTable.OrdenarDT(tabla, "Nombre", true).Cast<DataRowView>().First()["Nombre"]);
+
+            // Searches on fewer columns than the sort, or with a null value, scan the view.
+            DataView porDos = new DataView(Tabla(), null, "Codigo, Nombre", DataViewRowState.CurrentRows);
+            Assert.Equal(new object[] { "tres", "uno" }, DTable.BuscaRows(porDos, "Codigo", "A").Select(r => r["Nombre"]));
+            Assert.Equal(new object[] { "tres" }, DTable.BuscaRows(porDos, new[] { "Codigo", "Nombre" }, new object[] { "A", "tres" }).Select(r => r["Nombre"]));
+            Assert.Empty(DTable.BuscaRows(new DataView(Tabla()), "Nombre", null));
         }
 
         [Fact]

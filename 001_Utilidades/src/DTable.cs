@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Utilidades
 {
@@ -596,21 +597,13 @@ namespace Utilidades
         {
             if (logDetalle) { Log.Debug(Txt.logFiltro + string.Join(Txt.puntoCo, nomColumnas) + Txt.igualC + string.Join(Txt.puntoCo, valores)); }
             List<DataRowView> lista = new List<DataRowView>();
-            // When the view is sorted and every requested name appears in its Sort text,
+            // When the requested names are the view's sort columns, in their Sort order,
             // DataView.FindRows uses the view's sort index instead of a scan. FindRows matches
-            // valores against the sort columns in their Sort order, so valores must follow that
-            // order.
+            // valores against the sort columns in that order, so any other set of names scans.
             if (dv.Sort != string.Empty)
             {
-                bool OrderIncluido = true;
-                foreach (string nombre in nomColumnas)
-                {
-                    if (!dv.Sort.Contains(nombre))
-                    {
-                        OrderIncluido = false;
-                        break;
-                    }
-                }
+                string[] columnasOrden = dv.Sort.Split(',').Select(c => Regex.Replace(c, @"\s+(ASC|DESC)\s*$", string.Empty, RegexOptions.IgnoreCase).Trim().Trim('[', ']')).ToArray();
+                bool OrderIncluido = columnasOrden.SequenceEqual(nomColumnas, StringComparer.OrdinalIgnoreCase);
                 if (OrderIncluido)
                 {
                     lista.AddRange(dv.FindRows(valores));
@@ -618,15 +611,15 @@ namespace Utilidades
                     return lista;
                 }
             }
-            // Fallback scan in view order using Equals on each requested value. Types must match
-            // exactly (an int 5 does not equal the string "5"), and no wildcard or
+            // Fallback scan in view order using object.Equals on each requested value. Types must
+            // match exactly (an int 5 does not equal the string "5"), and no wildcard or
             // case-insensitive rules apply.
             foreach (DataRowView rw in dv)
             {
                 bool encontrado = true;
                 for (int i = 0; i < nomColumnas.Length; i++)
                 {
-                    if (!valores[i].Equals(rw[nomColumnas[i]]))
+                    if (!object.Equals(valores[i], rw[nomColumnas[i]]))
                     {
                         encontrado = false;
                         break;
@@ -886,10 +879,11 @@ namespace Utilidades
                                     break;
                                 }
                             }
-                            else if (((string)valores[i]).StartsWith(TxT.comodin))
+                            else if (((string)valores[i]).StartsWith(TxT.comodin) && !((string)valores[i]).EndsWith(TxT.comodin))
                             {
-                                // A criterion that starts with the marker matches cells that end
-                                // with the remaining text, after every marker has been removed.
+                                // A criterion that starts, and does not end, with the marker
+                                // matches cells that end with the remaining text, after every
+                                // marker has been removed.
                                 if (Test.Comparar(valCol, ((string)valores[i]).Replace(TxT.comodin, string.Empty), Test.TipoComparacion.TerminaPor))
                                     continue;
                                 else
@@ -898,10 +892,10 @@ namespace Utilidades
                                     break;
                                 }
                             }
-                            else if (((string)valores[i]).EndsWith(TxT.comodin))
+                            else if (((string)valores[i]).EndsWith(TxT.comodin) && !((string)valores[i]).StartsWith(TxT.comodin))
                             {
-                                // A criterion that ends with the marker matches cells that start
-                                // with the remaining text.
+                                // A criterion that ends, and does not start, with the marker
+                                // matches cells that start with the remaining text.
                                 if (Test.Comparar(valCol, ((string)valores[i]).Replace(TxT.comodin, string.Empty), Test.TipoComparacion.EmpiezaPor))
                                     continue;
                                 else
@@ -912,8 +906,8 @@ namespace Utilidades
                             }
                             else if (!Test.Comparar(valCol, ((string)valores[i]).Replace(TxT.comodin, string.Empty), Test.TipoComparacion.Contiene))
                             {
-                                // Otherwise the marker sits inside the criterion; with all markers
-                                // removed, the cell must contain the remaining text.
+                                // Otherwise the marker sits at both ends or inside the criterion;
+                                // with all markers removed, the cell must contain the remaining text.
                                 encontrado = false;
                                 break;
                             }
@@ -1179,6 +1173,7 @@ namespace Utilidades
             for (int i = 0; i < columnas.Length; i++)
             {
                 string columnName = Conv.Str(columnas[i]);
+                string caption = Conv.Str(captions.Length > i ? captions[i] : columnas[i]);
                 Type type = typeof(string);
                 // A Type right after a name sets that column's type and is consumed. For example,
                 // ("ID", typeof(int), "NOMBRE") gives ID as int and NOMBRE as string. A name not
@@ -1188,7 +1183,7 @@ namespace Utilidades
                     type = (Type)columnas[i + 1];
                     i++;
                 }
-                tabla.Columns.Add(columnName, type).Caption = Conv.Str(captions.Length > i ? captions[i] : columnas[i]);
+                tabla.Columns.Add(columnName, type).Caption = caption;
             }
 
             return tabla;

@@ -19,8 +19,8 @@ namespace Utilidades
         public const string operNull2 = " IS NULL";
         public const string igualComilla = "=";
         /// <summary>
-        /// Wildcard of the value searches: leading means ends with (also with one at both ends, as
-        /// the leading one is checked first), trailing starts with, inside contains.
+        /// Wildcard of the value searches: leading means ends with, trailing starts with, at both
+        /// ends or inside contains.
         /// </summary>
         public const string comodin = "*";
         public const string errorTablaVacia = "La tabla {0} ({1}) es nula o no tiene filas";
