@@ -2127,7 +2127,7 @@ namespace Utilidades
         }
 
         /// <summary>
-        /// A null format makes DateTime.ToString use its general format and skips the exact parses.
+        /// A null format makes DateTime.ToString use its general format, and the exact parses fail.
         /// </summary>
         public static string SqlTime(object valor, object alternativo = null)
         {
@@ -2171,11 +2171,11 @@ namespace Utilidades
                 {
                     resultado = string.Format(ja.ju.bR(), fechaRetorno.ToString(formato).Replace(ja.ju.aN(), ja.ju.be()));
                 }
-                else if (formato != null && DateTime.TryParseExact((string)valor, formato, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out fechaRetorno))
+                else if (DateTime.TryParseExact((string)valor, formato, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out fechaRetorno))
                 {
                     resultado = string.Format(ja.ju.bR(), fechaRetorno.ToString(formato));
                 }
-                else if (formato != null && DateTime.TryParseExact((string)valor, formato.Remove(formato.IndexOf(ja.ju.BX())), System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out fechaRetorno))
+                else if (DateTime.TryParseExact((string)valor, formato?.Remove(formato.IndexOf(ja.ju.BX())), System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out fechaRetorno))
                 {
                     resultado = string.Format(ja.ju.bR(), fechaRetorno.ToString(formato));
                 }
