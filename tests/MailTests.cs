@@ -78,8 +78,9 @@ namespace Tests
             // EHLO must carry a domain, or the server refuses the AUTH and the mail.
             string asunto = "socket " + Guid.NewGuid();
             Mail.EnviarMailSocket("127.0.0.1", puertoSmtp, usuario, Encriptador.Encriptar(null, clave), usuario, "destino@localhost", asunto,
-                "Content-type: text/plain" + Util.CRLF() + Util.CRLF() + "por socket");
-            Assert.Equal("por socket", Recibido(asunto).TextBody.Trim());
+                "Content-type: text/plain" + Util.CRLF() + Util.CRLF() + "por socket" + Util.CRLF() + "...y .NET");
+            // A line that starts with a dot keeps it.
+            Assert.Equal("por socket\n...y .NET", Recibido(asunto).TextBody.Trim().Replace("\r", ""));
         }
 
         [Fact]

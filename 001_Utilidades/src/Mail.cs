@@ -401,7 +401,8 @@ namespace Utilidades
                 BufferRS = Encoding.ASCII.GetBytes(RespServ.ToCharArray());
                 NS.Write(BufferRS, 0, BufferRS.Length);
                 Log.Debug(SR.ReadLine());
-                RespServ = "subject:" + sSubject + CRLF + sMessage + CRLF + "." + CRLF;
+                // A line that starts with a dot is sent with one more, which the server takes away.
+                RespServ = "subject:" + sSubject + (CRLF + sMessage).Replace(CRLF + ".", CRLF + "..") + CRLF + "." + CRLF;
                 BufferRS = Encoding.ASCII.GetBytes(RespServ.ToCharArray());
                 NS.Write(BufferRS, 0, BufferRS.Length);
                 Log.Debug(SR.ReadLine());
