@@ -537,9 +537,9 @@ namespace Utilidades
             // expression changes.
             if (dataView.RowFilter != condicion)
                 dataView.RowFilter = condicion;
-            // The sort is applied after the filter through volver, with the same rule that empty
+            // The sort is applied after the filter through AplicaOrden, with the same rule that empty
             // means no sort.
-            volver(dt, orden, dataView);
+            AplicaOrden(dt, orden, dataView);
             if (logDetalle && condicion != string.Empty)
             {
                 foreach (DataRowView row in dt.DefaultView) { Log.Debug(Txt.tab + Conv.DataRowToStringDesc(row)); }
@@ -565,7 +565,7 @@ namespace Utilidades
             {
                 dataView = new DataView() { Table = dt };
             }
-            volver(dt, orden, dataView);
+            AplicaOrden(dt, orden, dataView);
             // Only Sort is touched here, so row visibility is unchanged.
             return dataView;
         }
@@ -573,7 +573,7 @@ namespace Utilidades
         /// Sets the view's Sort to orden only when it differs, treating null as empty (no sort).
         /// The dt parameter is not read.
         /// </summary>
-        private static void volver(DataTable dt, string orden, DataView dataView)
+        private static void AplicaOrden(DataTable dt, string orden, DataView dataView)
         {
             if (orden == null)
                 orden = string.Empty;
