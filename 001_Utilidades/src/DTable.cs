@@ -1032,16 +1032,16 @@ namespace Utilidades
                                 // The flag becomes true as soon as any value column differs under
                                 // object.Equals. It then records {0, index of row1 in tabla1.Rows,
                                 // i2}.
-                                bool valoresIguales = false;
+                                bool valoresDistintos = false;
                                 for (int i = 0; i < columnasValores.Length; i++)
                                 {
                                     if (!object.Equals(row2[columnasValores[i]], row1[columnasValores[i]]))
                                     {
-                                        valoresIguales = true;
+                                        valoresDistintos = true;
                                         break;
                                     }
                                 }
-                                if (valoresIguales)
+                                if (valoresDistintos)
                                 {
                                     resultado.Add(new int[] { 0, tabla1.Rows.IndexOf(row1), i2 });
                                 }
