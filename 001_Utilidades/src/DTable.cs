@@ -603,8 +603,8 @@ namespace Utilidades
             if (dv.Sort != string.Empty)
             {
                 string[] columnasOrden = dv.Sort.Split(',').Select(c => Regex.Replace(c, @"\s+(ASC|DESC)\s*$", string.Empty, RegexOptions.IgnoreCase).Trim().Trim('[', ']')).ToArray();
-                bool OrderIncluido = columnasOrden.SequenceEqual(nomColumnas, StringComparer.OrdinalIgnoreCase);
-                if (OrderIncluido)
+                bool coincideOrden = columnasOrden.SequenceEqual(nomColumnas, StringComparer.OrdinalIgnoreCase);
+                if (coincideOrden)
                 {
                     lista.AddRange(dv.FindRows(valores));
                     if (logDetalle) { foreach (DataRowView row in lista) { Log.Debug(Txt.tab + Conv.DataRowToStringDesc(row)); } }
