@@ -838,12 +838,12 @@ namespace Utilidades
             {
                 // Values that Test.IsNull reports are replaced by null in the caller's own array.
                 // Each position is classified once as string or not before the scan begins.
-                bool[] type_String = new bool[valores.Length];
+                bool[] esString = new bool[valores.Length];
                 for (int k = 0; k < valores.Length; k++)
                 {
                     if (Test.IsNull(valores[k]))
                         valores[k] = null;
-                    type_String[k] = (valores[k] is string);
+                    esString[k] = (valores[k] is string);
                 }
                 // Converts the 1-based ini into a zero-based row. On return, index points at the
                 // matched row, or past the range when nothing matched.
@@ -859,7 +859,7 @@ namespace Utilidades
                         object valCol = dt.Rows[index][nomColumnas[i]];
                         if (Test.IsNull(valCol))
                             valCol = null;
-                        if (type_String[i])
+                        if (esString[i])
                         {
                             // For a string criterion, a DBNull cell never matches.
                             if (valCol is System.DBNull)
