@@ -72,13 +72,13 @@ namespace Utilidades {
         if (!Files.ExistFile(nuevaRuta, 0, false)) break;
         // A sheet index of -1 with no sheet name makes the private reader return every sheet of
         // the file.
-        var tblsP = ExcelToDataTable(nuevaRuta, tieneCabecera, null, -1, 0, 0, asignarTipos, password);
-        if (tblsP == null || tblsP.Count == 0) break;
+        var tablasPag = ExcelToDataTable(nuevaRuta, tieneCabecera, null, -1, 0, 0, asignarTipos, password);
+        if (tablasPag == null || tablasPag.Count == 0) break;
         leidas.Add(Path.GetFileName(nuevaRuta));
         if (tablas == null)
-          tablas = tblsP;
+          tablas = tablasPag;
         else
-          foreach (var kvp in tblsP) {
+          foreach (var kvp in tablasPag) {
             // Sheets with the same name across continuation files are merged by copying ItemArray.
             // Columns must therefore line up by position with the table from the first file.
             if (tablas.ContainsKey(kvp.Key))
