@@ -681,11 +681,11 @@ namespace Utilidades {
                 Dictionary<int, List<string>> formulas = new Dictionary<int, List<string>>();
                 for (int i = 0; i < kvp.Value.Columns.Count; i++) {
                   if (!Test.IsEmpty(pestaña.Cells[rowInicioCeldas, i + 1].Formula)) {
-                    List<string> listaFormas = new List<string>();
+                    List<string> listaFormulas = new List<string>();
                     for (int j = 0; j < kvp.Value.Rows.Count; j++) {
-                      listaFormas.Add(pestaña.Cells[rowInicioCeldas + j, i + 1].Formula);
+                      listaFormulas.Add(pestaña.Cells[rowInicioCeldas + j, i + 1].Formula);
                     }
-                    formulas.Add(i + 1, listaFormas);
+                    formulas.Add(i + 1, listaFormulas);
                   }
                 }
                 // Rows are deleted from the bottom up, from the last used row down to the row just
