@@ -92,9 +92,9 @@ namespace Utilidades {
       // files the chain has read, is read, and its sheets are merged into the result.
       if (excelPorPestañaLimiteFilas > 0) {
         string dirPath = Path.GetDirectoryName(rutaFichero);
-        string filenameFirstPass = Path.GetFileNameWithoutExtension(rutaFichero);
+        string baseFileName = Path.GetFileNameWithoutExtension(rutaFichero);
         string ext = Path.GetExtension(rutaFichero);
-        var files = Directory.GetFiles(dirPath, $"{filenameFirstPass}.*{ext}");
+        var files = Directory.GetFiles(dirPath, $"{baseFileName}.*{ext}");
         foreach (string file in files) {
           if (leidas.Contains(Path.GetFileName(file))) continue;
           try {
@@ -102,7 +102,7 @@ namespace Utilidades {
             if (newTablas == null || newTablas.Count == 0) continue;
             // The text after "name." becomes the sheet key. For example, "libro.Ventas.xlsx" with
             // base "libro" gives "Ventas".
-            string nameTab = Path.GetFileNameWithoutExtension(file).Substring(filenameFirstPass.Length + 1);
+            string nameTab = Path.GetFileNameWithoutExtension(file).Substring(baseFileName.Length + 1);
             if (tablas == null) tablas = new Dictionary<string, DataTable>();
             foreach (var kvp in newTablas) {
               // A sheet named Constantes.Pestaña, the name the writer gives to single-table files,
@@ -167,9 +167,9 @@ namespace Utilidades {
       // yields a table wins.
       if (excelPorPestañaLimiteFilas > 0 && tabla == null) {
         string dirPath = Path.GetDirectoryName(rutaFichero);
-        string filenameFirstPass = Path.GetFileNameWithoutExtension(rutaFichero);
+        string baseFileName = Path.GetFileNameWithoutExtension(rutaFichero);
         string ext = Path.GetExtension(rutaFichero);
-        var otherfile = Path.Combine(dirPath, $"{filenameFirstPass}.{nombrePestaña}{ext}");
+        var otherfile = Path.Combine(dirPath, $"{baseFileName}.{nombrePestaña}{ext}");
         if (File.Exists(otherfile)) {
           var newTablas = ExcelToDataTable(otherfile, tieneCabecera, Constantes.Pestaña, -1, rowCabecera, rowIni, asignarTipos, password);
           if (newTablas != null && newTablas.Count > 0) {
@@ -177,7 +177,7 @@ namespace Utilidades {
           }
         }
         else {
-          var files = Directory.GetFiles(dirPath, $"{filenameFirstPass}.*{ext}");
+          var files = Directory.GetFiles(dirPath, $"{baseFileName}.*{ext}");
           foreach (string file in files) {
             var newTablas = ExcelToDataTable(file, tieneCabecera, nombrePestaña, -1, rowCabecera, rowIni, asignarTipos, password);
             if (newTablas != null && newTablas.Count > 0) {
@@ -581,11 +581,11 @@ namespace Utilidades {
       if (excelPorPestañaLimiteFilas > 0 && dic.Count > 1) {
         bool result = true;
         string dirPath = Path.GetDirectoryName(rutaFichero);
-        string filenameFirstPass = Path.GetFileNameWithoutExtension(rutaFichero);
+        string baseFileName = Path.GetFileNameWithoutExtension(rutaFichero);
         string ext = Path.GetExtension(rutaFichero);
         foreach (var kvp in dic) {
           var tabName = Files.LimpiaNombreFichero(kvp.Key);
-          var otherfile = Path.Combine(dirPath, $"{filenameFirstPass}.{tabName}{ext}");
+          var otherfile = Path.Combine(dirPath, $"{baseFileName}.{tabName}{ext}");
           var dictTab = new Dictionary<string, DataTable> {
             { Constantes.Pestaña, kvp.Value }
           };
