@@ -324,14 +324,14 @@ namespace Utilidades {
               // Listing sheets is tried up to three times, 2 seconds apart. The list is reset
               // after each failure so a partial list is never used. After the third failure the
               // error is logged and the list stays empty.
-              for (int ci = 0; ci < 3; ci++) {
+              for (int intento = 0; intento < 3; intento++) {
                 try {
                   for (int i = 1; i <= package.Workbook.Worksheets.Count; i++)
                     pestañas.Add(package.Workbook.Worksheets[i]);
                   break;
                 }
                 catch (Exception ex) {
-                  if (ci == 2)
+                  if (intento == 2)
                     Log.Error(ex);
                   Thread.Sleep(2000);
                   pestañas = new List<ExcelWorksheet>();
