@@ -443,9 +443,9 @@ namespace Utilidades {
                               dr[j - 1] = value;
                             }
                             else {
-                              double cv = Conv.Num(value, alternativo: double.MinValue);
-                              if (cv > 0)
-                                dr[j - 1] = DateTime.FromOADate(cv);
+                              double serialFecha = Conv.Num(value, alternativo: double.MinValue);
+                              if (serialFecha > 0)
+                                dr[j - 1] = DateTime.FromOADate(serialFecha);
                               else
                                 dr[j - 1] = pestaña.Cells[i, j].Text;
                             }
