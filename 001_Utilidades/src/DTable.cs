@@ -1082,11 +1082,11 @@ namespace Utilidades
             // Distinct key combinations come from tabla.DefaultView, so any filter or sort active
             // on the default view decides which groups exist and their order.
             DataTable result = tabla.DefaultView.ToTable(true, colsKey);
-            foreach (string key in colsSuma)
+            foreach (string columnaSuma in colsSuma)
             {
                 // Sum columns keep the source column's data type and start empty. Conv.Num with
                 // default 0 supplies the starting value on the first addition.
-                result.Columns.Add(key, tabla.Columns[key].DataType);
+                result.Columns.Add(columnaSuma, tabla.Columns[columnaSuma].DataType);
             }
             // Each group scans every row of tabla.Rows, so the cost is groups × rows. Keys are
             // compared by their string forms, with null read as empty.
@@ -1105,12 +1105,12 @@ namespace Utilidades
                     }
                     if (keyIgual)
                     {
-                        foreach (string key in colsSuma)
+                        foreach (string columnaSuma in colsSuma)
                         {
                             // Example: rows (A,5), (A,3) and (B,2), keyed on the first column,
                             // give group A=8 and group B=2. Any column not listed in colsKey or
                             // colsSuma is absent from the result.
-                            result.Rows[i][key] = Conv.Num(result.Rows[i][key], 0) + Conv.Num(row[key], 0);
+                            result.Rows[i][columnaSuma] = Conv.Num(result.Rows[i][columnaSuma], 0) + Conv.Num(row[columnaSuma], 0);
                         }
                     }
                 }
