@@ -75,8 +75,8 @@ namespace Utilidades.Forms {
         /// </summary>
         public void Inicializa(List<string> list, bool abrir) {
             listOriginal = list;
-            ValueMember = RA.K;
-            DisplayMember = RA.k;
+            ValueMember = RA.Key;
+            DisplayMember = RA.Value;
             listGerarquiaActual = listGerarquiaOriginal = Conv.ListToGerarquiaDic(separadorLista, RAT.Abrir.separadorAuto, listOriginal, RAT.Abrir.rowIgnore);
             AsignarLista(true);
             AsignarTexto(string.Empty);
@@ -174,7 +174,7 @@ namespace Utilidades.Forms {
                             DataSource = null;
                             // Clearing DataSource resets DisplayMember, so it is set again before
                             // rebinding.
-                            DisplayMember = RA.k;
+                            DisplayMember = RA.Value;
                             AsignarLista(false);
                             eventoTextChanged = true;
                             if (aceptarAlSeleccionar && aceptar != null) {
@@ -228,9 +228,9 @@ namespace Utilidades.Forms {
                                 int nL2 = l2.Length;
                                 items.AddRange(l1);
                                 if (nL1 > 0 && nL2 > 0) {
-                                    // RA.F is inserted between the groups only when both are
+                                    // RA.Separador is inserted between the groups only when both are
                                     // non-empty.
-                                    items.Add(RA.F);
+                                    items.Add(RA.Separador);
                                 }
 
                                 items.AddRange(l2);

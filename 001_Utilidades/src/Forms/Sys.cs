@@ -27,8 +27,8 @@ namespace Sys {
     /// Members of the KeyValuePair rows bound to the combo, and the row between the two groups.
     /// </summary>
     public static class RA {
-        public const string K = "Key";
-        public const string k = "Value";
-        public const string F = "----------";
+        public const string Key = "Key";
+        public const string Value = "Value";
+        public const string Separador = "----------";
     }
 }
