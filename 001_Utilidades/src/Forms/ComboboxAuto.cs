@@ -39,7 +39,7 @@ namespace Utilidades.Forms {
         /// <summary>
         /// Polling thread, started only once by OnLoad.
         /// </summary>
-        Thread MA_Gerarquia;
+        Thread hiloVigilarTexto;
         public bool aceptarAlSeleccionar;
         private bool autoAbrir;
         private bool enterActivo;
@@ -92,9 +92,9 @@ namespace Utilidades.Forms {
                     setSelectedValue = null;
                 }
             }
-            if (MA_Gerarquia == null) {
-                MA_Gerarquia = new Thread(VigilarTexto);
-                MA_Gerarquia.Start();
+            if (hiloVigilarTexto == null) {
+                hiloVigilarTexto = new Thread(VigilarTexto);
+                hiloVigilarTexto.Start();
             }
 
             // With autoAbrir and items present, the loop opens the list about 1 s from now; only
@@ -217,12 +217,12 @@ namespace Utilidades.Forms {
 
                             List<string> items = new List<string>();
                             if (text != string.Empty) {
-                                string texto = separadorLista + text;
+                                string inicioNivel = separadorLista + text;
                                 // l1 holds items that start with the text, or contain the separator
                                 // followed by the text (a level starting with it); l2 holds items
                                 // containing the text elsewhere. For "ven", "Ventas" goes to l1 and
                                 // "Inventario" to l2.
-                                var l1 = listOriginal.Where(m => Test.Comparar(m, text, Test.TipoComparacion.EmpiezaPor, StringComparison.OrdinalIgnoreCase) || Test.Comparar(m, texto, Test.TipoComparacion.Contiene, StringComparison.OrdinalIgnoreCase)).ToArray();
+                                var l1 = listOriginal.Where(m => Test.Comparar(m, text, Test.TipoComparacion.EmpiezaPor, StringComparison.OrdinalIgnoreCase) || Test.Comparar(m, inicioNivel, Test.TipoComparacion.Contiene, StringComparison.OrdinalIgnoreCase)).ToArray();
                                 var l2 = listOriginal.Where(m => Test.Comparar(m, text, Test.TipoComparacion.Contiene, StringComparison.OrdinalIgnoreCase) && !l1.Contains(m)).ToArray();
                                 int nL1 = l1.Length;
                                 int nL2 = l2.Length;
