@@ -148,7 +148,6 @@ namespace Utilidades.Forms {
                                 atributes.SetColorMatrix(matrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
                                 g.DrawImage(imagenOrigen, new Rectangle(0, 0, imagenOrigen.Width, imagenOrigen.Height), 0, 0, imagenOrigen.Width, imagenOrigen.Height, GraphicsUnit.Pixel, atributes);
                             }
-                            Image imagenGarbage = boton.BackgroundImage;
                             boton.BackgroundImage = null;
                             boton.BackgroundImage = imgDesaturada;
                         }
