@@ -178,8 +178,8 @@ namespace Utilidades.Forms {
         /// <summary>
         /// Keeps the image in step when Enabled is changed directly.
         /// </summary>
-        private static void BotonEnabledChanged(object a, EventArgs b) {
-            Activar(a as Control, (a as Control)?.Enabled);
+        private static void BotonEnabledChanged(object sender, EventArgs e) {
+            Activar(sender as Control, (sender as Control)?.Enabled);
         }
 
         /// <summary>
@@ -302,13 +302,13 @@ namespace Utilidades.Forms {
         /// <summary>
         /// Moves focus to the parent after a click, so the button does not keep focus.
         /// </summary>
-        private static void QuitarFoco(object b, EventArgs c) {
-            (b as Button).Parent.Focus();
+        private static void QuitarFoco(object sender, EventArgs e) {
+            (sender as Button).Parent.Focus();
         }
 
-        private static void MostrarMensaje(object b, EventArgs c) {
-            var b2 = b as Control;
-            PeticionUsuario.Mensaje(b2, (b as Control)?.Tag as string);
+        private static void MostrarMensaje(object sender, EventArgs e) {
+            var control = sender as Control;
+            PeticionUsuario.Mensaje(control, control?.Tag as string);
         }
     }
 }
