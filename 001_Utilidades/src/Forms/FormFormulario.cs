@@ -261,7 +261,7 @@ namespace Utilidades.Forms {
 					case TipoElemento.label:
 						control = new Label() {
 							Font = fuenteCaptionLabel,
-							Text = (string)conf.valor,
+							Text = conf.valor,
 						};
 						break;
 					case TipoElemento.numericUpDown:
@@ -270,13 +270,13 @@ namespace Utilidades.Forms {
 						};
 						control = num;
 						try {
-							num.Minimum = (decimal)Conv.Null((double?)conf.min, 0);
+							num.Minimum = (decimal)Conv.Null(conf.min, 0);
 						}
 						catch {
 							// ignored
 						}
 						try {
-							num.Maximum = (decimal)Conv.Null((double?)conf.max, 99999);
+							num.Maximum = (decimal)Conv.Null(conf.max, 99999);
 						}
 						catch {
 							// ignored
