@@ -533,7 +533,7 @@ namespace Utilidades.Forms {
 			}
 		}
 
-		private void Config_FormClosing(object sender, FormClosingEventArgs e) {
+		private void FormFormulario_FormClosing(object sender, FormClosingEventArgs e) {
 			Log.Debug($"Cierre de Formulario accionado por: {e.CloseReason}");
 		}
 
@@ -810,7 +810,7 @@ namespace Utilidades.Forms {
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
 			this.Name = "FormFormulario";
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Config_FormClosing);
+			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FormFormulario_FormClosing);
 			this.Load += new System.EventHandler(this.FormFormulario_Load);
 			this.panel.ResumeLayout(false);
 			this.panel.PerformLayout();
