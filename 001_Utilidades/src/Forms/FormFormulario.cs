@@ -261,7 +261,7 @@ namespace Utilidades.Forms {
 					case TipoElemento.label:
 						control = new Label() {
 							Font = fuenteCaptionLabel,
-							Text = (string)conf.valor,
+							Text = conf.valor,
 						};
 						break;
 					case TipoElemento.numericUpDown:
@@ -270,13 +270,13 @@ namespace Utilidades.Forms {
 						};
 						control = num;
 						try {
-							num.Minimum = (decimal)Conv.Null((double?)conf.min, 0);
+							num.Minimum = (decimal)Conv.Null(conf.min, 0);
 						}
 						catch {
 							// ignored
 						}
 						try {
-							num.Maximum = (decimal)Conv.Null((double?)conf.max, 99999);
+							num.Maximum = (decimal)Conv.Null(conf.max, 99999);
 						}
 						catch {
 							// ignored
@@ -533,7 +533,7 @@ namespace Utilidades.Forms {
 			}
 		}
 
-		private void Config_FormClosing(object sender, FormClosingEventArgs e) {
+		private void FormFormulario_FormClosing(object sender, FormClosingEventArgs e) {
 			Log.Debug($"Cierre de Formulario accionado por: {e.CloseReason}");
 		}
 
@@ -810,7 +810,7 @@ namespace Utilidades.Forms {
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
 			this.Name = "FormFormulario";
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Config_FormClosing);
+			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FormFormulario_FormClosing);
 			this.Load += new System.EventHandler(this.FormFormulario_Load);
 			this.panel.ResumeLayout(false);
 			this.panel.PerformLayout();
