@@ -40,7 +40,7 @@ namespace Utilidades
 		/// Single lock shared by LiberarRam and RecolectorBasura, so trimming and forced
 		/// collections never run at the same time.
 		/// </summary>
-		private static object matarProcesosReintentos = new object();
+		private static object bloqueoRam = new object();
 
 		/// <summary>
 		/// Id of this process; GetProcesosHijos uses it to keep the current process out of any tree
@@ -504,7 +504,7 @@ namespace Utilidades
 				return false;
 
 			bool retorno = false;
-			lock (matarProcesosReintentos)
+			lock (bloqueoRam)
 			{
 				// When a check interval is set, a process is handled only if more than
 				// minutosComprobarRam minutes have passed since its id was recorded, with
@@ -569,7 +569,7 @@ namespace Utilidades
 		/// Realentiza el garbage collector en gran medida</param>
 		public static void RecolectorBasura(bool forzar = false, bool workingSetSize = false)
 		{
-			lock (matarProcesosReintentos)
+			lock (bloqueoRam)
 			{
 				try
 				{
