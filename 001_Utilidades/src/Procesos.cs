@@ -560,7 +560,7 @@ namespace Utilidades
 		/// Records whether the last forced collection with LOH compaction worked: null or true asks
 		/// for CompactOnce next time, and false falls back to Default.
 		/// </summary>
-		private static bool? garbargeCollectorLargeObjectHeapCompactionMode = null;
+		private static bool? compactarLOH = null;
 		/// <summary>
 		/// Recolector de basura
 		/// </summary>
@@ -588,7 +588,7 @@ namespace Utilidades
 					DateTime inicio = DateTime.Now;
 					long ramTotalPreviaGC = GC.GetTotalMemory(false);
 					//Compactación del LOB
-					if (garbargeCollectorLargeObjectHeapCompactionMode == null || garbargeCollectorLargeObjectHeapCompactionMode.Value == true)
+					if (compactarLOH == null || compactarLOH.Value == true)
 					{
 						// CompactOnce applies only to the next blocking full collection and then
 						// resets itself, so it has to be set before each call.
@@ -606,11 +606,11 @@ namespace Utilidades
 						// reclaimed by a later collection.
 						GC.Collect(GC.MaxGeneration, GCCollectionMode.Optimized, true);
 						GC.WaitForPendingFinalizers();
-						garbargeCollectorLargeObjectHeapCompactionMode = true;
+						compactarLOH = true;
 					}
 					catch
 					{
-						garbargeCollectorLargeObjectHeapCompactionMode = false;
+						compactarLOH = false;
 						Log.Error("GC: Error al establecer compactación LOB: ", false);
 					}
 
@@ -630,7 +630,7 @@ namespace Utilidades
 				{
 					Log.Error("Procesos.GC", ex);
 					// A failure disables LOH compaction for later calls.
-					garbargeCollectorLargeObjectHeapCompactionMode = false;
+					compactarLOH = false;
 				}
 			}
 		}
