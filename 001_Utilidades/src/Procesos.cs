@@ -369,12 +369,12 @@ namespace Utilidades
 			else
 			{
 				//Obtenemos todos los procesos con el mismo nombre que el actual
-				foreach (Process our in Process.GetProcessesByName(nombre == null ? p.ProcessName : nombre))
+				foreach (Process proceso in Process.GetProcessesByName(nombre == null ? p.ProcessName : nombre))
 				{
 					//Si son todos los procesos, nos saltamos el actual
-					if (our.Id == p.Id)
+					if (proceso.Id == p.Id)
 						continue;
-					listaProcesos.Add(our);
+					listaProcesos.Add(proceso);
 				}
 			}
 			return listaProcesos;
