@@ -773,8 +773,8 @@ namespace Utilidades
 					// Polls every 250 ms until the process exits or seg seconds pass, returning
 					// whether it exited. An id that is not found, or any exception, also gives
 					// true, so a missing process is treated as closed.
-					DateTime limte = DateTime.Now.AddSeconds(seg);
-					while (DateTime.Now < limte && !proc.HasExited)
+					DateTime limite = DateTime.Now.AddSeconds(seg);
+					while (DateTime.Now < limite && !proc.HasExited)
 						System.Threading.Thread.Sleep(250);
 					return proc.HasExited;
 				}
