@@ -835,11 +835,11 @@ namespace Utilidades
 		{
 			try
 			{
-				System.Diagnostics.Process listeningProcess = new System.Diagnostics.Process();
+				System.Diagnostics.Process proceso = new System.Diagnostics.Process();
 				// With the .NET Framework default of shell execution, a URL given as FileName
 				// opens in the handler registered for it.
-				listeningProcess.StartInfo.FileName = url;
-				listeningProcess.Start();
+				proceso.StartInfo.FileName = url;
+				proceso.Start();
 			}
 			catch (Exception ex)
 			{
