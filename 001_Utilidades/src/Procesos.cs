@@ -229,18 +229,18 @@ namespace Utilidades
 				Log.Debug($"Obteniendo Ram para el proceso [{proceso.Id}]{proceso.ProcessName}: {Math.Round(((proceso.PrivateMemorySize64 / 1024d) / 1024d))}MB");
 				retorno.ramTotal = (proceso.PrivateMemorySize64 / 1024d) / 1024d;
 				retorno.listProcesos.Add(proceso, (proceso.PrivateMemorySize64 / 1024d) / 1024d);
-				foreach (ConfiguracionProcesosHijos procesoMatar in GetProcesosHijos(proceso, false))
+				foreach (ConfiguracionProcesosHijos hijo in GetProcesosHijos(proceso, false))
 				{
-					if (proceso.Id != procesoMatar.procesoHijo.Id)
+					if (proceso.Id != hijo.procesoHijo.Id)
 					{
 						try
 						{
-							if (procesoMatar.procesoHijo.HasExited)
+							if (hijo.procesoHijo.HasExited)
 								continue;
-							Log.Debug($"Obteniendo Ram para el proceso [{procesoMatar.procesoHijo.Id}]{procesoMatar.procesoHijo.ProcessName}: "
-								+ $"{Math.Round(((procesoMatar.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d))}MB");
-							retorno.ramTotal += (procesoMatar.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d;
-							retorno.listProcesos.Add(procesoMatar.procesoHijo, (procesoMatar.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d);
+							Log.Debug($"Obteniendo Ram para el proceso [{hijo.procesoHijo.Id}]{hijo.procesoHijo.ProcessName}: "
+								+ $"{Math.Round(((hijo.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d))}MB");
+							retorno.ramTotal += (hijo.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d;
+							retorno.listProcesos.Add(hijo.procesoHijo, (hijo.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d);
 						}
 						catch
 						{
