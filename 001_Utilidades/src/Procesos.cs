@@ -93,7 +93,7 @@ namespace Utilidades
 			}
 			foreach(string nombreProceso in nombreProcesos)
 			{
-				CerrarProcesosDuplicados(nombreProceso, procesos);
+				BuscarProcesosDuplicados(nombreProceso, procesos);
 			}
 
 			if (procesos.Count > 0 && segEspera > 0)
@@ -105,7 +105,7 @@ namespace Utilidades
 				//Obtenemos los procesos y si quedan, los mataremos
 				foreach (string nombreProceso in nombreProcesos)
 				{
-					CerrarProcesosDuplicados(nombreProceso, procesos);
+					BuscarProcesosDuplicados(nombreProceso, procesos);
 				}
 			}
 			if (procesos.Count > 0)
@@ -265,12 +265,12 @@ namespace Utilidades
 			bool cerrado = false;
 			try
 			{
-				// Without a path, the targets come from CerrarProcesosDuplicados(), which searches
+				// Without a path, the targets come from BuscarProcesosDuplicados(), which searches
 				// by program directory and includes the descendants of matching processes. excluir
 				// spares one id, and 0 spares none.
 				if (string.IsNullOrEmpty(ruta))
 				{
-					foreach (Process proceso in CerrarProcesosDuplicados())
+					foreach (Process proceso in BuscarProcesosDuplicados())
 					{
 						if (excluir == 0 || excluir != proceso.Id)
 						{
@@ -324,14 +324,14 @@ namespace Utilidades
 		}
 
 		/// <summary> Busca todos los procesos que se llaman igual que el actual, pero que no sean él </summary>
-		private static List<Process> CerrarProcesosDuplicados()
+		private static List<Process> BuscarProcesosDuplicados()
 		{
-			return CerrarProcesosDuplicados(Constantes.nombreMismoXMLRutaPrograma, null);
+			return BuscarProcesosDuplicados(Constantes.nombreMismoXMLRutaPrograma, null);
 		}
 
 		/// <summary> Busca todos los procesos que se llaman igual que el actual, pero que no sean él </summary>
 		/// <param name="nombre">Nombre del proceso, si se quieren cerrar los del mismo nombre, pasar null</param>
-		private static List<Process> CerrarProcesosDuplicados(string nombre, List<Process> listaProcesos)
+		private static List<Process> BuscarProcesosDuplicados(string nombre, List<Process> listaProcesos)
 		{
 			if (listaProcesos == null)
 				listaProcesos = new List<Process>();
