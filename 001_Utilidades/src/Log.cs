@@ -760,7 +760,7 @@ namespace Utilidades
         }
 
         /// <param name="lugar">Si es null busca en la propiedad estática Lugar</param>
-        private static void Escribe(Log.TipoMensaje log, string texto, Exception ex, string lugar, string modulo = null)
+        private static void Escribe(Log.TipoMensaje tipo, string texto, Exception ex, string lugar, string modulo = null)
         {
             // Every call asks Cache.DateTruePeriodico, with 30 and the ja.ju.ez() key, whether to
             // flush the mail. AcumulaMail(null, false) sends only when a batch is waiting and its
@@ -784,7 +784,7 @@ namespace Utilidades
             // Error entries are kept in Cache for ten seconds under fixed ja.ju keys. They also
             // get a place from the stack when none is set: frame 0 is Escribe, frame 1 the public
             // method such as Error, and frame 2 its caller.
-            if (log == TipoMensaje.Error)
+            if (tipo == TipoMensaje.Error)
             {
                 Cache.Set(texto, DateTime.Now.AddSeconds(10), ja.ju.FB());
                 Cache.Set(ex, DateTime.Now.AddSeconds(10), ja.ju.Fb());
@@ -802,13 +802,13 @@ namespace Utilidades
             {
                 // Only Debug entries are filtered: they are dropped when the global switch is off
                 // or this thread is turned off in LogFiltro.
-                if (log == TipoMensaje.Debug && !LogFiltro.IsOnHilo()) { return; }
+                if (tipo == TipoMensaje.Debug && !LogFiltro.IsOnHilo()) { return; }
                 // With a place, the text goes through Conv.Empty with the exception's message as
                 // the alternative and is then prefixed by the place and the ja.ju.aC() separator.
                 if (lugar != null) { texto = lugar + ja.ju.aC() + Conv.Empty(texto, ex != null ? ex.Message : null); }
                 if (tipoLog == TipoLog.Log4Net)
                 {
-                    EscribeLog4Net(log, texto, ex, modulo);
+                    EscribeLog4Net(tipo, texto, ex, modulo);
                 }
                 else if (tipoLog == TipoLog.Invalido)
                 {
@@ -831,7 +831,7 @@ namespace Utilidades
                             // cap clears everything and starts again with a marker line, so older
                             // entries are lost rather than trimmed.
                             if (txtMem.Length >= 150000000) { txtMem.Clear(); txtMem.AppendLine(ja.ju.FC()); }
-                            txtMem.AppendLine(string.Format(ja.ju.Fc(), DateTime.Now, log, Thread.CurrentThread.ManagedThreadId, texto));
+                            txtMem.AppendLine(string.Format(ja.ju.Fc(), DateTime.Now, tipo, Thread.CurrentThread.ManagedThreadId, texto));
                         }
                     }
                 }
@@ -840,11 +840,11 @@ namespace Utilidades
             {
                 // This echo is in addition to whatever the sink got; Consola adds the time and
                 // thread and also writes to trace.
-                Consola(log.ToString() + ja.ju.BJ() + texto);
+                Consola(tipo.ToString() + ja.ju.BJ() + texto);
             }
             if (nuevaEntrada != null)
             {
-                nuevaEntrada(log, DateTime.Now, Conv.Remove(texto, ja.ju.eu()));//textoSinSaltos
+                nuevaEntrada(tipo, DateTime.Now, Conv.Remove(texto, ja.ju.eu()));//textoSinSaltos
             }
         }
         /// <summary>
