@@ -74,7 +74,7 @@ namespace Utilidades
         public static bool errorNoReintentar = false;
 
         /// <summary>Destinatarios no aceptados en el último envío.</summary>
-        private static StringBuilder BuilderCr = new StringBuilder();
+        private static StringBuilder destinatariosNoAceptados = new StringBuilder();
 
         /// <summary>Cuenta de sistema.</summary>
         public static string mailNombreProceso;
@@ -663,7 +663,7 @@ namespace Utilidades
                         if (id != null)
                             email.Headers.Add("Message-ID", id);
 
-                        BuilderCr.Clear();
+                        destinatariosNoAceptados.Clear();
 
                         using (var smtp = new MySmtpClient())
                         {
@@ -680,7 +680,7 @@ namespace Utilidades
                             if (codigoRetorno != null && (codigoRetorno.Contains("Queued mail for delivery") || codigoRetorno.Contains("2.0.0 OK") || codigoRetorno.Contains("OK id=")))
                             {
                                 // Te aseguras de que el mail ha sido enviado, y lo devuelves
-                                codigoRetorno = BuilderCr.ToString();
+                                codigoRetorno = destinatariosNoAceptados.ToString();
                                 ComprobarRespuestaMail(codigoRetorno);
                                 Log.Debug("E-mail enviado: " + destinatario + ">" + asunto + ">" + param_cc + ">" + param_bcc + ">" + smtpHost + ">" + userName + ">" + mensaje);
 
@@ -703,7 +703,7 @@ namespace Utilidades
                     {
                         codigoRetorno = ex.Message;
                         if (codigoRetorno == "Sequence contains no elements")
-                            codigoRetorno = BuilderCr.ToString();
+                            codigoRetorno = destinatariosNoAceptados.ToString();
                         ComprobarRespuestaMail(codigoRetorno);
                         if (reintentarSiExcedeLimite && Util.GetValorDic(excedioLimite, userName, false) && numIntentos < 6)
                         {
@@ -789,7 +789,7 @@ namespace Utilidades
                 }
                 catch (SmtpCommandException ex)
                 {
-                    Conv.Add(BuilderCr, $"{mailbox.Address}>{ex.Message}", "CR", true);
+                    Conv.Add(destinatariosNoAceptados, $"{mailbox.Address}>{ex.Message}", "CR", true);
                     _recipientNotAcceptedExceptions.Add(ex);
                 }
             }
