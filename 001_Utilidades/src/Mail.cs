@@ -801,8 +801,7 @@ namespace Utilidades
                     throw _recipientNotAcceptedExceptions[0];
                 }
 
-                var exceptions = _recipientNotAcceptedExceptions.ToArray();
-                throw new AggregateException(exceptions);
+                throw new AggregateException(_recipientNotAcceptedExceptions.ToArray());
             }
         }
 
