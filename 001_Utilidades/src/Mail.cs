@@ -202,21 +202,21 @@ namespace Utilidades
         /// <param name="from">Mail que especifica el campo "De". Si es null se usa userName.</param>
         public static MailOpciones InicializaMailOpciones(string token, string from, string userName, string password, string smtmHost, int port, bool ssl)
         {
-            var username = userName;
-            if (!userName.Contains("@")) username = from;
-            if (Test.Contiene(username, new string[] { "usuario1@me.com", "usuario1@mac.com", "usuario2@me.com", "usuario2@mac.com" }))
+            var cuenta = userName;
+            if (!userName.Contains("@")) cuenta = from;
+            if (Test.Contiene(cuenta, new string[] { "usuario1@me.com", "usuario1@mac.com", "usuario2@me.com", "usuario2@mac.com" }))
             {
                 smtmHost = "smtp.mail.me.com";
                 port = 587;
                 ssl = true;
             }
-            else if (Test.Contiene(username, new string[] { "usuario3@empresa.example" }))
+            else if (Test.Contiene(cuenta, new string[] { "usuario3@empresa.example" }))
             {
                 smtmHost = "smtp.02.net";
                 port = 587;
                 ssl = true;
             }
-            else if (username.EndsWith("@dominio.example"))
+            else if (cuenta.EndsWith("@dominio.example"))
             {
                 smtmHost = "mail.dominio.example";
                 port = 587;
