@@ -57,7 +57,7 @@ namespace Utilidades
                 {
                     // Deadline for polling; with the default of 0 seconds the inbox is still
                     // fetched once before the loop stops.
-                    var d = DateTime.Now.AddSeconds(segEspera);
+                    var limite = DateTime.Now.AddSeconds(segEspera);
                     do
                     {
                         // The request URL is built from the address split by Conv.Remove and
@@ -86,7 +86,7 @@ namespace Utilidades
 
                         // Polling stops once anything new has arrived or the deadline has passed;
                         // otherwise it waits one second and asks again.
-                        if (d <= DateTime.Now || l.Count > 0)
+                        if (limite <= DateTime.Now || l.Count > 0)
                         {
                             break;
                         }
