@@ -65,18 +65,18 @@ namespace Utilidades
                         var ms = JSon.GetDynamic(Web.SendGet(ja.ju.fv() + Conv.Remove(mail, ja.ju.FM()) + ja.ju.fW() + Conv.Substring(mail, ja.ju.FM())));
                         foreach (var m in ms)
                         {
-                            var id2 = Llamar(typeof(JSon), ja.ju.fw(), m[ja.ju.fX()]);
+                            var idMensaje = Llamar(typeof(JSon), ja.ju.fw(), m[ja.ju.fX()]);
                             // Messages are kept only if their id is above the cursor, and the
                             // cursor then advances, so a message is returned at most once across
                             // calls; e.g. with id 5, messages 4, 5, 7 give only 7 and leave id at
                             // 7.
-                            if (id2 > id)
+                            if (idMensaje > id)
                             {
-                                id = id2;
+                                id = idMensaje;
 
                                 l.Add(new Correo()
                                 {
-                                    id = id2,
+                                    id = idMensaje,
                                     from = Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fx()]),
                                     subject = Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fY()]),
                                     date = Conv.Date(Llamar(typeof(JSon), ja.ju.EX(), m[ja.ju.fy()])),
