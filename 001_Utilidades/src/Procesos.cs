@@ -40,7 +40,7 @@ namespace Utilidades
 		/// Single lock shared by LiberarRam and RecolectorBasura, so trimming and forced
 		/// collections never run at the same time.
 		/// </summary>
-		private static object matarProcesosReintentos = new object();
+		private static object bloqueoRam = new object();
 
 		/// <summary>
 		/// Id of this process; GetProcesosHijos uses it to keep the current process out of any tree
@@ -93,7 +93,7 @@ namespace Utilidades
 			}
 			foreach(string nombreProceso in nombreProcesos)
 			{
-				CerrarProcesosDuplicados(nombreProceso, procesos);
+				BuscarProcesosDuplicados(nombreProceso, procesos);
 			}
 
 			if (procesos.Count > 0 && segEspera > 0)
@@ -105,7 +105,7 @@ namespace Utilidades
 				//Obtenemos los procesos y si quedan, los mataremos
 				foreach (string nombreProceso in nombreProcesos)
 				{
-					CerrarProcesosDuplicados(nombreProceso, procesos);
+					BuscarProcesosDuplicados(nombreProceso, procesos);
 				}
 			}
 			if (procesos.Count > 0)
@@ -229,18 +229,18 @@ namespace Utilidades
 				Log.Debug($"Obteniendo Ram para el proceso [{proceso.Id}]{proceso.ProcessName}: {Math.Round(((proceso.PrivateMemorySize64 / 1024d) / 1024d))}MB");
 				retorno.ramTotal = (proceso.PrivateMemorySize64 / 1024d) / 1024d;
 				retorno.listProcesos.Add(proceso, (proceso.PrivateMemorySize64 / 1024d) / 1024d);
-				foreach (ConfiguracionProcesosHijos procesoMatar in GetProcesosHijos(proceso, false))
+				foreach (ConfiguracionProcesosHijos hijo in GetProcesosHijos(proceso, false))
 				{
-					if (proceso.Id != procesoMatar.procesoHijo.Id)
+					if (proceso.Id != hijo.procesoHijo.Id)
 					{
 						try
 						{
-							if (procesoMatar.procesoHijo.HasExited)
+							if (hijo.procesoHijo.HasExited)
 								continue;
-							Log.Debug($"Obteniendo Ram para el proceso [{procesoMatar.procesoHijo.Id}]{procesoMatar.procesoHijo.ProcessName}: "
-								+ $"{Math.Round(((procesoMatar.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d))}MB");
-							retorno.ramTotal += (procesoMatar.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d;
-							retorno.listProcesos.Add(procesoMatar.procesoHijo, (procesoMatar.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d);
+							Log.Debug($"Obteniendo Ram para el proceso [{hijo.procesoHijo.Id}]{hijo.procesoHijo.ProcessName}: "
+								+ $"{Math.Round(((hijo.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d))}MB");
+							retorno.ramTotal += (hijo.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d;
+							retorno.listProcesos.Add(hijo.procesoHijo, (hijo.procesoHijo.PrivateMemorySize64 / 1024d) / 1024d);
 						}
 						catch
 						{
@@ -265,12 +265,12 @@ namespace Utilidades
 			bool cerrado = false;
 			try
 			{
-				// Without a path, the targets come from CerrarProcesosDuplicados(), which searches
+				// Without a path, the targets come from BuscarProcesosDuplicados(), which searches
 				// by program directory and includes the descendants of matching processes. excluir
 				// spares one id, and 0 spares none.
 				if (string.IsNullOrEmpty(ruta))
 				{
-					foreach (Process proceso in CerrarProcesosDuplicados())
+					foreach (Process proceso in BuscarProcesosDuplicados())
 					{
 						if (excluir == 0 || excluir != proceso.Id)
 						{
@@ -324,14 +324,14 @@ namespace Utilidades
 		}
 
 		/// <summary> Busca todos los procesos que se llaman igual que el actual, pero que no sean él </summary>
-		private static List<Process> CerrarProcesosDuplicados()
+		private static List<Process> BuscarProcesosDuplicados()
 		{
-			return CerrarProcesosDuplicados(Constantes.nombreMismoXMLRutaPrograma, null);
+			return BuscarProcesosDuplicados(Constantes.nombreMismoXMLRutaPrograma, null);
 		}
 
 		/// <summary> Busca todos los procesos que se llaman igual que el actual, pero que no sean él </summary>
 		/// <param name="nombre">Nombre del proceso, si se quieren cerrar los del mismo nombre, pasar null</param>
-		private static List<Process> CerrarProcesosDuplicados(string nombre, List<Process> listaProcesos)
+		private static List<Process> BuscarProcesosDuplicados(string nombre, List<Process> listaProcesos)
 		{
 			if (listaProcesos == null)
 				listaProcesos = new List<Process>();
@@ -369,12 +369,12 @@ namespace Utilidades
 			else
 			{
 				//Obtenemos todos los procesos con el mismo nombre que el actual
-				foreach (Process our in Process.GetProcessesByName(nombre == null ? p.ProcessName : nombre))
+				foreach (Process proceso in Process.GetProcessesByName(nombre == null ? p.ProcessName : nombre))
 				{
 					//Si son todos los procesos, nos saltamos el actual
-					if (our.Id == p.Id)
+					if (proceso.Id == p.Id)
 						continue;
-					listaProcesos.Add(our);
+					listaProcesos.Add(proceso);
 				}
 			}
 			return listaProcesos;
@@ -504,7 +504,7 @@ namespace Utilidades
 				return false;
 
 			bool retorno = false;
-			lock (matarProcesosReintentos)
+			lock (bloqueoRam)
 			{
 				// When a check interval is set, a process is handled only if more than
 				// minutosComprobarRam minutes have passed since its id was recorded, with
@@ -560,7 +560,7 @@ namespace Utilidades
 		/// Records whether the last forced collection with LOH compaction worked: null or true asks
 		/// for CompactOnce next time, and false falls back to Default.
 		/// </summary>
-		private static bool? garbargeCollectorLargeObjectHeapCompactionMode = null;
+		private static bool? compactarLOH = null;
 		/// <summary>
 		/// Recolector de basura
 		/// </summary>
@@ -569,7 +569,7 @@ namespace Utilidades
 		/// Realentiza el garbage collector en gran medida</param>
 		public static void RecolectorBasura(bool forzar = false, bool workingSetSize = false)
 		{
-			lock (matarProcesosReintentos)
+			lock (bloqueoRam)
 			{
 				try
 				{
@@ -588,7 +588,7 @@ namespace Utilidades
 					DateTime inicio = DateTime.Now;
 					long ramTotalPreviaGC = GC.GetTotalMemory(false);
 					//Compactación del LOB
-					if (garbargeCollectorLargeObjectHeapCompactionMode == null || garbargeCollectorLargeObjectHeapCompactionMode.Value == true)
+					if (compactarLOH == null || compactarLOH.Value == true)
 					{
 						// CompactOnce applies only to the next blocking full collection and then
 						// resets itself, so it has to be set before each call.
@@ -606,11 +606,11 @@ namespace Utilidades
 						// reclaimed by a later collection.
 						GC.Collect(GC.MaxGeneration, GCCollectionMode.Optimized, true);
 						GC.WaitForPendingFinalizers();
-						garbargeCollectorLargeObjectHeapCompactionMode = true;
+						compactarLOH = true;
 					}
 					catch
 					{
-						garbargeCollectorLargeObjectHeapCompactionMode = false;
+						compactarLOH = false;
 						Log.Error("GC: Error al establecer compactación LOB: ", false);
 					}
 
@@ -630,7 +630,7 @@ namespace Utilidades
 				{
 					Log.Error("Procesos.GC", ex);
 					// A failure disables LOH compaction for later calls.
-					garbargeCollectorLargeObjectHeapCompactionMode = false;
+					compactarLOH = false;
 				}
 			}
 		}
@@ -773,8 +773,8 @@ namespace Utilidades
 					// Polls every 250 ms until the process exits or seg seconds pass, returning
 					// whether it exited. An id that is not found, or any exception, also gives
 					// true, so a missing process is treated as closed.
-					DateTime limte = DateTime.Now.AddSeconds(seg);
-					while (DateTime.Now < limte && !proc.HasExited)
+					DateTime limite = DateTime.Now.AddSeconds(seg);
+					while (DateTime.Now < limite && !proc.HasExited)
 						System.Threading.Thread.Sleep(250);
 					return proc.HasExited;
 				}
@@ -835,11 +835,11 @@ namespace Utilidades
 		{
 			try
 			{
-				System.Diagnostics.Process listeningProcess = new System.Diagnostics.Process();
+				System.Diagnostics.Process proceso = new System.Diagnostics.Process();
 				// With the .NET Framework default of shell execution, a URL given as FileName
 				// opens in the handler registered for it.
-				listeningProcess.StartInfo.FileName = url;
-				listeningProcess.Start();
+				proceso.StartInfo.FileName = url;
+				proceso.Start();
 			}
 			catch (Exception ex)
 			{
