@@ -6,7 +6,7 @@ using Utilidades.ControlConexion;
 namespace DataAccess
 {
 	/// <summary>
-	/// Forward-only row reader: rows are read in order by Read2, and the indexers return values of
+	/// Forward-only row reader: rows are read in order by Read, and the indexers return values of
 	/// the current row only.
 	/// </summary>
 	internal interface IRowSet
@@ -15,11 +15,11 @@ namespace DataAccess
 
 		object this[string name] { get; }
 
-		bool Read2();
+		bool Read();
 
 		bool IsClosed { get; }
 
-		void Close2();
+		void Close();
 
 		int FieldCount { get; }
 	}
@@ -34,28 +34,28 @@ namespace DataAccess
 
 		bool IsOpen();
 
-		bool Open2();
+		bool Open();
 
 		void Disconnect();
 
 		void BeginTransaction(IsolationLevel level);
 
-		void Commit2();
+		void Commit();
 
 		void RollbackAndDispose();
 
 		bool IsTransactionActive();
 
 		/// <summary>
-		/// QueryOwner is passed with the query; the returned IRowSet should be closed with Close2.
+		/// QueryOwner is passed with the query; the returned IRowSet should be closed with Close.
 		/// </summary>
 		IRowSet Query(string sql, QueryOwner owner, params ParametroComando[] parametrosCompando);
 
-		void Fill2(string sql, DataTable table, params ParametroComando[] parametrosCompando);
+		void Fill(string sql, DataTable table, params ParametroComando[] parametrosCompando);
 
-		object ExecuteScalar2(string sql, params ParametroComando[] parametrosCompando);
+		object ExecuteScalar(string sql, params ParametroComando[] parametrosCompando);
 
-		int ExecuteNonQuery2(string sql, params ParametroComando[] parametrosCompando);
+		int ExecuteNonQuery(string sql, params ParametroComando[] parametrosCompando);
 
 		long GetLastInsertId();
 	}

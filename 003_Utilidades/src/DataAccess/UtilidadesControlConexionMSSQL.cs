@@ -43,7 +43,7 @@ namespace DataAccess
             return conexion.State != ConnectionState.Closed;
         }
 
-        bool IDatabaseConnection.Open2()
+        bool IDatabaseConnection.Open()
         {
             try
             {
@@ -79,7 +79,7 @@ namespace DataAccess
             trans = conexion.BeginTransaction(isolationLevel);
         }
 
-        void IDatabaseConnection.Commit2()
+        void IDatabaseConnection.Commit()
         {
             trans.Commit();
             trans.Dispose();
@@ -129,13 +129,13 @@ namespace DataAccess
             var reader = comm.ExecuteReader();
             var readerBase = new SqlServerReader(owner, reader);
             // The command is disposed while its reader is still open; the reader is released later
-            // in Close2.
+            // in Close.
             comm.Dispose();
 
             return readerBase;
         }
 
-        public void Fill2(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
         {
             SqlDataAdapter adap = new SqlDataAdapter()
             {
@@ -146,7 +146,7 @@ namespace DataAccess
             adap.Dispose();
         }
 
-        public object ExecuteScalar2(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosCompando)
         {
             var comm = GetCommand(str_query, parametrosCompando);
 
@@ -157,7 +157,7 @@ namespace DataAccess
             return obj;
         }
 
-        public int ExecuteNonQuery2(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosCompando)
         {
             var comm = GetCommand(str_query, parametrosCompando);
             var to = comm.ExecuteNonQuery();
@@ -182,7 +182,7 @@ namespace DataAccess
         public object this[int index] => reader?[index];
         public object this[string name] => reader?[name];
 
-        public bool Read2()
+        public bool Read()
         {
             return reader != null && reader.Read();
         }
@@ -192,7 +192,7 @@ namespace DataAccess
             get { return reader == null || reader.IsClosed; }
         }
 
-        public void Close2()
+        public void Close()
         {
             if (reader != null)
             {

@@ -49,7 +49,7 @@ namespace DataAccess
         /// Makes up to four attempts with a 5 s pause between them. On a matching error message the
         /// connection is recreated from conf.
         /// </summary>
-        bool IDatabaseConnection.Open2()
+        bool IDatabaseConnection.Open()
         {
             int intento = 0;
             do
@@ -116,7 +116,7 @@ namespace DataAccess
             trans = conexion.BeginTransaction(isolationLevel, StringTable.Text105());
         }
 
-        void IDatabaseConnection.Commit2()
+        void IDatabaseConnection.Commit()
         {
             trans.Commit();
             trans.Dispose();
@@ -166,7 +166,7 @@ namespace DataAccess
             return new MySqlReader(owner, c);
         }
 
-        public void Fill2(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
         {
             // This command is created and disposed unused; the adapter receives its own copy.
             using (GetCommand(str_query, parametrosCompando))
@@ -179,7 +179,7 @@ namespace DataAccess
             }
         }
 
-        public object ExecuteScalar2(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosCompando)
         {
             using (var c = GetCommand(str_query, parametrosCompando))
             {
@@ -187,7 +187,7 @@ namespace DataAccess
             }
         }
 
-        public int ExecuteNonQuery2(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosCompando)
         {
             using (var c = GetCommand(str_query, parametrosCompando))
             {
@@ -212,7 +212,7 @@ namespace DataAccess
         public object this[int index] => reader?[index];
         public object this[string name] => reader?[name];
 
-        public bool Read2()
+        public bool Read()
         {
             return reader != null && reader.Read();
         }
@@ -222,7 +222,7 @@ namespace DataAccess
             get { return reader == null || reader.IsClosed; }
         }
 
-        public void Close2()
+        public void Close()
         {
             if (reader != null)
             {

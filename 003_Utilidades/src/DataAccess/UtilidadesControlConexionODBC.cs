@@ -50,7 +50,7 @@ namespace DataAccess
             return conexion.State != ConnectionState.Closed;
         }
 
-        bool IDatabaseConnection.Open2()
+        bool IDatabaseConnection.Open()
         {
             try
             {
@@ -86,7 +86,7 @@ namespace DataAccess
             trans = conexion.BeginTransaction(isolationLevel);
         }
 
-        void IDatabaseConnection.Commit2()
+        void IDatabaseConnection.Commit()
         {
             trans.Commit();
             trans.Dispose();
@@ -141,7 +141,7 @@ namespace DataAccess
             return readerBase;
         }
 
-        public void Fill2(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
         {
             OdbcDataAdapter adap = new OdbcDataAdapter()
             {
@@ -153,7 +153,7 @@ namespace DataAccess
             adap.Dispose();
         }
 
-        public object ExecuteScalar2(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosCompando)
         {
             var comm = GetCommand(str_query, parametrosCompando);
 
@@ -164,7 +164,7 @@ namespace DataAccess
             return obj;
         }
 
-        public int ExecuteNonQuery2(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosCompando)
         {
             var comm = GetCommand(str_query, parametrosCompando);
             var to = comm.ExecuteNonQuery();
@@ -189,7 +189,7 @@ namespace DataAccess
         public object this[int index] => reader?[index];
         public object this[string name] => reader?[name];
 
-        public bool Read2()
+        public bool Read()
         {
             return reader != null && reader.Read();
         }
@@ -199,7 +199,7 @@ namespace DataAccess
             get { return reader == null || reader.IsClosed; }
         }
 
-        public void Close2()
+        public void Close()
         {
             if (reader != null)
             {

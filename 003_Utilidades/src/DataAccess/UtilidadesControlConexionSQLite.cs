@@ -48,7 +48,7 @@ namespace DataAccess
         /// Makes up to four attempts with a 5 s pause after each failure. On a matching error
         /// message the connection object is rebuilt before the next try.
         /// </summary>
-        bool IDatabaseConnection.Open2()
+        bool IDatabaseConnection.Open()
         {
             int intento = 0;
             do
@@ -109,7 +109,7 @@ namespace DataAccess
         /// <summary>
         /// Throws if no transaction was begun, since trans is then null.
         /// </summary>
-        void IDatabaseConnection.Commit2()
+        void IDatabaseConnection.Commit()
         {
             trans.Commit();
             trans.Dispose();
@@ -160,7 +160,7 @@ namespace DataAccess
             return new SqliteReader(owner, c);
         }
 
-        public void Fill2(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
         {
             // The command made here is only disposed; the adapter fills from a second command
             // built with the same arguments.
@@ -174,7 +174,7 @@ namespace DataAccess
             }
         }
 
-        public object ExecuteScalar2(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosCompando)
         {
             using (var c = GetCommand(str_query, parametrosCompando))
             {
@@ -182,7 +182,7 @@ namespace DataAccess
             }
         }
 
-        public int ExecuteNonQuery2(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosCompando)
         {
             using (var c = GetCommand(str_query, parametrosCompando))
             {
@@ -192,7 +192,7 @@ namespace DataAccess
     }
 
     /// <summary>
-    /// Owns both the reader and its command and disposes them together in Close2.
+    /// Owns both the reader and its command and disposes them together in Close.
     /// </summary>
     internal class SqliteReader : IRowSet
     {
@@ -210,7 +210,7 @@ namespace DataAccess
         public object this[int index] => reader?[index];
         public object this[string name] => reader?[name];
 
-        public bool Read2()
+        public bool Read()
         {
             return reader != null && reader.Read();
         }
@@ -220,7 +220,7 @@ namespace DataAccess
             get { return reader == null || reader.IsClosed; }
         }
 
-        public void Close2()
+        public void Close()
         {
             if (reader != null)
             {

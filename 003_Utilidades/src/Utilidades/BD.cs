@@ -175,7 +175,7 @@ namespace Utilidades
             try
             {
                 IDatabaseConnection db = GetConexion(confBD).db;
-                return db.IsOpen() || db.Open2();
+                return db.IsOpen() || db.Open();
             }
             catch (Exception e) { Log.Error(e); }
             return false;
@@ -222,7 +222,7 @@ namespace Utilidades
         private static IDatabaseConnection Actual()
         {
             Conexion conexion = GetConexion();
-            if (!conexion.db.IsOpen() && !conexion.db.Open2()) { throw new InvalidOperationException("No se pudo abrir la conexión " + conexion.confBD); }
+            if (!conexion.db.IsOpen() && !conexion.db.Open()) { throw new InvalidOperationException("No se pudo abrir la conexión " + conexion.confBD); }
             return conexion.db;
         }
 
@@ -239,7 +239,7 @@ namespace Utilidades
         #region Lecturas
         public static object GetEscalar(string sql, params object[] args)
         {
-            return Actual().ExecuteScalar2(Formato(sql, args));
+            return Actual().ExecuteScalar(Formato(sql, args));
         }
 
         /// <summary>
@@ -264,13 +264,13 @@ namespace Utilidades
             IRowSet rs = Actual().Query(Formato(sql, args), new QueryOwner());
             try
             {
-                if (!rs.IsClosed && rs.Read2())
+                if (!rs.IsClosed && rs.Read())
                 {
                     valores = new object[rs.FieldCount];
                     for (int i = 0; i < valores.Length; i++) { valores[i] = rs[i]; }
                 }
             }
-            finally { rs.Close2(); }
+            finally { rs.Close(); }
             return valores;
         }
 
@@ -283,9 +283,9 @@ namespace Utilidades
             IRowSet rs = Actual().Query(Formato(sql, args), new QueryOwner());
             try
             {
-                if (!rs.IsClosed) { while (rs.Read2()) { lista.Add(Conv.Generic<T>(rs[0])); } }
+                if (!rs.IsClosed) { while (rs.Read()) { lista.Add(Conv.Generic<T>(rs[0])); } }
             }
-            finally { rs.Close2(); }
+            finally { rs.Close(); }
             return lista;
         }
 
@@ -299,7 +299,7 @@ namespace Utilidades
             ConfiguracionBD confBD = GetInfo();
             string consulta = Formato(sql, args);
             DataTable tabla = new DataTable();
-            db.Fill2(consulta, tabla);
+            db.Fill(consulta, tabla);
             foreach (KeyValuePair<string, DataColumn[]> excepcion in confBD.tablaColumnasExcepciones)
             {
                 if (consulta.IndexOf(excepcion.Key, StringComparison.OrdinalIgnoreCase) < 0) { continue; }
@@ -331,7 +331,7 @@ namespace Utilidades
         /// </summary>
         public static int SetUpdate(string sql, params object[] args)
         {
-            return Actual().ExecuteNonQuery2(Formato(sql, args));
+            return Actual().ExecuteNonQuery(Formato(sql, args));
         }
 
         /// <summary>
@@ -348,7 +348,7 @@ namespace Utilidades
                 campos.Add(Conv.Str(campoValorPares[i]));
                 lugares.Add(Parametro(tabla, campoValorPares[i], campoValorPares[i + 1], parametros));
             }
-            return db.ExecuteNonQuery2("INSERT INTO " + tabla + " (" + string.Join(", ", campos) + ") VALUES (" + string.Join(", ", lugares) + ")", parametros.ToArray());
+            return db.ExecuteNonQuery("INSERT INTO " + tabla + " (" + string.Join(", ", campos) + ") VALUES (" + string.Join(", ", lugares) + ")", parametros.ToArray());
         }
 
         /// <summary>
@@ -359,14 +359,14 @@ namespace Utilidades
             IDatabaseConnection db = Actual();
             List<ParametroComando> parametros = new List<ParametroComando>();
             string campos = Pares(tabla, campoPares, ", ", parametros);
-            return db.ExecuteNonQuery2("UPDATE " + tabla + " SET " + campos + " WHERE " + Pares(tabla, clavePares, " AND ", parametros), parametros.ToArray());
+            return db.ExecuteNonQuery("UPDATE " + tabla + " SET " + campos + " WHERE " + Pares(tabla, clavePares, " AND ", parametros), parametros.ToArray());
         }
 
         public static int Delete(string tabla, string campo, object valor)
         {
             IDatabaseConnection db = Actual();
             List<ParametroComando> parametros = new List<ParametroComando>();
-            return db.ExecuteNonQuery2("DELETE FROM " + tabla + " WHERE " + Pares(tabla, new object[] { campo, valor }, null, parametros), parametros.ToArray());
+            return db.ExecuteNonQuery("DELETE FROM " + tabla + " WHERE " + Pares(tabla, new object[] { campo, valor }, null, parametros), parametros.ToArray());
         }
 
         /// <summary>
@@ -377,7 +377,7 @@ namespace Utilidades
             IDatabaseConnection db = Actual();
             ConfiguracionBD.TipoBD tipo = GetInfo().tipo;
             bool delete = tipo == ConfiguracionBD.TipoBD.SQLite || tipo == ConfiguracionBD.TipoBD.ODBC;
-            db.ExecuteNonQuery2((delete ? "DELETE FROM " : "TRUNCATE TABLE ") + tabla);
+            db.ExecuteNonQuery((delete ? "DELETE FROM " : "TRUNCATE TABLE ") + tabla);
         }
 
         public static bool ExisteTabla(string tabla)
@@ -387,14 +387,14 @@ namespace Utilidades
             switch (GetInfo().tipo)
             {
                 case ConfiguracionBD.TipoBD.SQLite:
-                    return Conv.Int(db.ExecuteScalar2("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = @p0", parametro), 0) > 0;
+                    return Conv.Int(db.ExecuteScalar("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = @p0", parametro), 0) > 0;
                 case ConfiguracionBD.TipoBD.MySQL:
-                    return Conv.Int(db.ExecuteScalar2("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name = @p0", parametro), 0) > 0;
+                    return Conv.Int(db.ExecuteScalar("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name = @p0", parametro), 0) > 0;
                 case ConfiguracionBD.TipoBD.SQLServer:
-                    return Conv.Int(db.ExecuteScalar2("SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @p0", parametro), 0) > 0;
+                    return Conv.Int(db.ExecuteScalar("SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @p0", parametro), 0) > 0;
                 default:
                     // ODBC has no catalogue common to its drivers: the table exists if a query on it runs.
-                    try { db.ExecuteScalar2("SELECT COUNT(*) FROM " + tabla + " WHERE 1 = 0"); return true; }
+                    try { db.ExecuteScalar("SELECT COUNT(*) FROM " + tabla + " WHERE 1 = 0"); return true; }
                     catch { return false; }
             }
         }
@@ -420,7 +420,7 @@ namespace Utilidades
                     else if (driver.Contains("myodbc") || driver.Contains("maodbc")) { sql = "SELECT LAST_INSERT_ID()"; }
                     break;
             }
-            return Conv.Int(db.ExecuteScalar2(sql), 0);
+            return Conv.Int(db.ExecuteScalar(sql), 0);
         }
 
         /// <summary>
@@ -469,7 +469,7 @@ namespace Utilidades
         {
             IDatabaseConnection db = GetConexion().db;
             if (!db.IsTransactionActive()) { return; }
-            if (confirmar) { db.Commit2(); } else { db.RollbackAndDispose(); }
+            if (confirmar) { db.Commit(); } else { db.RollbackAndDispose(); }
         }
 
         public static void CancelaTransaccion()
