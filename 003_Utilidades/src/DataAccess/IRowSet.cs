@@ -49,13 +49,13 @@ namespace DataAccess
 		/// <summary>
 		/// QueryOwner is passed with the query; the returned IRowSet should be closed with Close.
 		/// </summary>
-		IRowSet Query(string sql, QueryOwner owner, params ParametroComando[] parametrosCompando);
+		IRowSet Query(string sql, QueryOwner owner, params ParametroComando[] parametrosComando);
 
-		void Fill(string sql, DataTable table, params ParametroComando[] parametrosCompando);
+		void Fill(string sql, DataTable table, params ParametroComando[] parametrosComando);
 
-		object ExecuteScalar(string sql, params ParametroComando[] parametrosCompando);
+		object ExecuteScalar(string sql, params ParametroComando[] parametrosComando);
 
-		int ExecuteNonQuery(string sql, params ParametroComando[] parametrosCompando);
+		int ExecuteNonQuery(string sql, params ParametroComando[] parametrosComando);
 
 		long GetLastInsertId();
 	}

@@ -106,26 +106,26 @@ namespace DataAccess
             return trans != null;
         }
 
-        private SqlCommand GetCommand(string strQuery, params ParametroComando[] parametrosCompando)
+        private SqlCommand GetCommand(string strQuery, params ParametroComando[] parametrosComando)
         {
             var comm = new SqlCommand(strQuery, conexion, trans);
             // Connection timeout, then library default, then provider default.
             comm.CommandTimeout = Conv.NullOrCero(conf.segTimeOutCommand, BD.segTimeOutCommandDef, comm.CommandTimeout);
 
-            if (parametrosCompando != null && parametrosCompando.Length > 0)
+            if (parametrosComando != null && parametrosComando.Length > 0)
             {
-                foreach (var parametroCompando in parametrosCompando)
+                foreach (var parametroComando in parametrosComando)
                 {
-                    comm.Parameters.AddWithValue(parametroCompando.nombre, parametroCompando.valor);
+                    comm.Parameters.AddWithValue(parametroComando.nombre, parametroComando.valor);
                 }
             }
 
             return comm;
         }
 
-        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosCompando)
+        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosComando)
         {
-            var comm = GetCommand(str_query, parametrosCompando);
+            var comm = GetCommand(str_query, parametrosComando);
             var reader = comm.ExecuteReader();
             var readerBase = new SqlServerReader(owner, reader);
             // The command is disposed while its reader is still open; the reader is released later
@@ -135,20 +135,20 @@ namespace DataAccess
             return readerBase;
         }
 
-        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosComando)
         {
             SqlDataAdapter adap = new SqlDataAdapter()
             {
-                SelectCommand = GetCommand(str_query, parametrosCompando)
+                SelectCommand = GetCommand(str_query, parametrosComando)
             };
             adap.Fill(tabla);
             adap.SelectCommand.Dispose();
             adap.Dispose();
         }
 
-        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosComando)
         {
-            var comm = GetCommand(str_query, parametrosCompando);
+            var comm = GetCommand(str_query, parametrosComando);
 
             var obj = comm.ExecuteScalar();
 
@@ -157,9 +157,9 @@ namespace DataAccess
             return obj;
         }
 
-        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosComando)
         {
-            var comm = GetCommand(str_query, parametrosCompando);
+            var comm = GetCommand(str_query, parametrosComando);
             var to = comm.ExecuteNonQuery();
 
             comm.Dispose();

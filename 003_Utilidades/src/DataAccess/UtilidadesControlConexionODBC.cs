@@ -113,25 +113,25 @@ namespace DataAccess
             return trans != null;
         }
 
-        private OdbcCommand GetCommand(string strQuery, params ParametroComando[] parametrosCompando)
+        private OdbcCommand GetCommand(string strQuery, params ParametroComando[] parametrosComando)
         {
             var comm = new OdbcCommand(strQuery, conexion, trans);
             comm.CommandTimeout = Conv.NullOrCero(conf.segTimeOutCommand, BD.segTimeOutCommandDef, comm.CommandTimeout);
 
-            if (parametrosCompando != null && parametrosCompando.Length > 0)
+            if (parametrosComando != null && parametrosComando.Length > 0)
             {
-                foreach (var parametroCompando in parametrosCompando)
+                foreach (var parametroComando in parametrosComando)
                 {
-                    comm.Parameters.AddWithValue(parametroCompando.nombre, parametroCompando.valor);
+                    comm.Parameters.AddWithValue(parametroComando.nombre, parametroComando.valor);
                 }
             }
 
             return comm;
         }
 
-        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosCompando)
+        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosComando)
         {
-            var comm = GetCommand(str_query, parametrosCompando);
+            var comm = GetCommand(str_query, parametrosComando);
             var reader = comm.ExecuteReader();
             var readerBase = new OdbcReader(owner, reader);
             // The command is disposed right after ExecuteReader; the reader is kept and used on
@@ -141,11 +141,11 @@ namespace DataAccess
             return readerBase;
         }
 
-        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosComando)
         {
             OdbcDataAdapter adap = new OdbcDataAdapter()
             {
-                SelectCommand = GetCommand(str_query, parametrosCompando)
+                SelectCommand = GetCommand(str_query, parametrosComando)
             };
             // If Fill throws, the command and adapter below are not disposed.
             adap.Fill(tabla);
@@ -153,9 +153,9 @@ namespace DataAccess
             adap.Dispose();
         }
 
-        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosComando)
         {
-            var comm = GetCommand(str_query, parametrosCompando);
+            var comm = GetCommand(str_query, parametrosComando);
 
             var obj = comm.ExecuteScalar();
 
@@ -164,9 +164,9 @@ namespace DataAccess
             return obj;
         }
 
-        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosComando)
         {
-            var comm = GetCommand(str_query, parametrosCompando);
+            var comm = GetCommand(str_query, parametrosComando);
             var to = comm.ExecuteNonQuery();
 
             comm.Dispose();

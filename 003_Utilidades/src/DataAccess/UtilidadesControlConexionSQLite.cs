@@ -136,55 +136,55 @@ namespace DataAccess
             return trans != null;
         }
 
-        private SQLiteCommand GetCommand(string strQuery, params ParametroComando[] parametrosCompando)
+        private SQLiteCommand GetCommand(string strQuery, params ParametroComando[] parametrosComando)
         {
             SQLiteCommand comm = new SQLiteCommand(strQuery, conexion, trans);
             // Uses the connection's command timeout if set, else the library default, else the
             // provider's own value.
             comm.CommandTimeout = Conv.NullOrCero(conf.segTimeOutCommand, BD.segTimeOutCommandDef, comm.CommandTimeout);
 
-            if (parametrosCompando != null && parametrosCompando.Length > 0)
+            if (parametrosComando != null && parametrosComando.Length > 0)
             {
-                foreach (var parametroCompando in parametrosCompando)
+                foreach (var parametroComando in parametrosComando)
                 {
-                    comm.Parameters.AddWithValue(parametroCompando.nombre, parametroCompando.valor);
+                    comm.Parameters.AddWithValue(parametroComando.nombre, parametroComando.valor);
                 }
             }
 
             return comm;
         }
 
-        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosCompando)
+        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosComando)
         {
-            var c = GetCommand(str_query, parametrosCompando);
+            var c = GetCommand(str_query, parametrosComando);
             return new SqliteReader(owner, c);
         }
 
-        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosComando)
         {
             // The command made here is only disposed; the adapter fills from a second command
             // built with the same arguments.
-            using (GetCommand(str_query, parametrosCompando))
+            using (GetCommand(str_query, parametrosComando))
             {
                 using (var adap = new SQLiteDataAdapter())
                 {
-                    adap.SelectCommand = GetCommand(str_query, parametrosCompando);
+                    adap.SelectCommand = GetCommand(str_query, parametrosComando);
                     adap.Fill(tabla);
                 }
             }
         }
 
-        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosComando)
         {
-            using (var c = GetCommand(str_query, parametrosCompando))
+            using (var c = GetCommand(str_query, parametrosComando))
             {
                 return c.ExecuteScalar();
             }
         }
 
-        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosComando)
         {
-            using (var c = GetCommand(str_query, parametrosCompando))
+            using (var c = GetCommand(str_query, parametrosComando))
             {
                 return c.ExecuteNonQuery();
             }
