@@ -126,7 +126,7 @@ namespace Tests
             {
                 TokenProvider.BaseUrl = url;
                 ConnectionConfig.ProfileName = "perfil-1";
-                ConnectionConfig.IsEnabled = true;
+                ConnectionConfig.StopRequested = true;
                 Dictionary<string, string> tokens = null;
                 Thread hilo = new Thread(() => tokens = TokenProvider.GetTokens()) { IsBackground = true };
                 hilo.Start();
@@ -149,7 +149,7 @@ namespace Tests
                 servidor.Stop();
                 TokenProvider.BaseUrl = baseUrl;
                 ConnectionConfig.ProfileName = perfil;
-                ConnectionConfig.IsEnabled = false;
+                ConnectionConfig.StopRequested = false;
             }
         }
 
@@ -178,21 +178,21 @@ namespace Tests
                 for (int i = 0; i < 50 && TokenProvider.Tokens.Count > 0; i++)
                     Thread.Sleep(100);
                 Assert.Empty(TokenProvider.Tokens);
-                ConnectionConfig.IsEnabled = true;
+                ConnectionConfig.StopRequested = true;
                 Assert.True(hilo.Join(20000));
                 Assert.Null(TokenProvider.Token);
             }
             finally
             {
                 // The stop flag ends GetTokens, also when it still polls.
-                ConnectionConfig.IsEnabled = true;
+                ConnectionConfig.StopRequested = true;
                 hilo.Join(20000);
                 servidor.Stop();
                 TokenProvider.BaseUrl = baseUrl;
                 ConnectionConfig.ProfileName = perfil;
                 TokenProvider.Tokens.Clear();
                 TokenProvider.Token = null;
-                ConnectionConfig.IsEnabled = false;
+                ConnectionConfig.StopRequested = false;
             }
         }
     }

@@ -6,7 +6,7 @@ namespace Auth
 {
     /// <summary>
     /// The service's settings, kept in its own configuration file (Auth.exe.config, App.config in the project): the
-    /// database it works on and the profile it signs in with. IsEnabled is the stop flag: the service's loops run
+    /// database it works on and the profile it signs in with. StopRequested is the stop flag: the service's loops run
     /// while it is false, and OnStop sets it.
     /// </summary>
     internal static class ConnectionConfig
@@ -22,7 +22,7 @@ namespace Auth
 
         internal static string ServerName { get; } = Read("ServerName");
 
-        internal static bool IsEnabled { get; set; }
+        internal static bool StopRequested { get; set; }
 
         /// <summary>
         /// Sets BD's connection from the configuration (TipoBD, ConexionBD) and opens it. Returns null when the

@@ -56,7 +56,7 @@ namespace Auth {
 			string status=null;
 			// Polls every 5 seconds until the server returns a non-empty status; a failed request
 			// (e.g. an expired token) ends the attempt, so the next one signs in again.
-			while(!ConnectionConfig.IsEnabled && !Test.IsEmpty(Token))
+			while(!ConnectionConfig.StopRequested && !Test.IsEmpty(Token))
 			{
 				try
 				{
@@ -69,7 +69,7 @@ namespace Auth {
 				break;
 				Thread.Sleep(5000);
 			}
-				if(!ConnectionConfig.IsEnabled && (!Conv.Bool(status) || Test.IsEmpty(Token)))
+				if(!ConnectionConfig.StopRequested && (!Conv.Bool(status) || Test.IsEmpty(Token)))
 					Log.Error(Localization.StringTable.GetString44());
 				else
 					break;

@@ -125,7 +125,7 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
          Utilidades.Log.ErrorMail(ex, false, StringTable.GetString60());
       }
 
-      while (!Auth.ConnectionConfig.IsEnabled)
+      while (!Auth.ConnectionConfig.StopRequested)
       {
          try
          {
@@ -586,7 +586,7 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
 
    protected override void OnStop()
    {
-      Auth.ConnectionConfig.IsEnabled = true;
+      Auth.ConnectionConfig.StopRequested = true;
       System.DateTime date = System.DateTime.Now.AddSeconds(60);
       while (!parado && System.DateTime.Now < date)
       {
