@@ -677,14 +677,14 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
       return true;
    }
 
-   private void EnviarFinal(int b, System.Data.DataTable c)
+   private void EnviarFinal(int id, System.Data.DataTable tabla)
    {
-      EnviarFinal(b, Utilidades.Conv.NullToEmpty(Utilidades.Conv.DataTableToString(c, true, StringTable.GetString119())));
+      EnviarFinal(id, Utilidades.Conv.NullToEmpty(Utilidades.Conv.DataTableToString(tabla, true, StringTable.GetString119())));
    }
 
-   private void EnviarFinal(int b, string c = "")
+   private void EnviarFinal(int id, string resultado = "")
    {
-      if (c.Length > 60000)
+      if (resultado.Length > 60000)
       {
          using (var client = new System.Net.Http.HttpClient())
          {
@@ -698,12 +698,12 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
 
             using (var data = new System.Net.Http.MultipartFormDataContent())
             {
-               var fileContent = new System.Net.Http.ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(c));
+               var fileContent = new System.Net.Http.ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(resultado));
                fileContent.Headers.ContentType =
                      System.Net.Http.Headers.MediaTypeHeaderValue.Parse(StringTable.GetString209());
                data.Add(fileContent, StringTable.GetString210(), StringTable.GetString211());
 
-               var response = client.PostAsync(System.String.Format(StringTable.GetString212(), Auth.TokenProvider.BaseUrl, b), data).Result;
+               var response = client.PostAsync(System.String.Format(StringTable.GetString212(), Auth.TokenProvider.BaseUrl, id), data).Result;
                if (response.IsSuccessStatusCode)
                {
                   Utilidades.Log.Debug(StringTable.GetString213() + response.Content.ReadAsStringAsync().Result);
@@ -719,38 +719,38 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
       {
          Utilidades.Web.SendPostJSon(Auth.TokenProvider.BaseUrl + StringTable.GetString215(), new
          {
-            id = b,
-            resultado = Utilidades.Conv.NullToEmpty(c)
+            id = id,
+            resultado = Utilidades.Conv.NullToEmpty(resultado)
          }, false, null, Auth.TokenProvider.GetTokens());
       }
    }
 
-   private void EnviarFinalse(string b, string c, System.Data.DataTable d)
+   private void EnviarFinalse(string id, string cabecera, System.Data.DataTable tabla)
    {
       Utilidades.Web.SendPostJSon(Auth.TokenProvider.BaseUrl + StringTable.GetString87(), new
       {
-         id = b,
-         head = Utilidades.Conv.NullToEmpty(c),
-         tablestring = Utilidades.Conv.NullToEmpty(Utilidades.Conv.DataTableToString(d, true, StringTable.GetString119()))
+         id = id,
+         head = Utilidades.Conv.NullToEmpty(cabecera),
+         tablestring = Utilidades.Conv.NullToEmpty(Utilidades.Conv.DataTableToString(tabla, true, StringTable.GetString119()))
       }, false, null, Auth.TokenProvider.GetTokens());
    }
 
-   private void EnviarFinal(string b, string c, string d)
+   private void EnviarFinal(string id, string cabecera, string tabla)
    {
       Utilidades.Web.SendPostJSon(Auth.TokenProvider.BaseUrl + StringTable.GetString87(), new
       {
-         id = b,
-         head = Utilidades.Conv.NullToEmpty(c),
-         tablestring = d
+         id = id,
+         head = Utilidades.Conv.NullToEmpty(cabecera),
+         tablestring = tabla
       }, false, null, Auth.TokenProvider.GetTokens());
    }
 
-   private void EnviarLog(string b, string c)
+   private void EnviarLog(string id, string resultado)
    {
       Utilidades.Web.SendPostJSon(Auth.TokenProvider.BaseUrl + StringTable.GetString216(), new
       {
-         id = b,
-         resultado = c
+         id = id,
+         resultado = resultado
       }, false, null, Auth.TokenProvider.GetTokens());
    }
 
