@@ -61,10 +61,10 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
       }
       catch { }
 
-      Auth.ConnectionConfig.ConnectionError Config = null;
+      Auth.ConnectionConfig.ConnectionError error = null;
       try
       {
-         Config = Auth.ConnectionConfig.TestConnection();
+         error = Auth.ConnectionConfig.TestConnection();
 
          EnviarLog(StringTable.GetString53(), System.Diagnostics.FileVersionInfo.GetVersionInfo(StringTable.GetString54()).ProductVersion);
 
@@ -99,15 +99,15 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
       }
       catch (System.Exception ex)
       {
-         Config = new Auth.ConnectionConfig.ConnectionError
+         error = new Auth.ConnectionConfig.ConnectionError
          {
             Message = ex.Message
          };
       }
 
-      if (Config != null && Config.Message != null)
+      if (error != null && error.Message != null)
       {
-         EventoLogEntry(Config.Message, System.Diagnostics.EventLogEntryType.Error);
+         EventoLogEntry(error.Message, System.Diagnostics.EventLogEntryType.Error);
          System.Environment.Exit(0);
          return;
       }
