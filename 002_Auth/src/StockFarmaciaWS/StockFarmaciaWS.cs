@@ -559,8 +559,8 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
                                  }
                                  else if (accion == StringTable.GetString96())
                                  {
-                                    int b = Utilidades.BD.SetUpdate((string)JsonCall(StringTable.GetString41(), cmd, StringTable.GetString100()));
-                                    EnviarFinal(id, b.ToString());
+                                    int filas = Utilidades.BD.SetUpdate((string)JsonCall(StringTable.GetString41(), cmd, StringTable.GetString100()));
+                                    EnviarFinal(id, filas.ToString());
                                  }
                               }
                            }
