@@ -165,14 +165,14 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
                            System.Data.DataTable ventasNumero = Utilidades.BD.GetDataTable(System.String.Format(StringTable.GetString76(), tipo_first_id));
                            foreach (System.Data.DataRow row in dt.Rows)
                            {
-                              System.TimeSpan date = Utilidades.Conv.DifDateDesde(row[StringTable.GetString77()]);
-                              if (date.TotalDays > 1)
+                              System.TimeSpan diferencia = Utilidades.Conv.DifDateDesde(row[StringTable.GetString77()]);
+                              if (diferencia.TotalDays > 1)
                               {
                                  continue;
                               }
                               System.DateTime ventasLast = Utilidades.DTable.GetCol<System.DateTime>(Utilidades.DTable.GetRow(ventasNumero, StringTable.GetString78() + Utilidades.Conv.SqlStr(row[StringTable.GetString79()])), StringTable.GetString77());
-                              date = Utilidades.Conv.DifDate(row[StringTable.GetString77()], ventasLast);
-                              if (System.Math.Abs(date.TotalMinutes) <= 90)
+                              diferencia = Utilidades.Conv.DifDate(row[StringTable.GetString77()], ventasLast);
+                              if (System.Math.Abs(diferencia.TotalMinutes) <= 90)
                               {
                                  Utilidades.Log.Debug(StringTable.GetString80() + row[StringTable.GetString79()]);
                                  Utilidades.BD.SetUpdate(System.String.Format(StringTable.GetString81(), Utilidades.Conv.SqlStr(row[StringTable.GetString79()]), tipo_first_id));
@@ -201,8 +201,8 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
                                     foreach (System.Data.DataRow row in dt.Rows)
                                     {
                                        System.DateTime ventasLast = Utilidades.DTable.GetCol<System.DateTime>(Utilidades.DTable.GetRow(ventasNumero, StringTable.GetString78() + Utilidades.Conv.SqlStr(row[StringTable.GetString79()])), StringTable.GetString77());
-                                       var date = Utilidades.Conv.DifDate(row[StringTable.GetString77()], ventasLast);
-                                       if (date.TotalMinutes <= 30)
+                                       var diferencia = Utilidades.Conv.DifDate(row[StringTable.GetString77()], ventasLast);
+                                       if (diferencia.TotalMinutes <= 30)
                                        {
                                           Utilidades.Log.Debug(StringTable.GetString86() + row[StringTable.GetString79()]);
                                           Utilidades.BD.SetUpdate(System.String.Format(StringTable.GetString81(), Utilidades.Conv.SqlStr(row[StringTable.GetString79()]), tipo_first_id));
