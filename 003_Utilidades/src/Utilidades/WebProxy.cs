@@ -137,13 +137,13 @@ namespace Utilidades
 
         public static System.Net.WebProxy GetWebProxy(string ipPuerto, string user, string pass)
         {
-            ICredentials certificado = null;
+            ICredentials credenciales = null;
             if (!string.IsNullOrEmpty(user))
             {
-                certificado = new NetworkCredential(Conv.Str(user), Conv.Str(pass));
+                credenciales = new NetworkCredential(Conv.Str(user), Conv.Str(pass));
             }
             // The second argument, true, makes the proxy bypass local addresses.
-            System.Net.WebProxy wp = new System.Net.WebProxy(Conv.Str(ipPuerto), true, null, certificado);
+            System.Net.WebProxy wp = new System.Net.WebProxy(Conv.Str(ipPuerto), true, null, credenciales);
             return wp;
         }
 
