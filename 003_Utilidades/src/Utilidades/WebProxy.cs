@@ -143,8 +143,7 @@ namespace Utilidades
                 credenciales = new NetworkCredential(Conv.Str(user), Conv.Str(pass));
             }
             // The second argument, true, makes the proxy bypass local addresses.
-            System.Net.WebProxy wp = new System.Net.WebProxy(Conv.Str(ipPuerto), true, null, credenciales);
-            return wp;
+            return new System.Net.WebProxy(Conv.Str(ipPuerto), true, null, credenciales);
         }
 
         public static String GetHTML(String url, System.Net.WebProxy wp, int segTimeOut)
