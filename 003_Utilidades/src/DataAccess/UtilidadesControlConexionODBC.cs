@@ -167,11 +167,11 @@ namespace DataAccess
         public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosComando)
         {
             var comm = GetCommand(str_query, parametrosComando);
-            var to = comm.ExecuteNonQuery();
+            var filas = comm.ExecuteNonQuery();
 
             comm.Dispose();
 
-            return to;
+            return filas;
         }
     }
 
