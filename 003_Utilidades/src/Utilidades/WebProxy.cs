@@ -56,8 +56,8 @@ namespace Utilidades
             tablaProxys = null;
             for (int i = 0; i < proxys.Length; i++)
             {
-                string[] ips = proxys[i].Split(';');
-                System.Net.WebProxy wp = GetWebProxy(Conv.Str(ips[0]), Conv.Str(ips[1]), Conv.Str(ips[2]));
+                string[] campos = proxys[i].Split(';');
+                System.Net.WebProxy wp = GetWebProxy(Conv.Str(campos[0]), Conv.Str(campos[1]), Conv.Str(campos[2]));
                 WebProxy.proxys.Add(wp);
                 erroresWebProxy.Add(wp, 0);
             }
