@@ -197,14 +197,14 @@ namespace Utilidades
                             if (idToken > 0)
                             {
                                 //Comprobamos los tokens menores y caducados
-                                object[] dsetMinID;
+                                object[] filaMinID;
                                 while (true)
                                 {
                                     // Returns the date and id of the oldest row for the token; the
                                     // date column expression differs for SQLite.
-                                    dsetMinID = BD.GetEscalarArray(StringTable.Text234(), Conv.SqlStr(token), confBD.tipo == BD.ConfiguracionBD.TipoBD.SQLite ? StringTable.Text235() : StringTable.Text226());
-                                    if (dsetMinID == null) { break; }
-                                    int idMinToken = Conv.Int(dsetMinID[1], int.MinValue, false);
+                                    filaMinID = BD.GetEscalarArray(StringTable.Text234(), Conv.SqlStr(token), confBD.tipo == BD.ConfiguracionBD.TipoBD.SQLite ? StringTable.Text235() : StringTable.Text226());
+                                    if (filaMinID == null) { break; }
+                                    int idMinToken = Conv.Int(filaMinID[1], int.MinValue, false);
                                     if (idMinToken == idToken) { break; }
                                     // Each time a different row leads the queue, the deadline is
                                     // pushed back by segEspera, so the total wait can exceed
@@ -213,10 +213,10 @@ namespace Utilidades
                                     // A leading row older than segEspera plus 5 seconds is taken
                                     // as abandoned and deleted, then the queue is checked again;
                                     // with segEspera 120 that is after 125 seconds.
-                                    if (Conv.DifDate(dsetMinID[0]).TotalSeconds > segEspera + 5) { BD.Delete(StringTable.Text225(), StringTable.Text236(), dsetMinID[1]); }
+                                    if (Conv.DifDate(filaMinID[0]).TotalSeconds > segEspera + 5) { BD.Delete(StringTable.Text225(), StringTable.Text236(), filaMinID[1]); }
                                     else { break; }
                                 }
-                                if (dsetMinID != null && Conv.Int(dsetMinID[1], int.MinValue, false) == idToken)
+                                if (filaMinID != null && Conv.Int(filaMinID[1], int.MinValue, false) == idToken)
                                 {
                                     Log.Debug(string.Format(StringTable.Text237(), idToken, token));
                                     Cache.SetHilo(idToken, StringTable.Text230(), token);
