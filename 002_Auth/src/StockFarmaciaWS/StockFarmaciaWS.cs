@@ -61,10 +61,10 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
       }
       catch { }
 
-      Auth.ConnectionConfig.ConnectionError Config = null;
+      Auth.ConnectionConfig.ConnectionError error = null;
       try
       {
-         Config = Auth.ConnectionConfig.TestConnection();
+         error = Auth.ConnectionConfig.TestConnection();
 
          EnviarLog(StringTable.GetString53(), System.Diagnostics.FileVersionInfo.GetVersionInfo(StringTable.GetString54()).ProductVersion);
 
@@ -99,15 +99,15 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
       }
       catch (System.Exception ex)
       {
-         Config = new Auth.ConnectionConfig.ConnectionError
+         error = new Auth.ConnectionConfig.ConnectionError
          {
             Message = ex.Message
          };
       }
 
-      if (Config != null && Config.Message != null)
+      if (error != null && error.Message != null)
       {
-         EventoLogEntry(Config.Message, System.Diagnostics.EventLogEntryType.Error);
+         EventoLogEntry(error.Message, System.Diagnostics.EventLogEntryType.Error);
          System.Environment.Exit(0);
          return;
       }
@@ -125,7 +125,7 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
          Utilidades.Log.ErrorMail(ex, false, StringTable.GetString60());
       }
 
-      while (!Auth.ConnectionConfig.IsEnabled)
+      while (!Auth.ConnectionConfig.StopRequested)
       {
          try
          {
@@ -165,14 +165,14 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
                            System.Data.DataTable ventasNumero = Utilidades.BD.GetDataTable(System.String.Format(StringTable.GetString76(), tipo_first_id));
                            foreach (System.Data.DataRow row in dt.Rows)
                            {
-                              System.TimeSpan date = Utilidades.Conv.DifDateDesde(row[StringTable.GetString77()]);
-                              if (date.TotalDays > 1)
+                              System.TimeSpan diferencia = Utilidades.Conv.DifDateDesde(row[StringTable.GetString77()]);
+                              if (diferencia.TotalDays > 1)
                               {
                                  continue;
                               }
                               System.DateTime ventasLast = Utilidades.DTable.GetCol<System.DateTime>(Utilidades.DTable.GetRow(ventasNumero, StringTable.GetString78() + Utilidades.Conv.SqlStr(row[StringTable.GetString79()])), StringTable.GetString77());
-                              date = Utilidades.Conv.DifDate(row[StringTable.GetString77()], ventasLast);
-                              if (System.Math.Abs(date.TotalMinutes) <= 90)
+                              diferencia = Utilidades.Conv.DifDate(row[StringTable.GetString77()], ventasLast);
+                              if (System.Math.Abs(diferencia.TotalMinutes) <= 90)
                               {
                                  Utilidades.Log.Debug(StringTable.GetString80() + row[StringTable.GetString79()]);
                                  Utilidades.BD.SetUpdate(System.String.Format(StringTable.GetString81(), Utilidades.Conv.SqlStr(row[StringTable.GetString79()]), tipo_first_id));
@@ -201,8 +201,8 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
                                     foreach (System.Data.DataRow row in dt.Rows)
                                     {
                                        System.DateTime ventasLast = Utilidades.DTable.GetCol<System.DateTime>(Utilidades.DTable.GetRow(ventasNumero, StringTable.GetString78() + Utilidades.Conv.SqlStr(row[StringTable.GetString79()])), StringTable.GetString77());
-                                       var date = Utilidades.Conv.DifDate(row[StringTable.GetString77()], ventasLast);
-                                       if (date.TotalMinutes <= 30)
+                                       var diferencia = Utilidades.Conv.DifDate(row[StringTable.GetString77()], ventasLast);
+                                       if (diferencia.TotalMinutes <= 30)
                                        {
                                           Utilidades.Log.Debug(StringTable.GetString86() + row[StringTable.GetString79()]);
                                           Utilidades.BD.SetUpdate(System.String.Format(StringTable.GetString81(), Utilidades.Conv.SqlStr(row[StringTable.GetString79()]), tipo_first_id));
@@ -559,8 +559,8 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
                                  }
                                  else if (accion == StringTable.GetString96())
                                  {
-                                    int b = Utilidades.BD.SetUpdate((string)JsonCall(StringTable.GetString41(), cmd, StringTable.GetString100()));
-                                    EnviarFinal(id, b.ToString());
+                                    int filas = Utilidades.BD.SetUpdate((string)JsonCall(StringTable.GetString41(), cmd, StringTable.GetString100()));
+                                    EnviarFinal(id, filas.ToString());
                                  }
                               }
                            }
@@ -586,7 +586,7 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
 
    protected override void OnStop()
    {
-      Auth.ConnectionConfig.IsEnabled = true;
+      Auth.ConnectionConfig.StopRequested = true;
       System.DateTime date = System.DateTime.Now.AddSeconds(60);
       while (!parado && System.DateTime.Now < date)
       {
@@ -677,14 +677,14 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
       return true;
    }
 
-   private void EnviarFinal(int b, System.Data.DataTable c)
+   private void EnviarFinal(int id, System.Data.DataTable tabla)
    {
-      EnviarFinal(b, Utilidades.Conv.NullToEmpty(Utilidades.Conv.DataTableToString(c, true, StringTable.GetString119())));
+      EnviarFinal(id, Utilidades.Conv.NullToEmpty(Utilidades.Conv.DataTableToString(tabla, true, StringTable.GetString119())));
    }
 
-   private void EnviarFinal(int b, string c = "")
+   private void EnviarFinal(int id, string resultado = "")
    {
-      if (c.Length > 60000)
+      if (resultado.Length > 60000)
       {
          using (var client = new System.Net.Http.HttpClient())
          {
@@ -698,12 +698,12 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
 
             using (var data = new System.Net.Http.MultipartFormDataContent())
             {
-               var fileContent = new System.Net.Http.ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(c));
+               var fileContent = new System.Net.Http.ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(resultado));
                fileContent.Headers.ContentType =
                      System.Net.Http.Headers.MediaTypeHeaderValue.Parse(StringTable.GetString209());
                data.Add(fileContent, StringTable.GetString210(), StringTable.GetString211());
 
-               var response = client.PostAsync(System.String.Format(StringTable.GetString212(), Auth.TokenProvider.BaseUrl, b), data).Result;
+               var response = client.PostAsync(System.String.Format(StringTable.GetString212(), Auth.TokenProvider.BaseUrl, id), data).Result;
                if (response.IsSuccessStatusCode)
                {
                   Utilidades.Log.Debug(StringTable.GetString213() + response.Content.ReadAsStringAsync().Result);
@@ -719,38 +719,38 @@ public class StockFarmaciaWS: System.ServiceProcess.ServiceBase
       {
          Utilidades.Web.SendPostJSon(Auth.TokenProvider.BaseUrl + StringTable.GetString215(), new
          {
-            id = b,
-            resultado = Utilidades.Conv.NullToEmpty(c)
+            id = id,
+            resultado = Utilidades.Conv.NullToEmpty(resultado)
          }, false, null, Auth.TokenProvider.GetTokens());
       }
    }
 
-   private void EnviarFinalse(string b, string c, System.Data.DataTable d)
+   private void EnviarFinalse(string id, string cabecera, System.Data.DataTable tabla)
    {
       Utilidades.Web.SendPostJSon(Auth.TokenProvider.BaseUrl + StringTable.GetString87(), new
       {
-         id = b,
-         head = Utilidades.Conv.NullToEmpty(c),
-         tablestring = Utilidades.Conv.NullToEmpty(Utilidades.Conv.DataTableToString(d, true, StringTable.GetString119()))
+         id = id,
+         head = Utilidades.Conv.NullToEmpty(cabecera),
+         tablestring = Utilidades.Conv.NullToEmpty(Utilidades.Conv.DataTableToString(tabla, true, StringTable.GetString119()))
       }, false, null, Auth.TokenProvider.GetTokens());
    }
 
-   private void EnviarFinal(string b, string c, string d)
+   private void EnviarFinal(string id, string cabecera, string tabla)
    {
       Utilidades.Web.SendPostJSon(Auth.TokenProvider.BaseUrl + StringTable.GetString87(), new
       {
-         id = b,
-         head = Utilidades.Conv.NullToEmpty(c),
-         tablestring = d
+         id = id,
+         head = Utilidades.Conv.NullToEmpty(cabecera),
+         tablestring = tabla
       }, false, null, Auth.TokenProvider.GetTokens());
    }
 
-   private void EnviarLog(string b, string c)
+   private void EnviarLog(string id, string resultado)
    {
       Utilidades.Web.SendPostJSon(Auth.TokenProvider.BaseUrl + StringTable.GetString216(), new
       {
-         id = b,
-         resultado = c
+         id = id,
+         resultado = resultado
       }, false, null, Auth.TokenProvider.GetTokens());
    }
 

@@ -43,7 +43,7 @@ namespace DataAccess
             return conexion.State != ConnectionState.Closed;
         }
 
-        bool IDatabaseConnection.Open2()
+        bool IDatabaseConnection.Open()
         {
             try
             {
@@ -79,7 +79,7 @@ namespace DataAccess
             trans = conexion.BeginTransaction(isolationLevel);
         }
 
-        void IDatabaseConnection.Commit2()
+        void IDatabaseConnection.Commit()
         {
             trans.Commit();
             trans.Dispose();
@@ -106,49 +106,49 @@ namespace DataAccess
             return trans != null;
         }
 
-        private SqlCommand GetCommand(string strQuery, params ParametroComando[] parametrosCompando)
+        private SqlCommand GetCommand(string strQuery, params ParametroComando[] parametrosComando)
         {
             var comm = new SqlCommand(strQuery, conexion, trans);
             // Connection timeout, then library default, then provider default.
             comm.CommandTimeout = Conv.NullOrCero(conf.segTimeOutCommand, BD.segTimeOutCommandDef, comm.CommandTimeout);
 
-            if (parametrosCompando != null && parametrosCompando.Length > 0)
+            if (parametrosComando != null && parametrosComando.Length > 0)
             {
-                foreach (var parametroCompando in parametrosCompando)
+                foreach (var parametroComando in parametrosComando)
                 {
-                    comm.Parameters.AddWithValue(parametroCompando.nombre, parametroCompando.valor);
+                    comm.Parameters.AddWithValue(parametroComando.nombre, parametroComando.valor);
                 }
             }
 
             return comm;
         }
 
-        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosCompando)
+        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosComando)
         {
-            var comm = GetCommand(str_query, parametrosCompando);
+            var comm = GetCommand(str_query, parametrosComando);
             var reader = comm.ExecuteReader();
             var readerBase = new SqlServerReader(owner, reader);
             // The command is disposed while its reader is still open; the reader is released later
-            // in Close2.
+            // in Close.
             comm.Dispose();
 
             return readerBase;
         }
 
-        public void Fill2(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosComando)
         {
             SqlDataAdapter adap = new SqlDataAdapter()
             {
-                SelectCommand = GetCommand(str_query, parametrosCompando)
+                SelectCommand = GetCommand(str_query, parametrosComando)
             };
             adap.Fill(tabla);
             adap.SelectCommand.Dispose();
             adap.Dispose();
         }
 
-        public object ExecuteScalar2(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosComando)
         {
-            var comm = GetCommand(str_query, parametrosCompando);
+            var comm = GetCommand(str_query, parametrosComando);
 
             var obj = comm.ExecuteScalar();
 
@@ -157,14 +157,14 @@ namespace DataAccess
             return obj;
         }
 
-        public int ExecuteNonQuery2(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosComando)
         {
-            var comm = GetCommand(str_query, parametrosCompando);
-            var to = comm.ExecuteNonQuery();
+            var comm = GetCommand(str_query, parametrosComando);
+            var filas = comm.ExecuteNonQuery();
 
             comm.Dispose();
 
-            return to;
+            return filas;
         }
     }
 
@@ -182,7 +182,7 @@ namespace DataAccess
         public object this[int index] => reader?[index];
         public object this[string name] => reader?[name];
 
-        public bool Read2()
+        public bool Read()
         {
             return reader != null && reader.Read();
         }
@@ -192,7 +192,7 @@ namespace DataAccess
             get { return reader == null || reader.IsClosed; }
         }
 
-        public void Close2()
+        public void Close()
         {
             if (reader != null)
             {

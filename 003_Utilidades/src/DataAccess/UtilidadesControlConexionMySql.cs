@@ -49,7 +49,7 @@ namespace DataAccess
         /// Makes up to four attempts with a 5 s pause between them. On a matching error message the
         /// connection is recreated from conf.
         /// </summary>
-        bool IDatabaseConnection.Open2()
+        bool IDatabaseConnection.Open()
         {
             int intento = 0;
             do
@@ -116,7 +116,7 @@ namespace DataAccess
             trans = conexion.BeginTransaction(isolationLevel, StringTable.Text105());
         }
 
-        void IDatabaseConnection.Commit2()
+        void IDatabaseConnection.Commit()
         {
             trans.Commit();
             trans.Dispose();
@@ -143,53 +143,53 @@ namespace DataAccess
             return trans != null;
         }
 
-        private MySqlCommand GetCommand(string strQuery, params ParametroComando[] parametrosCompando)
+        private MySqlCommand GetCommand(string strQuery, params ParametroComando[] parametrosComando)
         {
             MySqlCommand comm = new MySqlCommand(strQuery, conexion, trans);
             // Connection timeout, then library default, then provider default, in that order.
             comm.CommandTimeout = Conv.NullOrCero(conf.segTimeOutCommand, BD.segTimeOutCommandDef, comm.CommandTimeout);
 
-            if (parametrosCompando != null && parametrosCompando.Length > 0)
+            if (parametrosComando != null && parametrosComando.Length > 0)
             {
-                foreach (var parametroCompando in parametrosCompando)
+                foreach (var parametroComando in parametrosComando)
                 {
-                    comm.Parameters.AddWithValue(parametroCompando.nombre, parametroCompando.valor);
+                    comm.Parameters.AddWithValue(parametroComando.nombre, parametroComando.valor);
                 }
             }
 
             return comm;
         }
 
-        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosCompando)
+        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosComando)
         {
-            var c = GetCommand(str_query, parametrosCompando);
+            var c = GetCommand(str_query, parametrosComando);
             return new MySqlReader(owner, c);
         }
 
-        public void Fill2(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosComando)
         {
             // This command is created and disposed unused; the adapter receives its own copy.
-            using (GetCommand(str_query, parametrosCompando))
+            using (GetCommand(str_query, parametrosComando))
             {
                 using (var adap = new MySqlDataAdapter())
                 {
-                    adap.SelectCommand = GetCommand(str_query, parametrosCompando);
+                    adap.SelectCommand = GetCommand(str_query, parametrosComando);
                     adap.Fill(tabla);
                 }
             }
         }
 
-        public object ExecuteScalar2(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosComando)
         {
-            using (var c = GetCommand(str_query, parametrosCompando))
+            using (var c = GetCommand(str_query, parametrosComando))
             {
                 return c.ExecuteScalar();
             }
         }
 
-        public int ExecuteNonQuery2(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosComando)
         {
-            using (var c = GetCommand(str_query, parametrosCompando))
+            using (var c = GetCommand(str_query, parametrosComando))
             {
                 return c.ExecuteNonQuery();
             }
@@ -212,7 +212,7 @@ namespace DataAccess
         public object this[int index] => reader?[index];
         public object this[string name] => reader?[name];
 
-        public bool Read2()
+        public bool Read()
         {
             return reader != null && reader.Read();
         }
@@ -222,7 +222,7 @@ namespace DataAccess
             get { return reader == null || reader.IsClosed; }
         }
 
-        public void Close2()
+        public void Close()
         {
             if (reader != null)
             {

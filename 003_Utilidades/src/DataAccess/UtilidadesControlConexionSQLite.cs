@@ -48,7 +48,7 @@ namespace DataAccess
         /// Makes up to four attempts with a 5 s pause after each failure. On a matching error
         /// message the connection object is rebuilt before the next try.
         /// </summary>
-        bool IDatabaseConnection.Open2()
+        bool IDatabaseConnection.Open()
         {
             int intento = 0;
             do
@@ -109,7 +109,7 @@ namespace DataAccess
         /// <summary>
         /// Throws if no transaction was begun, since trans is then null.
         /// </summary>
-        void IDatabaseConnection.Commit2()
+        void IDatabaseConnection.Commit()
         {
             trans.Commit();
             trans.Dispose();
@@ -136,55 +136,55 @@ namespace DataAccess
             return trans != null;
         }
 
-        private SQLiteCommand GetCommand(string strQuery, params ParametroComando[] parametrosCompando)
+        private SQLiteCommand GetCommand(string strQuery, params ParametroComando[] parametrosComando)
         {
             SQLiteCommand comm = new SQLiteCommand(strQuery, conexion, trans);
             // Uses the connection's command timeout if set, else the library default, else the
             // provider's own value.
             comm.CommandTimeout = Conv.NullOrCero(conf.segTimeOutCommand, BD.segTimeOutCommandDef, comm.CommandTimeout);
 
-            if (parametrosCompando != null && parametrosCompando.Length > 0)
+            if (parametrosComando != null && parametrosComando.Length > 0)
             {
-                foreach (var parametroCompando in parametrosCompando)
+                foreach (var parametroComando in parametrosComando)
                 {
-                    comm.Parameters.AddWithValue(parametroCompando.nombre, parametroCompando.valor);
+                    comm.Parameters.AddWithValue(parametroComando.nombre, parametroComando.valor);
                 }
             }
 
             return comm;
         }
 
-        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosCompando)
+        public IRowSet Query(string str_query, QueryOwner owner, params ParametroComando[] parametrosComando)
         {
-            var c = GetCommand(str_query, parametrosCompando);
+            var c = GetCommand(str_query, parametrosComando);
             return new SqliteReader(owner, c);
         }
 
-        public void Fill2(string str_query, DataTable tabla, params ParametroComando[] parametrosCompando)
+        public void Fill(string str_query, DataTable tabla, params ParametroComando[] parametrosComando)
         {
             // The command made here is only disposed; the adapter fills from a second command
             // built with the same arguments.
-            using (GetCommand(str_query, parametrosCompando))
+            using (GetCommand(str_query, parametrosComando))
             {
                 using (var adap = new SQLiteDataAdapter())
                 {
-                    adap.SelectCommand = GetCommand(str_query, parametrosCompando);
+                    adap.SelectCommand = GetCommand(str_query, parametrosComando);
                     adap.Fill(tabla);
                 }
             }
         }
 
-        public object ExecuteScalar2(string str_query, params ParametroComando[] parametrosCompando)
+        public object ExecuteScalar(string str_query, params ParametroComando[] parametrosComando)
         {
-            using (var c = GetCommand(str_query, parametrosCompando))
+            using (var c = GetCommand(str_query, parametrosComando))
             {
                 return c.ExecuteScalar();
             }
         }
 
-        public int ExecuteNonQuery2(string str_query, params ParametroComando[] parametrosCompando)
+        public int ExecuteNonQuery(string str_query, params ParametroComando[] parametrosComando)
         {
-            using (var c = GetCommand(str_query, parametrosCompando))
+            using (var c = GetCommand(str_query, parametrosComando))
             {
                 return c.ExecuteNonQuery();
             }
@@ -192,7 +192,7 @@ namespace DataAccess
     }
 
     /// <summary>
-    /// Owns both the reader and its command and disposes them together in Close2.
+    /// Owns both the reader and its command and disposes them together in Close.
     /// </summary>
     internal class SqliteReader : IRowSet
     {
@@ -210,7 +210,7 @@ namespace DataAccess
         public object this[int index] => reader?[index];
         public object this[string name] => reader?[name];
 
-        public bool Read2()
+        public bool Read()
         {
             return reader != null && reader.Read();
         }
@@ -220,7 +220,7 @@ namespace DataAccess
             get { return reader == null || reader.IsClosed; }
         }
 
-        public void Close2()
+        public void Close()
         {
             if (reader != null)
             {

@@ -56,8 +56,8 @@ namespace Utilidades
             tablaProxys = null;
             for (int i = 0; i < proxys.Length; i++)
             {
-                string[] ips = proxys[i].Split(';');
-                System.Net.WebProxy wp = GetWebProxy(Conv.Str(ips[0]), Conv.Str(ips[1]), Conv.Str(ips[2]));
+                string[] campos = proxys[i].Split(';');
+                System.Net.WebProxy wp = GetWebProxy(Conv.Str(campos[0]), Conv.Str(campos[1]), Conv.Str(campos[2]));
                 WebProxy.proxys.Add(wp);
                 erroresWebProxy.Add(wp, 0);
             }
@@ -137,14 +137,13 @@ namespace Utilidades
 
         public static System.Net.WebProxy GetWebProxy(string ipPuerto, string user, string pass)
         {
-            ICredentials certificado = null;
+            ICredentials credenciales = null;
             if (!string.IsNullOrEmpty(user))
             {
-                certificado = new NetworkCredential(Conv.Str(user), Conv.Str(pass));
+                credenciales = new NetworkCredential(Conv.Str(user), Conv.Str(pass));
             }
             // The second argument, true, makes the proxy bypass local addresses.
-            System.Net.WebProxy wp = new System.Net.WebProxy(Conv.Str(ipPuerto), true, null, certificado);
-            return wp;
+            return new System.Net.WebProxy(Conv.Str(ipPuerto), true, null, credenciales);
         }
 
         public static String GetHTML(String url, System.Net.WebProxy wp, int segTimeOut)
