@@ -956,11 +956,11 @@ namespace Utilidades
             if (File.Exists(ruta))
             {
                 DateTime ini = DateTime.Now;
-                T contactsTables;
+                T objeto;
                 using (FileStream fileStm = new FileStream(ruta, FileMode.Open))
                 {
                     var objFormatter = new BinaryFormatter();
-                    contactsTables = (T)objFormatter.Deserialize(fileStm);
+                    objeto = (T)objFormatter.Deserialize(fileStm);
                 }
                 if (medirTiempos)
                 {
@@ -968,7 +968,7 @@ namespace Utilidades
                     FileInfo f = new FileInfo(ruta);
                     Log.Debug(ja.ju.dC() + Conv.TimeToString(Conv.DifDate(ini, fin), true, true) + ja.ju.BJ() + (f.Length / 1024f).ToString(ja.ju.BY()) + ja.ju.db() + ruta);
                 }
-                return contactsTables;
+                return objeto;
             }
             return Conv.Default<T>();
         }
@@ -1028,7 +1028,7 @@ namespace Utilidades
             {
                 DateTime ini = DateTime.Now;
                 int i = 0;
-                T contactsTables;
+                T objeto;
                 while (true)
                 {
                     try
@@ -1039,7 +1039,7 @@ namespace Utilidades
                             var formatter = new BinaryFormatter();
                             using (var stream = new System.IO.Compression.DeflateStream(fs, System.IO.Compression.CompressionMode.Decompress))
                             {
-                                contactsTables = (T)formatter.Deserialize(stream);
+                                objeto = (T)formatter.Deserialize(stream);
                             }
                         }
                         break;
@@ -1059,7 +1059,7 @@ namespace Utilidades
                     FileInfo f = new FileInfo(ruta);
                     Log.Debug(ja.ju.dD() + Conv.TimeToString(Conv.DifDate(ini, fin), true, true) + ja.ju.BJ() + (f.Length / 1024f).ToString(ja.ju.BY()) + ja.ju.db() + ruta);
                 }
-                return contactsTables;
+                return objeto;
             }
             return Conv.Default<T>();
         }
@@ -1183,7 +1183,7 @@ namespace Utilidades
             {
                 DateTime ini = DateTime.Now;
                 int i = 0;
-                T contactsTables;
+                T objeto;
                 while (true)
                 {
                     try
@@ -1192,7 +1192,7 @@ namespace Utilidades
                         using (FileStream fileStm = new FileStream(ruta, FileMode.Open))
                         {
                             var msgpackSeria = GetMsgPackSeria<T>(ruta, true);
-                            contactsTables = msgpackSeria.Unpack(fileStm);
+                            objeto = msgpackSeria.Unpack(fileStm);
                         }
                         break;
                     }
@@ -1211,7 +1211,7 @@ namespace Utilidades
                     FileInfo f = new FileInfo(ruta);
                     Log.Debug(ja.ju.de() + Conv.TimeToString(Conv.DifDate(ini, fin), true, true) + ja.ju.BJ() + (f.Length / 1024f).ToString(ja.ju.BY()) + ja.ju.db() + ruta);
                 }
-                return contactsTables;
+                return objeto;
             }
             return Conv.Default<T>();
         }
@@ -1268,7 +1268,7 @@ namespace Utilidades
             {
                 DateTime ini = DateTime.Now;
                 int i = 0;
-                T contactsTables;
+                T objeto;
                 while (true)
                 {
                     try
@@ -1277,7 +1277,7 @@ namespace Utilidades
                         using (FileStream fileStm = new FileStream(ruta, FileMode.Open))
                         {
                             var msgpackSeria = GetMsgPackSeria<T>(ruta);
-                            contactsTables = msgpackSeria.Unpack(fileStm);
+                            objeto = msgpackSeria.Unpack(fileStm);
                         }
                         break;
                     }
@@ -1296,7 +1296,7 @@ namespace Utilidades
                     FileInfo f = new FileInfo(ruta);
                     Log.Debug(ja.ju.df() + Conv.TimeToString(Conv.DifDate(ini, fin), true, true) + ja.ju.BJ() + (f.Length / 1024f).ToString(ja.ju.BY()) + ja.ju.db() + ruta);
                 }
-                return contactsTables;
+                return objeto;
             }
             return Conv.Default<T>();
         }
