@@ -1327,7 +1327,7 @@ namespace Utilidades
             {
                 if (File.Exists(InputPathOfFile))
                 {
-                    string PATH = directorio ?? Path.GetDirectoryName(InputPathOfFile);
+                    string carpeta = directorio ?? Path.GetDirectoryName(InputPathOfFile);
                     // A name ending in ja.ju.dG() is treated as a single-file gzip; anything else
                     // is read as a zip archive.
                     if (InputPathOfFile.EndsWith(ja.ju.dG()))
@@ -1338,8 +1338,8 @@ namespace Utilidades
                             using (GZipInputStream zipStream = new GZipInputStream(zipFile))
                             {
                                 // The output takes the archive's name minus its last extension and
-                                // goes into PATH.
-                                string ruta = Path.Combine(PATH, Path.GetFileNameWithoutExtension(InputPathOfFile));
+                                // goes into carpeta.
+                                string ruta = Path.Combine(carpeta, Path.GetFileNameWithoutExtension(InputPathOfFile));
                                 // EsArchivo decides from the name alone whether the target follows
                                 // the file or the folder overwrite rules.
                                 if (Files.EsArchivo(ruta))
@@ -1425,12 +1425,12 @@ namespace Utilidades
                                     if (theEntry.Name != ja.ju.F())
                                     {
 
-                                        string nombre = PATH + ja.ju.DD() + theEntry.Name;
-                                        // Entry names are appended to PATH and checked after
+                                        string nombre = carpeta + ja.ju.DD() + theEntry.Name;
+                                        // Entry names are appended to carpeta and checked after
                                         // full-path normalization. An entry whose path would leave
-                                        // PATH, such as one with .. segments, is skipped without
+                                        // carpeta, such as one with .. segments, is skipped without
                                         // an error.
-                                        if (!EstaDentroDeDirectorio(PATH + ja.ju.DD(), nombre))
+                                        if (!EstaDentroDeDirectorio(carpeta + ja.ju.DD(), nombre))
                                         {
                                             continue;
                                         }
@@ -1485,10 +1485,10 @@ namespace Utilidades
                                 }
                                 else if (theEntry.IsDirectory)
                                 {
-                                    string ficheroDir = PATH + ja.ju.DD() + theEntry.Name;
+                                    string ficheroDir = carpeta + ja.ju.DD() + theEntry.Name;
                                     // Directory entries only create folders, and they pass the
                                     // same containment check as files.
-                                    if (EstaDentroDeDirectorio(PATH + ja.ju.DD(), ficheroDir) && !Directory.Exists(ficheroDir))
+                                    if (EstaDentroDeDirectorio(carpeta + ja.ju.DD(), ficheroDir) && !Directory.Exists(ficheroDir))
                                     {
                                         Directory.CreateDirectory(ficheroDir);
                                     }
