@@ -1800,14 +1800,14 @@ namespace Utilidades
                 DateTime fin = DateTime.Now.AddSeconds(seg);
                 while (DateTime.Now < fin)
                 {
-                    foreach (string i in Directory.GetFiles(directory, ja.ju.bs(), SearchOption.AllDirectories))
+                    foreach (string fichero in Directory.GetFiles(directory, ja.ju.bs(), SearchOption.AllDirectories))
                     {
-                        Log.Debug(ja.ju.dN() + i);
-                        if (!i.EndsWith(ja.ju.dn()) &&
-                          !i.EndsWith(ja.ju.dO()) &&
-                          !i.Contains(ja.ju.@do()))
+                        Log.Debug(ja.ju.dN() + fichero);
+                        if (!fichero.EndsWith(ja.ju.dn()) &&
+                          !fichero.EndsWith(ja.ju.dO()) &&
+                          !fichero.Contains(ja.ju.@do()))
                         {
-                            return i;
+                            return fichero;
                         }
                     }
                     Thread.Sleep(1000);
