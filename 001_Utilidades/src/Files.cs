@@ -1926,8 +1926,8 @@ namespace Utilidades
             // ones. The local array only feeds that set.
             if (caracteresWeb == null)
             {
-                char[] caracteresWeb = new[]{' ', '<', '>', '#', '%', '{', '}', '|', '\\', '^', '~', '[', ']', '`',';', '/', '?', ':', '@', '=', '&', '"'};
-                Files.caracteresWeb = new HashSet<char>(Files.invalidos.Concat(caracteresWeb));
+                char[] caracteresUrl = new[]{' ', '<', '>', '#', '%', '{', '}', '|', '\\', '^', '~', '[', ']', '`',';', '/', '?', ':', '@', '=', '&', '"'};
+                Files.caracteresWeb = new HashSet<char>(Files.invalidos.Concat(caracteresUrl));
             }
             string nom = Conv.Str(nombre);
             // Returns early when no listed character is present, so the regex step below runs only
