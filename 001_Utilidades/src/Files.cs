@@ -1090,8 +1090,7 @@ namespace Utilidades
                 var deserializer = new System.Xml.Serialization.XmlSerializer(typeof(T), additionalTypes);
                 using (StreamReader reader = new StreamReader(ruta))
                 {
-                    object obj = deserializer.Deserialize(reader);
-                    return (T)obj;
+                    return (T)deserializer.Deserialize(reader);
                 }
             }
             else
@@ -1996,8 +1995,7 @@ namespace Utilidades
             var hash = hasher.ComputeHash(s);
             // Base64 with the padding removed. A 20-byte SHA-1 gives 28 characters, 27 after
             // trimming one '='; a 16-byte MD5 gives 24, 22 after trimming two.
-            string fHash = Convert.ToBase64String(hash).TrimEnd('=');
-            return fHash;
+            return Convert.ToBase64String(hash).TrimEnd('=');
         }
 
         /// <summary>
@@ -2018,8 +2016,7 @@ namespace Utilidades
                     // BitConverter.ToString gives uppercase hex pairs joined by hyphens, 47
                     // characters for 16 bytes, before ja.ju.bd() is replaced. The result therefore
                     // differs in form from GetMD5Hash's Base64.
-                    string str2 = BitConverter.ToString(md5.ComputeHash(stream)).Replace(ja.ju.bd(), string.Empty);
-                    return str2;
+                    return BitConverter.ToString(md5.ComputeHash(stream)).Replace(ja.ju.bd(), string.Empty);
                 }
             }
         }
@@ -2032,8 +2029,7 @@ namespace Utilidades
             path = GetRutaAbsoluta(path);
             // The timestamp formatted with ja.ju.dq() goes right before the last extension; for
             // datos.tar.gz it lands between datos.tar and .gz.
-            path = Path.GetDirectoryName(path) + ja.ju.DD() + Path.GetFileNameWithoutExtension(path) + DateTime.Now.ToString(ja.ju.dq()) + Path.GetExtension(path);
-            return path;
+            return Path.GetDirectoryName(path) + ja.ju.DD() + Path.GetFileNameWithoutExtension(path) + DateTime.Now.ToString(ja.ju.dq()) + Path.GetExtension(path);
         }
 
         /// <summary>
