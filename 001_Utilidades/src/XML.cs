@@ -169,16 +169,16 @@ namespace Utilidades
         {
             if (nodoPadre != null)
             {
-                foreach (XmlNode hijoMASRecurrido in nodoPadre)
+                foreach (XmlNode hijo in nodoPadre)
                 {
-                    if (hijoMASRecurrido.Name == tagNodo)
+                    if (hijo.Name == tagNodo)
                     {
-                        return hijoMASRecurrido;
+                        return hijo;
                     }
 
                     if (buscarEnHijos)
                     {
-                        XmlNode resulHijo = GetPrimerNodo(tagNodo, hijoMASRecurrido, buscarEnHijos);
+                        XmlNode resulHijo = GetPrimerNodo(tagNodo, hijo, buscarEnHijos);
                         if (resulHijo != null)
                         {
                             return resulHijo;
