@@ -417,18 +417,18 @@ namespace Utilidades
                             // descendants under every matched parent.
                             for (int j = 0; j < nodoReemplazar.ChildNodes.Count; j++)
                             {
-                                List<XmlNode> lsNodosTagBorrar = GetNodosPorTag(lsNodosPadreEncontrados[i], nodoReemplazar.ChildNodes[j].Name);
-                                if (lsNodosTagBorrar != null && lsNodosTagBorrar.Count > 0)
+                                List<XmlNode> lsNodosTagReemplazar = GetNodosPorTag(lsNodosPadreEncontrados[i], nodoReemplazar.ChildNodes[j].Name);
+                                if (lsNodosTagReemplazar != null && lsNodosTagReemplazar.Count > 0)
                                 {
-                                    for (int k = lsNodosTagBorrar.Count - 1; k >= 0; k--)
+                                    for (int k = lsNodosTagReemplazar.Count - 1; k >= 0; k--)
                                     {
-                                        logUpdate.AppendLine(" - Se ha reemplazado el objeto \"" + lsNodosTagBorrar[k].Name + "\" en la ruta \"" + lsNodosTagBorrar[k].ParentNode.Name + "\"");
+                                        logUpdate.AppendLine(" - Se ha reemplazado el objeto \"" + lsNodosTagReemplazar[k].Name + "\" en la ruta \"" + lsNodosTagReemplazar[k].ParentNode.Name + "\"");
                                         // Nodes from the update document cannot be inserted into
                                         // another document directly, so a deep copy is imported; a
                                         // fresh copy is made per target because one node can have
                                         // only one parent.
                                         XmlNode nuevo = docAppXML.ImportNode(nodoReemplazar.ChildNodes[j], true);
-                                        lsNodosTagBorrar[k].ParentNode.ReplaceChild(nuevo, lsNodosTagBorrar[k]);
+                                        lsNodosTagReemplazar[k].ParentNode.ReplaceChild(nuevo, lsNodosTagReemplazar[k]);
                                     }
                                 }
                             }
