@@ -896,9 +896,8 @@ namespace Utilidades
             {
                 foreach (string tag in nombreNodos)
                 {
-                    XmlElement nodoTemp = nodoPadre[tag];
-                    nodoPadre = nodoTemp;
-                    if (nodoTemp == null)
+                    nodoPadre = nodoPadre[tag];
+                    if (nodoPadre == null)
                     {
                         return null;
                     }
