@@ -956,11 +956,11 @@ namespace Utilidades
             if (File.Exists(ruta))
             {
                 DateTime ini = DateTime.Now;
-                T contactsTables;
+                T objeto;
                 using (FileStream fileStm = new FileStream(ruta, FileMode.Open))
                 {
                     var objFormatter = new BinaryFormatter();
-                    contactsTables = (T)objFormatter.Deserialize(fileStm);
+                    objeto = (T)objFormatter.Deserialize(fileStm);
                 }
                 if (medirTiempos)
                 {
@@ -968,7 +968,7 @@ namespace Utilidades
                     FileInfo f = new FileInfo(ruta);
                     Log.Debug(ja.ju.dC() + Conv.TimeToString(Conv.DifDate(ini, fin), true, true) + ja.ju.BJ() + (f.Length / 1024f).ToString(ja.ju.BY()) + ja.ju.db() + ruta);
                 }
-                return contactsTables;
+                return objeto;
             }
             return Conv.Default<T>();
         }
@@ -1028,7 +1028,7 @@ namespace Utilidades
             {
                 DateTime ini = DateTime.Now;
                 int i = 0;
-                T contactsTables;
+                T objeto;
                 while (true)
                 {
                     try
@@ -1039,7 +1039,7 @@ namespace Utilidades
                             var formatter = new BinaryFormatter();
                             using (var stream = new System.IO.Compression.DeflateStream(fs, System.IO.Compression.CompressionMode.Decompress))
                             {
-                                contactsTables = (T)formatter.Deserialize(stream);
+                                objeto = (T)formatter.Deserialize(stream);
                             }
                         }
                         break;
@@ -1059,7 +1059,7 @@ namespace Utilidades
                     FileInfo f = new FileInfo(ruta);
                     Log.Debug(ja.ju.dD() + Conv.TimeToString(Conv.DifDate(ini, fin), true, true) + ja.ju.BJ() + (f.Length / 1024f).ToString(ja.ju.BY()) + ja.ju.db() + ruta);
                 }
-                return contactsTables;
+                return objeto;
             }
             return Conv.Default<T>();
         }
@@ -1090,8 +1090,7 @@ namespace Utilidades
                 var deserializer = new System.Xml.Serialization.XmlSerializer(typeof(T), additionalTypes);
                 using (StreamReader reader = new StreamReader(ruta))
                 {
-                    object obj = deserializer.Deserialize(reader);
-                    return (T)obj;
+                    return (T)deserializer.Deserialize(reader);
                 }
             }
             else
@@ -1183,7 +1182,7 @@ namespace Utilidades
             {
                 DateTime ini = DateTime.Now;
                 int i = 0;
-                T contactsTables;
+                T objeto;
                 while (true)
                 {
                     try
@@ -1192,7 +1191,7 @@ namespace Utilidades
                         using (FileStream fileStm = new FileStream(ruta, FileMode.Open))
                         {
                             var msgpackSeria = GetMsgPackSeria<T>(ruta, true);
-                            contactsTables = msgpackSeria.Unpack(fileStm);
+                            objeto = msgpackSeria.Unpack(fileStm);
                         }
                         break;
                     }
@@ -1211,7 +1210,7 @@ namespace Utilidades
                     FileInfo f = new FileInfo(ruta);
                     Log.Debug(ja.ju.de() + Conv.TimeToString(Conv.DifDate(ini, fin), true, true) + ja.ju.BJ() + (f.Length / 1024f).ToString(ja.ju.BY()) + ja.ju.db() + ruta);
                 }
-                return contactsTables;
+                return objeto;
             }
             return Conv.Default<T>();
         }
@@ -1268,7 +1267,7 @@ namespace Utilidades
             {
                 DateTime ini = DateTime.Now;
                 int i = 0;
-                T contactsTables;
+                T objeto;
                 while (true)
                 {
                     try
@@ -1277,7 +1276,7 @@ namespace Utilidades
                         using (FileStream fileStm = new FileStream(ruta, FileMode.Open))
                         {
                             var msgpackSeria = GetMsgPackSeria<T>(ruta);
-                            contactsTables = msgpackSeria.Unpack(fileStm);
+                            objeto = msgpackSeria.Unpack(fileStm);
                         }
                         break;
                     }
@@ -1296,7 +1295,7 @@ namespace Utilidades
                     FileInfo f = new FileInfo(ruta);
                     Log.Debug(ja.ju.df() + Conv.TimeToString(Conv.DifDate(ini, fin), true, true) + ja.ju.BJ() + (f.Length / 1024f).ToString(ja.ju.BY()) + ja.ju.db() + ruta);
                 }
-                return contactsTables;
+                return objeto;
             }
             return Conv.Default<T>();
         }
@@ -1327,7 +1326,7 @@ namespace Utilidades
             {
                 if (File.Exists(InputPathOfFile))
                 {
-                    string PATH = directorio ?? Path.GetDirectoryName(InputPathOfFile);
+                    string carpeta = directorio ?? Path.GetDirectoryName(InputPathOfFile);
                     // A name ending in ja.ju.dG() is treated as a single-file gzip; anything else
                     // is read as a zip archive.
                     if (InputPathOfFile.EndsWith(ja.ju.dG()))
@@ -1338,8 +1337,8 @@ namespace Utilidades
                             using (GZipInputStream zipStream = new GZipInputStream(zipFile))
                             {
                                 // The output takes the archive's name minus its last extension and
-                                // goes into PATH.
-                                string ruta = Path.Combine(PATH, Path.GetFileNameWithoutExtension(InputPathOfFile));
+                                // goes into carpeta.
+                                string ruta = Path.Combine(carpeta, Path.GetFileNameWithoutExtension(InputPathOfFile));
                                 // EsArchivo decides from the name alone whether the target follows
                                 // the file or the folder overwrite rules.
                                 if (Files.EsArchivo(ruta))
@@ -1425,12 +1424,12 @@ namespace Utilidades
                                     if (theEntry.Name != ja.ju.F())
                                     {
 
-                                        string nombre = PATH + ja.ju.DD() + theEntry.Name;
-                                        // Entry names are appended to PATH and checked after
+                                        string nombre = carpeta + ja.ju.DD() + theEntry.Name;
+                                        // Entry names are appended to carpeta and checked after
                                         // full-path normalization. An entry whose path would leave
-                                        // PATH, such as one with .. segments, is skipped without
+                                        // carpeta, such as one with .. segments, is skipped without
                                         // an error.
-                                        if (!EstaDentroDeDirectorio(PATH + ja.ju.DD(), nombre))
+                                        if (!EstaDentroDeDirectorio(carpeta + ja.ju.DD(), nombre))
                                         {
                                             continue;
                                         }
@@ -1485,10 +1484,10 @@ namespace Utilidades
                                 }
                                 else if (theEntry.IsDirectory)
                                 {
-                                    string ficheroDir = PATH + ja.ju.DD() + theEntry.Name;
+                                    string ficheroDir = carpeta + ja.ju.DD() + theEntry.Name;
                                     // Directory entries only create folders, and they pass the
                                     // same containment check as files.
-                                    if (EstaDentroDeDirectorio(PATH + ja.ju.DD(), ficheroDir) && !Directory.Exists(ficheroDir))
+                                    if (EstaDentroDeDirectorio(carpeta + ja.ju.DD(), ficheroDir) && !Directory.Exists(ficheroDir))
                                     {
                                         Directory.CreateDirectory(ficheroDir);
                                     }
@@ -1800,14 +1799,14 @@ namespace Utilidades
                 DateTime fin = DateTime.Now.AddSeconds(seg);
                 while (DateTime.Now < fin)
                 {
-                    foreach (string i in Directory.GetFiles(directory, ja.ju.bs(), SearchOption.AllDirectories))
+                    foreach (string fichero in Directory.GetFiles(directory, ja.ju.bs(), SearchOption.AllDirectories))
                     {
-                        Log.Debug(ja.ju.dN() + i);
-                        if (!i.EndsWith(ja.ju.dn()) &&
-                          !i.EndsWith(ja.ju.dO()) &&
-                          !i.Contains(ja.ju.@do()))
+                        Log.Debug(ja.ju.dN() + fichero);
+                        if (!fichero.EndsWith(ja.ju.dn()) &&
+                          !fichero.EndsWith(ja.ju.dO()) &&
+                          !fichero.Contains(ja.ju.@do()))
                         {
-                            return i;
+                            return fichero;
                         }
                     }
                     Thread.Sleep(1000);
@@ -1926,8 +1925,8 @@ namespace Utilidades
             // ones. The local array only feeds that set.
             if (caracteresWeb == null)
             {
-                char[] caracteresWeb = new[]{' ', '<', '>', '#', '%', '{', '}', '|', '\\', '^', '~', '[', ']', '`',';', '/', '?', ':', '@', '=', '&', '"'};
-                Files.caracteresWeb = new HashSet<char>(Files.invalidos.Concat(caracteresWeb));
+                char[] caracteresUrl = new[]{' ', '<', '>', '#', '%', '{', '}', '|', '\\', '^', '~', '[', ']', '`',';', '/', '?', ':', '@', '=', '&', '"'};
+                Files.caracteresWeb = new HashSet<char>(Files.invalidos.Concat(caracteresUrl));
             }
             string nom = Conv.Str(nombre);
             // Returns early when no listed character is present, so the regex step below runs only
@@ -1996,8 +1995,7 @@ namespace Utilidades
             var hash = hasher.ComputeHash(s);
             // Base64 with the padding removed. A 20-byte SHA-1 gives 28 characters, 27 after
             // trimming one '='; a 16-byte MD5 gives 24, 22 after trimming two.
-            string fHash = Convert.ToBase64String(hash).TrimEnd('=');
-            return fHash;
+            return Convert.ToBase64String(hash).TrimEnd('=');
         }
 
         /// <summary>
@@ -2018,8 +2016,7 @@ namespace Utilidades
                     // BitConverter.ToString gives uppercase hex pairs joined by hyphens, 47
                     // characters for 16 bytes, before ja.ju.bd() is replaced. The result therefore
                     // differs in form from GetMD5Hash's Base64.
-                    string str2 = BitConverter.ToString(md5.ComputeHash(stream)).Replace(ja.ju.bd(), string.Empty);
-                    return str2;
+                    return BitConverter.ToString(md5.ComputeHash(stream)).Replace(ja.ju.bd(), string.Empty);
                 }
             }
         }
@@ -2032,8 +2029,7 @@ namespace Utilidades
             path = GetRutaAbsoluta(path);
             // The timestamp formatted with ja.ju.dq() goes right before the last extension; for
             // datos.tar.gz it lands between datos.tar and .gz.
-            path = Path.GetDirectoryName(path) + ja.ju.DD() + Path.GetFileNameWithoutExtension(path) + DateTime.Now.ToString(ja.ju.dq()) + Path.GetExtension(path);
-            return path;
+            return Path.GetDirectoryName(path) + ja.ju.DD() + Path.GetFileNameWithoutExtension(path) + DateTime.Now.ToString(ja.ju.dq()) + Path.GetExtension(path);
         }
 
         /// <summary>
