@@ -300,17 +300,17 @@ namespace Utilidades
         /// <summary>
         /// Evento que se ejecuta cuando se está navegando de una página a otra
         /// </summary>
-        /// <param name="g"></param>
+        /// <param name="sender"></param>
         /// <param name="url"></param>
         /// <param name="Flags"></param>
         /// <param name="TargetFrameName"></param>
         /// <param name="PostData"></param>
         /// <param name="Headers"></param>
-        /// <param name="h"></param>
+        /// <param name="cancel"></param>
         [HandleProcessCorruptedStateExceptions()]
         [SecurityCritical()]
         [SecuritySafeCritical()]
-        void Navegando(object g, ref object url, ref object Flags, ref object TargetFrameName, ref object PostData, ref object Headers, ref bool h)
+        void Navegando(object sender, ref object url, ref object Flags, ref object TargetFrameName, ref object PostData, ref object Headers, ref bool cancel)
         {
             try
             {
@@ -354,7 +354,7 @@ namespace Utilidades
                                 // it.
                                 CapturaCarga(ruta);
 
-                                h = true; // Cancela la navegación y el post parece que no
+                                cancel = true; // Cancela la navegación y el post parece que no
                             }
                         }
                     }
@@ -364,7 +364,7 @@ namespace Utilidades
                         // that passes the completion filter is never cancelled by filtroCancelar,
                         // and here every entry is compared with StartsWith.
                         Log.Debug("Intento de Navegar evitado: " + ruta);
-                        h = true;
+                        cancel = true;
                     }
                 }
 
@@ -721,12 +721,12 @@ namespace Utilidades
         /// <summary>
         /// Controla el fin de la navegación controlando que sea del Documento
         /// </summary>
-        /// <param name="g"></param>
-        /// <param name="h"></param>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
         [HandleProcessCorruptedStateExceptions()]
         [SecurityCritical()]
         [SecuritySafeCritical()]
-        void webB_DocumentCompleted(object g, WebBrowserDocumentCompletedEventArgs h)
+        void webB_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
             try
             {
@@ -735,7 +735,7 @@ namespace Utilidades
                 mutex.WaitOne();
                 bool continuar = true;
 
-                string ruta = h.Url.ToString();
+                string ruta = e.Url.ToString();
                 Log.Debug("webB_DocumentCompleted... url: " + ruta);
 
                 // about:blank always keeps continuar true. doc is replaced by the blank document,
@@ -771,7 +771,7 @@ namespace Utilidades
                     #region Actualiza doc
                     // The document is read from the sender, so with several browsers sharing
                     // handlers only the one that raised the event updates doc.
-                    doc = ((WebBrowser)g).Document;
+                    doc = ((WebBrowser)sender).Document;
 
                     if (doc != null)
                     {
