@@ -1213,9 +1213,7 @@ namespace Utilidades
         /// <param name="id">Ids de los elementos a esperar</param>
         public HtmlElement Espera(string id, int cargasEspera = 0, int segTimeoutEspera = 0)
         {
-            var elem = Espera(new string[] { id }, cargasEspera, segTimeoutEspera);
-
-            return elem;
+            return Espera(new string[] { id }, cargasEspera, segTimeoutEspera);
         }
         /// <summary>
         /// Espera a que estén presente un elementos nuevos
