@@ -1530,13 +1530,13 @@ namespace Utilidades
 
                     while (DateTime.Now < timeOut && numCargasCompletas < esperas)
                     {
-                        int? segTimeOutTemp = null;
+                        int? miliSegTimeOut = null;
 
                         // maxSegEspera is in seconds and becomes milliseconds here. 5 gives waits
                         // of 5000 ms between checks of whether the browser is still busy.
                         if (maxSegEspera > 0)
                         {
-                            segTimeOutTemp = maxSegEspera * 1000;
+                            miliSegTimeOut = maxSegEspera * 1000;
                         }
                         else if (filtroCompletas != null && miliSegEsperaAlternativaFiltroCompletas != null && GetNumCargasTotal() >= esperas)
                         {
@@ -1544,18 +1544,18 @@ namespace Utilidades
                             // filtered plus unfiltered loads already reach the target. The browser
                             // is loading pages, but not ones that match the filter, so a shorter
                             // check is used. The value is passed to WaitOne as milliseconds.
-                            segTimeOutTemp = miliSegEsperaAlternativaFiltroCompletas;
+                            miliSegTimeOut = miliSegEsperaAlternativaFiltroCompletas;
                         }
                         else if (debugNumCargas)
                         {
                             // In debug mode each wait is capped at 10 s, so stalls are logged
                             // below instead of waiting silently.
-                            segTimeOutTemp = 10000;
+                            miliSegTimeOut = 10000;
                         }
 
                         // With no per-wait timeout the thread sleeps until the next load or the
                         // overall deadline. The +1 keeps the value positive near the deadline.
-                        if (segTimeOutTemp == null) // Maximo tiempo sin timeout
+                        if (miliSegTimeOut == null) // Maximo tiempo sin timeout
                         {
                             if (bloqueoWeb == null) break;
 
@@ -1569,7 +1569,7 @@ namespace Utilidades
 
                             // A timeout here does not end the wait yet. The browser's busy state
                             // decides whether to keep waiting or give up.
-                            if (!bloqueoWeb.WaitOne(segTimeOutTemp.Value))
+                            if (!bloqueoWeb.WaitOne(miliSegTimeOut.Value))
                             {
                                 #region Comprueba Esperando
                                 bool esperando = true;
@@ -1604,7 +1604,7 @@ namespace Utilidades
                                     // fallback itself reports busy when it cannot reach the UI
                                     // thread.
                                     if (bloqueoWeb != null)
-                                        esperando = bloqueoWeb.WaitOne(segTimeOutTemp.Value);
+                                        esperando = bloqueoWeb.WaitOne(miliSegTimeOut.Value);
                                     else
                                         esperando = false;
 
