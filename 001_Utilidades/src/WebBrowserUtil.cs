@@ -2391,15 +2391,15 @@ namespace Utilidades
         /// <summary>
         /// Crea una clave HKCU
         /// </summary>
-        /// <param name="appName">Nombre de la clave</param>
+        /// <param name="keyName">Nombre de la clave</param>
         /// <param name="valueName">Valor de la clave</param>
         /// <param name="value">Valor a guardar</param>
         /// <returns>NoCambio si la clave ya tenía ese valor</returns>
-        static RespuestaFixBrowserVersion CrearClaveHKCU(string appName, string valueName, uint value)
+        static RespuestaFixBrowserVersion CrearClaveHKCU(string keyName, string valueName, uint value)
         {
             // The key is created if it is missing and written as a DWORD under the current user,
             // so no administrator rights are needed.
-            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Internet Explorer\Main\FeatureControl\" + appName, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
+            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Internet Explorer\Main\FeatureControl\" + keyName, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (Equals(key.GetValue(valueName), (int)value))
                     return RespuestaFixBrowserVersion.NoCambio;
