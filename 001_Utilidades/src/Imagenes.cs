@@ -1052,7 +1052,7 @@ namespace Utilidades
         public static Bitmap GetScreen(Screen screen = null) {
             if (screen == null) screen = Screen.PrimaryScreen;
              Bitmap result = new Bitmap(screen.Bounds.Width, screen.Bounds.Height);
-             Graphics g = Graphics.FromImage((Image)result);
+             Graphics g = Graphics.FromImage(result);
              g.CopyFromScreen(screen.Bounds.X, screen.Bounds.Y, 0, 0, result.Size, CopyPixelOperation.SourceCopy);
             return result;
         }
