@@ -1075,8 +1075,8 @@ namespace Utilidades
                 // red order and rows are Stride bytes long including any padding.
                 BitmapData bmDataMatch = bmpMatch.LockBits(new Rectangle(0, 0, bmpMatch.Width, bmpMatch.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
                 BitmapData bmDataOrigin = bmpOrigin.LockBits(new Rectangle(0, 0, bmpOrigin.Width, bmpOrigin.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                byte[] MatchData = new byte[Math.Abs(bmDataMatch.Stride) * bmpMatch.Height - 1 + 1];
-                byte[] OriginData = new byte[Math.Abs(bmDataOrigin.Stride) * bmpOrigin.Height - 1 + 1];
+                byte[] MatchData = new byte[Math.Abs(bmDataMatch.Stride) * bmpMatch.Height];
+                byte[] OriginData = new byte[Math.Abs(bmDataOrigin.Stride) * bmpOrigin.Height];
                 Marshal.Copy(bmDataMatch.Scan0, MatchData, 0, MatchData.Length);
                 Marshal.Copy(bmDataOrigin.Scan0, OriginData, 0, OriginData.Length);
 
