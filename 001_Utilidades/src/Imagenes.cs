@@ -1097,13 +1097,13 @@ namespace Utilidades
                     // Only corners where the whole match fits inside the origin are tried.
                     if (OriginAddress % bmDataOrigin.Stride / 3 > bmpOrigin.Width - bmpMatch.Width || OriginAddress / bmDataOrigin.Stride > bmpOrigin.Height - bmpMatch.Height) continue;
                     Match = true;
-                    // Despite their names, PixelX walks the rows of the match image and PixelY its
-                    // columns; each sample's origin offset is the candidate address plus that many
-                    // origin rows and pixels.
-                    for (int PixelX = 0; PixelX <= bmDataMatch.Height - 1; PixelX += IncrementY) {
-                        for (int PixelY = 0; PixelY <= bmDataMatch.Width - 1; PixelY += IncrementX) {
-                            PixelOrigin = (PixelX * bmDataOrigin.Stride) + (PixelY * 3) + OriginAddress;
-                            PixelMatch = (PixelX * bmDataMatch.Stride) + (PixelY * 3);
+                    // PixelRow walks the rows of the match image and PixelColumn its columns; each
+                    // sample's origin offset is the candidate address plus that many origin rows
+                    // and pixels.
+                    for (int PixelRow = 0; PixelRow <= bmDataMatch.Height - 1; PixelRow += IncrementY) {
+                        for (int PixelColumn = 0; PixelColumn <= bmDataMatch.Width - 1; PixelColumn += IncrementX) {
+                            PixelOrigin = (PixelRow * bmDataOrigin.Stride) + (PixelColumn * 3) + OriginAddress;
+                            PixelMatch = (PixelRow * bmDataMatch.Stride) + (PixelColumn * 3);
                             // Colours are compared as opaque ARGB values built from the R, G, B
                             // bytes, so any difference in any channel rejects the candidate.
                             int argbOrigin = Color.FromArgb(OriginData[PixelOrigin + 2], OriginData[PixelOrigin + 1], OriginData[PixelOrigin]).ToArgb();
@@ -1113,8 +1113,8 @@ namespace Utilidades
                                 // Setting both counters to their last index makes the next
                                 // increments end both loops, abandoning this candidate on the
                                 // first mismatch.
-                                PixelX = bmDataMatch.Height - 1;
-                                PixelY = bmDataMatch.Width - 1;
+                                PixelRow = bmDataMatch.Height - 1;
+                                PixelColumn = bmDataMatch.Width - 1;
                             }
                         }
                     }
