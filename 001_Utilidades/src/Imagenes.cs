@@ -348,22 +348,22 @@ namespace Utilidades
             if (image == null)
                 throw new ArgumentNullException("La imagen está vacía");
 
-            // aux is the angle brought up to a non-negative value by adding 360, so the sines
-            // measure the projected size for negative rotations as well.
-            float aux = angle;
-            while (aux < 0) aux += 360;
+            // positiveAngle is the angle brought up to a non-negative value by adding 360, so the
+            // sines measure the projected size for negative rotations as well.
+            float positiveAngle = angle;
+            while (positiveAngle < 0) positiveAngle += 360;
             float grados1 = 90;
             // With grados1 fixed at 90, grados2 is the complementary angle, so sin(grados2) acts
             // as the cosine of the rotation in the bounding-box formula below.
             float grados2 = 180 - angle - grados1;
 
-            float h = image.Height;
-            float b_1 = Math.Abs((float)(h * Math.Sin(aux * Math.PI / 180)));
-            float b_2 = Math.Abs((float)(h * Math.Sin(grados2 * Math.PI / 180)));
+            float imageHeight = image.Height;
+            float b_1 = Math.Abs((float)(imageHeight * Math.Sin(positiveAngle * Math.PI / 180)));
+            float b_2 = Math.Abs((float)(imageHeight * Math.Sin(grados2 * Math.PI / 180)));
 
-            float h_2 = image.Width;
-            float b_3 = Math.Abs((float)(h_2 * Math.Sin(aux * Math.PI / 180)));
-            float b_4 = Math.Abs((float)(h_2 * Math.Sin(grados2 * Math.PI / 180)));
+            float imageWidth = image.Width;
+            float b_3 = Math.Abs((float)(imageWidth * Math.Sin(positiveAngle * Math.PI / 180)));
+            float b_4 = Math.Abs((float)(imageWidth * Math.Sin(grados2 * Math.PI / 180)));
 
             // Bounding box of the rotated rectangle: width = w·|cos| + h·|sin|, height = h·|cos| +
             // w·|sin|. For 90° a 200×100 image gives a 100×200 canvas; for 45° a 100×100 image
