@@ -513,10 +513,10 @@ namespace Utilidades
                     if (tamañoH > tamaño) tamañoH = tamaño;
                     if (tamañoV > tamaño) tamañoV = tamaño;
                     // The four random offsets are redrawn until their sum lies between total and
-                    // base1 (100 and 150 in the example), so the crop is neither trivial nor too
+                    // limite (100 and 150 in the example), so the crop is neither trivial nor too
                     // heavy.
                     int total = tamañoH + tamañoV; // Tamaño mínimo de volumen acumulado reducido
-                    double base1 = tamañoH * 1.5 + tamañoV * 1.5; // Límite de volumen acumulado reducido
+                    double limite = tamañoH * 1.5 + tamañoV * 1.5; // Límite de volumen acumulado reducido
                     int x1, y1, x2, y2;
                     int i = 0;
                     do {
@@ -525,7 +525,7 @@ namespace Utilidades
                         y1 = Rand.Next(0, tamañoV);
                         x2 = Rand.Next(0, tamañoH);
                         y2 = Rand.Next(0, tamañoV);
-                    } while (i < 10 && (x1 + y1 + x2 + y2 < total || x1 + y1 + x2 + y2 > base1));
+                    } while (i < 10 && (x1 + y1 + x2 + y2 < total || x1 + y1 + x2 + y2 > limite));
 
                     // The output loses x1 + x2 columns and y1 + y2 rows, e.g. 1000×800 with
                     // offsets 20, 10, 30, 15 (x1, y1, x2, y2) becomes 950×775.
