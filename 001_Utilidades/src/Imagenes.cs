@@ -1009,15 +1009,15 @@ namespace Utilidades
                                     response.Content.CopyToAsync(contentStream).Wait(TimeSpan.FromSeconds(30));
                                     contentStream.Position = 0;
                                     var img1 = System.Drawing.Image.FromStream(contentStream);
-                                    // ImgCnv1 is a copy of the result; clearing it to colorFondo
+                                    // imgConFondo is a copy of the result; clearing it to colorFondo
                                     // and redrawing img1 on top makes transparent areas take the
                                     // new colour while opaque ones stay.
-                                    var ImgCnv1 = new Bitmap(img1);
-                                    using (Graphics g = System.Drawing.Graphics.FromImage(ImgCnv1)) {
+                                    var imgConFondo = new Bitmap(img1);
+                                    using (Graphics g = System.Drawing.Graphics.FromImage(imgConFondo)) {
                                         g.Clear(colorFondo);
                                         g.DrawImage(img1, 0, 0, img1.Width, img1.Height);
                                     }
-                                    ImgCnv1.Save(imgDest);
+                                    imgConFondo.Save(imgDest);
                                 }
                             } else {
                                 using (var contentStream = new FileStream(imgDest, FileMode.Create, FileAccess.Write, FileShare.None)) {
