@@ -348,22 +348,22 @@ namespace Utilidades
             if (image == null)
                 throw new ArgumentNullException("La imagen está vacía");
 
-            // aux is the angle brought up to a non-negative value by adding 360, so the sines
-            // measure the projected size for negative rotations as well.
-            float aux = angle;
-            while (aux < 0) aux += 360;
+            // positiveAngle is the angle brought up to a non-negative value by adding 360, so the
+            // sines measure the projected size for negative rotations as well.
+            float positiveAngle = angle;
+            while (positiveAngle < 0) positiveAngle += 360;
             float grados1 = 90;
             // With grados1 fixed at 90, grados2 is the complementary angle, so sin(grados2) acts
             // as the cosine of the rotation in the bounding-box formula below.
             float grados2 = 180 - angle - grados1;
 
-            float h = image.Height;
-            float b_1 = Math.Abs((float)(h * Math.Sin(aux * Math.PI / 180)));
-            float b_2 = Math.Abs((float)(h * Math.Sin(grados2 * Math.PI / 180)));
+            float imageHeight = image.Height;
+            float b_1 = Math.Abs((float)(imageHeight * Math.Sin(positiveAngle * Math.PI / 180)));
+            float b_2 = Math.Abs((float)(imageHeight * Math.Sin(grados2 * Math.PI / 180)));
 
-            float h_2 = image.Width;
-            float b_3 = Math.Abs((float)(h_2 * Math.Sin(aux * Math.PI / 180)));
-            float b_4 = Math.Abs((float)(h_2 * Math.Sin(grados2 * Math.PI / 180)));
+            float imageWidth = image.Width;
+            float b_3 = Math.Abs((float)(imageWidth * Math.Sin(positiveAngle * Math.PI / 180)));
+            float b_4 = Math.Abs((float)(imageWidth * Math.Sin(grados2 * Math.PI / 180)));
 
             // Bounding box of the rotated rectangle: width = w·|cos| + h·|sin|, height = h·|cos| +
             // w·|sin|. For 90° a 200×100 image gives a 100×200 canvas; for 45° a 100×100 image
@@ -513,10 +513,10 @@ namespace Utilidades
                     if (tamañoH > tamaño) tamañoH = tamaño;
                     if (tamañoV > tamaño) tamañoV = tamaño;
                     // The four random offsets are redrawn until their sum lies between total and
-                    // base1 (100 and 150 in the example), so the crop is neither trivial nor too
+                    // limite (100 and 150 in the example), so the crop is neither trivial nor too
                     // heavy.
                     int total = tamañoH + tamañoV; // Tamaño mínimo de volumen acumulado reducido
-                    double base1 = tamañoH * 1.5 + tamañoV * 1.5; // Límite de volumen acumulado reducido
+                    double limite = tamañoH * 1.5 + tamañoV * 1.5; // Límite de volumen acumulado reducido
                     int x1, y1, x2, y2;
                     int i = 0;
                     do {
@@ -525,7 +525,7 @@ namespace Utilidades
                         y1 = Rand.Next(0, tamañoV);
                         x2 = Rand.Next(0, tamañoH);
                         y2 = Rand.Next(0, tamañoV);
-                    } while (i < 10 && (x1 + y1 + x2 + y2 < total || x1 + y1 + x2 + y2 > base1));
+                    } while (i < 10 && (x1 + y1 + x2 + y2 < total || x1 + y1 + x2 + y2 > limite));
 
                     // The output loses x1 + x2 columns and y1 + y2 rows, e.g. 1000×800 with
                     // offsets 20, 10, 30, 15 (x1, y1, x2, y2) becomes 950×775.
@@ -1009,15 +1009,15 @@ namespace Utilidades
                                     response.Content.CopyToAsync(contentStream).Wait(TimeSpan.FromSeconds(30));
                                     contentStream.Position = 0;
                                     var img1 = System.Drawing.Image.FromStream(contentStream);
-                                    // ImgCnv1 is a copy of the result; clearing it to colorFondo
+                                    // imgConFondo is a copy of the result; clearing it to colorFondo
                                     // and redrawing img1 on top makes transparent areas take the
                                     // new colour while opaque ones stay.
-                                    var ImgCnv1 = new Bitmap(img1);
-                                    using (Graphics g = System.Drawing.Graphics.FromImage(ImgCnv1)) {
+                                    var imgConFondo = new Bitmap(img1);
+                                    using (Graphics g = System.Drawing.Graphics.FromImage(imgConFondo)) {
                                         g.Clear(colorFondo);
                                         g.DrawImage(img1, 0, 0, img1.Width, img1.Height);
                                     }
-                                    ImgCnv1.Save(imgDest);
+                                    imgConFondo.Save(imgDest);
                                 }
                             } else {
                                 using (var contentStream = new FileStream(imgDest, FileMode.Create, FileAccess.Write, FileShare.None)) {
@@ -1052,7 +1052,7 @@ namespace Utilidades
         public static Bitmap GetScreen(Screen screen = null) {
             if (screen == null) screen = Screen.PrimaryScreen;
              Bitmap result = new Bitmap(screen.Bounds.Width, screen.Bounds.Height);
-             Graphics g = Graphics.FromImage((Image)result);
+             Graphics g = Graphics.FromImage(result);
              g.CopyFromScreen(screen.Bounds.X, screen.Bounds.Y, 0, 0, result.Size, CopyPixelOperation.SourceCopy);
             return result;
         }
@@ -1075,8 +1075,8 @@ namespace Utilidades
                 // red order and rows are Stride bytes long including any padding.
                 BitmapData bmDataMatch = bmpMatch.LockBits(new Rectangle(0, 0, bmpMatch.Width, bmpMatch.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
                 BitmapData bmDataOrigin = bmpOrigin.LockBits(new Rectangle(0, 0, bmpOrigin.Width, bmpOrigin.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                byte[] MatchData = new byte[Math.Abs(bmDataMatch.Stride) * bmpMatch.Height - 1 + 1];
-                byte[] OriginData = new byte[Math.Abs(bmDataOrigin.Stride) * bmpOrigin.Height - 1 + 1];
+                byte[] MatchData = new byte[Math.Abs(bmDataMatch.Stride) * bmpMatch.Height];
+                byte[] OriginData = new byte[Math.Abs(bmDataOrigin.Stride) * bmpOrigin.Height];
                 Marshal.Copy(bmDataMatch.Scan0, MatchData, 0, MatchData.Length);
                 Marshal.Copy(bmDataOrigin.Scan0, OriginData, 0, OriginData.Length);
 
@@ -1097,13 +1097,13 @@ namespace Utilidades
                     // Only corners where the whole match fits inside the origin are tried.
                     if (OriginAddress % bmDataOrigin.Stride / 3 > bmpOrigin.Width - bmpMatch.Width || OriginAddress / bmDataOrigin.Stride > bmpOrigin.Height - bmpMatch.Height) continue;
                     Match = true;
-                    // Despite their names, PixelX walks the rows of the match image and PixelY its
-                    // columns; each sample's origin offset is the candidate address plus that many
-                    // origin rows and pixels.
-                    for (int PixelX = 0; PixelX <= bmDataMatch.Height - 1; PixelX += IncrementY) {
-                        for (int PixelY = 0; PixelY <= bmDataMatch.Width - 1; PixelY += IncrementX) {
-                            PixelOrigin = (PixelX * bmDataOrigin.Stride) + (PixelY * 3) + OriginAddress;
-                            PixelMatch = (PixelX * bmDataMatch.Stride) + (PixelY * 3);
+                    // PixelRow walks the rows of the match image and PixelColumn its columns; each
+                    // sample's origin offset is the candidate address plus that many origin rows
+                    // and pixels.
+                    for (int PixelRow = 0; PixelRow <= bmDataMatch.Height - 1; PixelRow += IncrementY) {
+                        for (int PixelColumn = 0; PixelColumn <= bmDataMatch.Width - 1; PixelColumn += IncrementX) {
+                            PixelOrigin = (PixelRow * bmDataOrigin.Stride) + (PixelColumn * 3) + OriginAddress;
+                            PixelMatch = (PixelRow * bmDataMatch.Stride) + (PixelColumn * 3);
                             // Colours are compared as opaque ARGB values built from the R, G, B
                             // bytes, so any difference in any channel rejects the candidate.
                             int argbOrigin = Color.FromArgb(OriginData[PixelOrigin + 2], OriginData[PixelOrigin + 1], OriginData[PixelOrigin]).ToArgb();
@@ -1113,8 +1113,8 @@ namespace Utilidades
                                 // Setting both counters to their last index makes the next
                                 // increments end both loops, abandoning this candidate on the
                                 // first mismatch.
-                                PixelX = bmDataMatch.Height - 1;
-                                PixelY = bmDataMatch.Width - 1;
+                                PixelRow = bmDataMatch.Height - 1;
+                                PixelColumn = bmDataMatch.Width - 1;
                             }
                         }
                     }

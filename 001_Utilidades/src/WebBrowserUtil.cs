@@ -300,17 +300,17 @@ namespace Utilidades
         /// <summary>
         /// Evento que se ejecuta cuando se está navegando de una página a otra
         /// </summary>
-        /// <param name="g"></param>
+        /// <param name="sender"></param>
         /// <param name="url"></param>
         /// <param name="Flags"></param>
         /// <param name="TargetFrameName"></param>
         /// <param name="PostData"></param>
         /// <param name="Headers"></param>
-        /// <param name="h"></param>
+        /// <param name="cancel"></param>
         [HandleProcessCorruptedStateExceptions()]
         [SecurityCritical()]
         [SecuritySafeCritical()]
-        void Navegando(object g, ref object url, ref object Flags, ref object TargetFrameName, ref object PostData, ref object Headers, ref bool h)
+        void Navegando(object sender, ref object url, ref object Flags, ref object TargetFrameName, ref object PostData, ref object Headers, ref bool cancel)
         {
             try
             {
@@ -354,7 +354,7 @@ namespace Utilidades
                                 // it.
                                 CapturaCarga(ruta);
 
-                                h = true; // Cancela la navegación y el post parece que no
+                                cancel = true; // Cancela la navegación y el post parece que no
                             }
                         }
                     }
@@ -364,7 +364,7 @@ namespace Utilidades
                         // that passes the completion filter is never cancelled by filtroCancelar,
                         // and here every entry is compared with StartsWith.
                         Log.Debug("Intento de Navegar evitado: " + ruta);
-                        h = true;
+                        cancel = true;
                     }
                 }
 
@@ -721,12 +721,12 @@ namespace Utilidades
         /// <summary>
         /// Controla el fin de la navegación controlando que sea del Documento
         /// </summary>
-        /// <param name="g"></param>
-        /// <param name="h"></param>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
         [HandleProcessCorruptedStateExceptions()]
         [SecurityCritical()]
         [SecuritySafeCritical()]
-        void webB_DocumentCompleted(object g, WebBrowserDocumentCompletedEventArgs h)
+        void webB_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
             try
             {
@@ -735,7 +735,7 @@ namespace Utilidades
                 mutex.WaitOne();
                 bool continuar = true;
 
-                string ruta = h.Url.ToString();
+                string ruta = e.Url.ToString();
                 Log.Debug("webB_DocumentCompleted... url: " + ruta);
 
                 // about:blank always keeps continuar true. doc is replaced by the blank document,
@@ -771,7 +771,7 @@ namespace Utilidades
                     #region Actualiza doc
                     // The document is read from the sender, so with several browsers sharing
                     // handlers only the one that raised the event updates doc.
-                    doc = ((WebBrowser)g).Document;
+                    doc = ((WebBrowser)sender).Document;
 
                     if (doc != null)
                     {
@@ -1213,9 +1213,7 @@ namespace Utilidades
         /// <param name="id">Ids de los elementos a esperar</param>
         public HtmlElement Espera(string id, int cargasEspera = 0, int segTimeoutEspera = 0)
         {
-            var elem = Espera(new string[] { id }, cargasEspera, segTimeoutEspera);
-
-            return elem;
+            return Espera(new string[] { id }, cargasEspera, segTimeoutEspera);
         }
         /// <summary>
         /// Espera a que estén presente un elementos nuevos
@@ -1532,13 +1530,13 @@ namespace Utilidades
 
                     while (DateTime.Now < timeOut && numCargasCompletas < esperas)
                     {
-                        int? segTimeOutTemp = null;
+                        int? miliSegTimeOut = null;
 
                         // maxSegEspera is in seconds and becomes milliseconds here. 5 gives waits
                         // of 5000 ms between checks of whether the browser is still busy.
                         if (maxSegEspera > 0)
                         {
-                            segTimeOutTemp = maxSegEspera * 1000;
+                            miliSegTimeOut = maxSegEspera * 1000;
                         }
                         else if (filtroCompletas != null && miliSegEsperaAlternativaFiltroCompletas != null && GetNumCargasTotal() >= esperas)
                         {
@@ -1546,18 +1544,18 @@ namespace Utilidades
                             // filtered plus unfiltered loads already reach the target. The browser
                             // is loading pages, but not ones that match the filter, so a shorter
                             // check is used. The value is passed to WaitOne as milliseconds.
-                            segTimeOutTemp = miliSegEsperaAlternativaFiltroCompletas;
+                            miliSegTimeOut = miliSegEsperaAlternativaFiltroCompletas;
                         }
                         else if (debugNumCargas)
                         {
                             // In debug mode each wait is capped at 10 s, so stalls are logged
                             // below instead of waiting silently.
-                            segTimeOutTemp = 10000;
+                            miliSegTimeOut = 10000;
                         }
 
                         // With no per-wait timeout the thread sleeps until the next load or the
                         // overall deadline. The +1 keeps the value positive near the deadline.
-                        if (segTimeOutTemp == null) // Maximo tiempo sin timeout
+                        if (miliSegTimeOut == null) // Maximo tiempo sin timeout
                         {
                             if (bloqueoWeb == null) break;
 
@@ -1571,7 +1569,7 @@ namespace Utilidades
 
                             // A timeout here does not end the wait yet. The browser's busy state
                             // decides whether to keep waiting or give up.
-                            if (!bloqueoWeb.WaitOne(segTimeOutTemp.Value))
+                            if (!bloqueoWeb.WaitOne(miliSegTimeOut.Value))
                             {
                                 #region Comprueba Esperando
                                 bool esperando = true;
@@ -1606,7 +1604,7 @@ namespace Utilidades
                                     // fallback itself reports busy when it cannot reach the UI
                                     // thread.
                                     if (bloqueoWeb != null)
-                                        esperando = bloqueoWeb.WaitOne(segTimeOutTemp.Value);
+                                        esperando = bloqueoWeb.WaitOne(miliSegTimeOut.Value);
                                     else
                                         esperando = false;
 
@@ -2393,15 +2391,15 @@ namespace Utilidades
         /// <summary>
         /// Crea una clave HKCU
         /// </summary>
-        /// <param name="appName">Nombre de la clave</param>
+        /// <param name="keyName">Nombre de la clave</param>
         /// <param name="valueName">Valor de la clave</param>
         /// <param name="value">Valor a guardar</param>
         /// <returns>NoCambio si la clave ya tenía ese valor</returns>
-        static RespuestaFixBrowserVersion CrearClaveHKCU(string appName, string valueName, uint value)
+        static RespuestaFixBrowserVersion CrearClaveHKCU(string keyName, string valueName, uint value)
         {
             // The key is created if it is missing and written as a DWORD under the current user,
             // so no administrator rights are needed.
-            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Internet Explorer\Main\FeatureControl\" + appName, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
+            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Internet Explorer\Main\FeatureControl\" + keyName, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (Equals(key.GetValue(valueName), (int)value))
                     return RespuestaFixBrowserVersion.NoCambio;
