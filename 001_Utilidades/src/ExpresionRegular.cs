@@ -55,9 +55,9 @@ namespace Utilidades
                 Match m = re.Match(Conv.Str(valor));
                 if (m.Success)
                 {
-                    string since = m.Result("$" + index);
-                    if (since != "$" + index)
-                        return since;
+                    string grupo = m.Result("$" + index);
+                    if (grupo != "$" + index)
+                        return grupo;
                 }
             }
             return null;
@@ -94,15 +94,15 @@ namespace Utilidades
                 {
                     if (m.Success)
                     {
-                        List<string> about = new List<string>();
+                        List<string> grupos = new List<string>();
                         int index = 1;
-                        string since = null;
-                        while ("$" + index.ToString() != (since = m.Result("$" + index)))
+                        string grupo = null;
+                        while ("$" + index.ToString() != (grupo = m.Result("$" + index)))
                         {
-                            about.Add(since);
+                            grupos.Add(grupo);
                             index++;
                         }
-                        resultados.Add(about);
+                        resultados.Add(grupos);
                     }
                 }
             }
