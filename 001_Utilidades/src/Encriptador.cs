@@ -21,13 +21,13 @@ namespace Utilidades
                 return texto;
             if (string.IsNullOrEmpty(key))
                 key = PassDefecto;
-            byte[] DatosEncriptados;
+            byte[] hashClave;
             byte[] DatosOriginales = System.Text.Encoding.UTF8.GetBytes(texto);
             MD5CryptoServiceProvider MD5 = new MD5CryptoServiceProvider();
-            DatosEncriptados = MD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
+            hashClave = MD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
             MD5.Clear();
             TripleDESCryptoServiceProvider TripleDes = new TripleDESCryptoServiceProvider();
-            TripleDes.Key = DatosEncriptados;//llave
+            TripleDes.Key = hashClave;//llave
             TripleDes.Mode = System.Security.Cryptography.CipherMode.ECB;
             TripleDes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
             byte[] b = TripleDes.CreateEncryptor().TransformFinalBlock(DatosOriginales, 0, DatosOriginales.Length);
@@ -45,17 +45,17 @@ namespace Utilidades
                     key = PassDefecto;
                 if (textoEncriptado.StartsWith("_"))
                     textoEncriptado = textoEncriptado.Substring(1);
-                byte[] dedatos;
-                byte[] markiDatosOriginales = Convert.FromBase64String(textoEncriptado);
-                System.Security.Cryptography.MD5CryptoServiceProvider MD5registre = new System.Security.Cryptography.MD5CryptoServiceProvider();
-                dedatos = MD5registre.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
-                MD5registre.Clear();
+                byte[] hashClave;
+                byte[] datosEncriptados = Convert.FromBase64String(textoEncriptado);
+                System.Security.Cryptography.MD5CryptoServiceProvider MD5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+                hashClave = MD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
+                MD5.Clear();
                 //CLAVE DE ENCRIPTACION
                 TripleDESCryptoServiceProvider TripleDes = new TripleDESCryptoServiceProvider();
-                TripleDes.Key = dedatos;
+                TripleDes.Key = hashClave;
                 TripleDes.Mode = System.Security.Cryptography.CipherMode.ECB;
                 TripleDes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
-                byte[] b = TripleDes.CreateDecryptor().TransformFinalBlock(markiDatosOriginales, 0, markiDatosOriginales.Length);
+                byte[] b = TripleDes.CreateDecryptor().TransformFinalBlock(datosEncriptados, 0, datosEncriptados.Length);
                 TripleDes.Clear();
                 string texto = Encoding.UTF8.GetString(b);
                 return texto;
