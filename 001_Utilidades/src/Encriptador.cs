@@ -32,8 +32,7 @@ namespace Utilidades
             TripleDes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
             byte[] b = TripleDes.CreateEncryptor().TransformFinalBlock(DatosOriginales, 0, DatosOriginales.Length);
             TripleDes.Clear();
-            string textoEncriptado = Convert.ToBase64String(b, 0, b.Length);
-            return textoEncriptado;
+            return Convert.ToBase64String(b, 0, b.Length);
         }
         public static string Desencriptar(string key, string textoEncriptado)
         {
@@ -57,8 +56,7 @@ namespace Utilidades
                 TripleDes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
                 byte[] b = TripleDes.CreateDecryptor().TransformFinalBlock(datosEncriptados, 0, datosEncriptados.Length);
                 TripleDes.Clear();
-                string texto = Encoding.UTF8.GetString(b);
-                return texto;
+                return Encoding.UTF8.GetString(b);
             }
             catch (Exception) { }
             return textoEncriptado; 
