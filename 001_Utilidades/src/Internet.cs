@@ -13,11 +13,11 @@ namespace Utilidades
 		/// </summary>
 		public static bool Conectado()
 		{
-			int Desc;
-			return InternetGetConnectedState(out Desc, 0);
+			int flags;
+			return InternetGetConnectedState(out flags, 0);
 		}
 
 		[DllImport("wininet.dll")]
-		private static extern bool InternetGetConnectedState(out int Description, int ReservedValue);
+		private static extern bool InternetGetConnectedState(out int Flags, int ReservedValue);
 	}
 }
