@@ -15,7 +15,7 @@ namespace Utilidades
 	public class Rand
 	{
 		/// <summary>
-		/// State of one named generator: valores set selects count mode, which uses valores and nums;
+		/// State of one named generator: valores set selects count mode, which uses valores and minVeces;
 		/// otherwise range mode uses numsUsados and the narrowing bounds iniAct to finAct.
 		/// </summary>
 		private class ClaseRand
@@ -24,7 +24,7 @@ namespace Utilidades
 			internal int ini = 0;
 			internal int fin = 0;
 			internal int numValores = 0;
-			internal int nums = 0;
+			internal int minVeces = 0;
 			internal int iniAct = 0;
 			internal int finAct = 0;
 			internal int[] valores = null;
@@ -187,13 +187,13 @@ namespace Utilidades
 						intentos++;
 						lock (rand)
 							retorno = rand.Next(0, aleatorio.numValores);
-					} while (aleatorio.valores[retorno] != aleatorio.nums && intentos < intentosLimite);
+					} while (aleatorio.valores[retorno] != aleatorio.minVeces && intentos < intentosLimite);
 					aleatorio.valores[retorno]++;
-					aleatorio.nums = aleatorio.valores[0];
+					aleatorio.minVeces = aleatorio.valores[0];
 					for (int x = 1; x < aleatorio.valores.Length; x++)
 					{
-						if (aleatorio.nums > aleatorio.valores[x])
-							aleatorio.nums = aleatorio.valores[x];
+						if (aleatorio.minVeces > aleatorio.valores[x])
+							aleatorio.minVeces = aleatorio.valores[x];
 					}
 				}
 				else
