@@ -20,7 +20,7 @@ namespace Utilidades
 		/// </summary>
 		private class ClaseRand
 		{
-			internal string cabecera = null;
+			internal string nombre = null;
 			internal int ini = 0;
 			internal int fin = 0;
 			internal int numValores = 0;
@@ -46,7 +46,7 @@ namespace Utilidades
 
 			Cache.Set(new ClaseRand()
 			{
-				cabecera = nombre,
+				nombre = nombre,
 				numValores = numValores,
 				valores = new int[numValores]
 			}, 300, "RAND", nombre);
@@ -66,7 +66,7 @@ namespace Utilidades
 
 			Cache.Set(new ClaseRand()
 			{
-				cabecera = nombre,
+				nombre = nombre,
 				ini = ini,
 				fin = fin,
 				iniAct = ini,
