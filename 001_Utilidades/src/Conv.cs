@@ -1720,7 +1720,7 @@ namespace Utilidades
                 // 1.
                 if (maxCol > 0 & buscaPrimeraRow)
                 {
-                    inicio = inicio = rows.IndexOf(rows.First(c => c.Count == maxCol));
+                    inicio = rows.IndexOf(rows.First(c => c.Count == maxCol));
                 }
 
                 if (tieneCabecera)
