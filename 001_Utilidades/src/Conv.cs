@@ -2587,7 +2587,7 @@ namespace Utilidades
 
             List<string> lista = new List<string>();
             string t = Str(texto);
-            string[] comportamiento = new string[] { ja.ju.bj(), ja.ju.aN() };
+            string[] saltos = new string[] { ja.ju.bj(), ja.ju.aN() };
 
             while (t.TrimEnd().Length > 0)
             {
@@ -2606,13 +2606,13 @@ namespace Utilidades
 
                 if (pos == -1)
                 {
-                    foreach (string com in comportamiento)
+                    foreach (string salto in saltos)
                     {
-                        int pos2 = v.LastIndexOf(com);
+                        int pos2 = v.LastIndexOf(salto);
                         if (pos2 > pos)
                         {
                             pos = pos2;
-                            m = com;
+                            m = salto;
                         }
                     }
                 }
