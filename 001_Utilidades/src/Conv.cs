@@ -2845,10 +2845,9 @@ namespace Utilidades
                 {
                     foreach (string s in options)
                     {
-                        string txt = s;
-                        if (Array.Exists(noSpin, a => a == txt))
+                        if (Array.Exists(noSpin, a => a == s))
                         {
-                            rnd = txt;
+                            rnd = s;
                             break;
                         }
                     }
@@ -2861,8 +2860,7 @@ namespace Utilidades
                     // values bound Rand.Next, and the drawn number replaces the group.
                     if ((list = ExpresionRegular.GetResultado(ja.ju.CL(), options[0])) != null)
                     {
-                        int aleatorio = Rand.Next(Conv.Int(list[0]), Conv.Int(list[1]));
-                        rnd = aleatorio.ToString();
+                        rnd = Rand.Next(Conv.Int(list[0]), Conv.Int(list[1])).ToString();
                     }
                 }
 
