@@ -2940,8 +2940,7 @@ namespace Utilidades
             if (string.IsNullOrEmpty(data))
             { return data; }
 
-            char n = '\r', nn = '\n', t = '\t';
-            return data.Replace(ja.ju.CN(), n.ToString()).Replace(ja.ju.Cn(), nn.ToString()).Replace(ja.ju.CO(), t.ToString());
+            return data.Replace(ja.ju.CN(), "\r").Replace(ja.ju.Cn(), "\n").Replace(ja.ju.CO(), "\t");
         }
 
         /// <summary>
