@@ -2904,15 +2904,15 @@ namespace Utilidades
         }
 
         /// <summary>
-        /// Only text that matches ja.ju.Cm() is changed. chars2 holds pairs, raw text at even
+        /// Only text that matches ja.ju.Cm() is changed. paresHTML holds pairs, raw text at even
         /// entries and the encoded form at odd entries, applied in array order.
         /// </summary>
         public static string EncodeHTML(string texto)
         {
             if (ExpresionRegular.ValidaCadena(ja.ju.Cm(), texto))
             {
-                for (int i = 0; i < chars2.Length; i += 2)
-                { texto = texto.Replace(chars2[i], chars2[i + 1]); }
+                for (int i = 0; i < paresHTML.Length; i += 2)
+                { texto = texto.Replace(paresHTML[i], paresHTML[i + 1]); }
             }
             return texto;
         }
@@ -2925,8 +2925,8 @@ namespace Utilidades
         {
             if (!string.IsNullOrEmpty(texto) && texto.Contains(ja.ju.s()))
             {
-                for (int i = 0; i < chars2.Length; i += 2)
-                { texto = texto.Replace(chars2[i+1], chars2[i]); }
+                for (int i = 0; i < paresHTML.Length; i += 2)
+                { texto = texto.Replace(paresHTML[i+1], paresHTML[i]); }
             }
             return texto;
         }
@@ -2946,7 +2946,7 @@ namespace Utilidades
         /// <summary>
         /// A flat list of pairs, so its length must stay even for the loops that step by two.
         /// </summary>
-        private static string[] chars2 = new string[] { ja.ju.cf(), ja.ju.cG(), ja.ju.cg(), ja.ju.cH(), ja.ju.ch(), ja.ju.cI(), ja.ju.ci(), ja.ju.cJ(), ja.ju.cj(), ja.ju.cK(), ja.ju.ck(), ja.ju.cL(), ja.ju.cl(), ja.ju.cM(), ja.ju.cm(), ja.ju.cN(), ja.ju.cn(), ja.ju.cO(), ja.ju.co(), ja.ju.cP(), ja.ju.by(), ja.ju.cp(), ja.ju.cQ(), ja.ju.cq(), ja.ju.cR(), ja.ju.cr(), ja.ju.CY(), ja.ju.cS() };
+        private static string[] paresHTML = new string[] { ja.ju.cf(), ja.ju.cG(), ja.ju.cg(), ja.ju.cH(), ja.ju.ch(), ja.ju.cI(), ja.ju.ci(), ja.ju.cJ(), ja.ju.cj(), ja.ju.cK(), ja.ju.ck(), ja.ju.cL(), ja.ju.cl(), ja.ju.cM(), ja.ju.cm(), ja.ju.cN(), ja.ju.cn(), ja.ju.cO(), ja.ju.co(), ja.ju.cP(), ja.ju.by(), ja.ju.cp(), ja.ju.cQ(), ja.ju.cq(), ja.ju.cR(), ja.ju.cr(), ja.ju.CY(), ja.ju.cS() };
 
         /// <summary>
         /// An empty call returns the seed: int.MaxValue here and int.MinValue in Max.
