@@ -2444,11 +2444,11 @@ namespace Utilidades
         /// Accented vowels and ñ. IndexOfAny over this set decides whether Normalizar runs its
         /// slower replacements.
         /// </summary>
-        static char[] chars = new char[] { 'á', 'à', 'ä', 'â', 'é', 'è', 'ë', 'ê', 'í', 'ì', 'ï', 'î', 'ó', 'ò', 'ö', 'ô', 'ú', 'ù', 'ü', 'û', 'ñ' };
+        static char[] letrasConTilde = new char[] { 'á', 'à', 'ä', 'â', 'é', 'è', 'ë', 'ê', 'í', 'ì', 'ï', 'î', 'ó', 'ò', 'ö', 'ô', 'ú', 'ù', 'ü', 'û', 'ñ' };
 
         /// <summary>
         /// Always trims and lower-cases with the current culture. The replacements and the six
-        /// regexes run only when the text contains one of chars, ja.ju.bQ() or ja.ju.br(). A
+        /// regexes run only when the text contains one of letrasConTilde, ja.ju.bQ() or ja.ju.br(). A
         /// non-null reemplazar then filters through GetLetrasYNumeros, which calls Normalizar
         /// without reemplazar, so the two never recurse endlessly.
         /// </summary>
@@ -2460,7 +2460,7 @@ namespace Utilidades
 
             resultado = resultado.Trim().ToLower();
 
-            if (resultado.IndexOfAny(chars) != -1 || resultado.Contains(ja.ju.bQ()) || resultado.Contains(ja.ju.br()))
+            if (resultado.IndexOfAny(letrasConTilde) != -1 || resultado.Contains(ja.ju.bQ()) || resultado.Contains(ja.ju.br()))
             {
                 // ja.ju.by() and ja.ju.br() are replaced before the regexes run, so the patterns
                 // see the rewritten text.
