@@ -1894,8 +1894,8 @@ namespace Utilidades
             if (string.IsNullOrEmpty(reemplazar))
             { return texto; }
 
-            string txt = reemplazar + reemplazar;
-            while (texto.Contains(txt))
+            string doble = reemplazar + reemplazar;
+            while (texto.Contains(doble))
             { texto = texto.Replace(reemplazar + reemplazar, reemplazar); }
             return texto;
         }
