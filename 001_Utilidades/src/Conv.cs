@@ -1035,9 +1035,9 @@ namespace Utilidades
                             {
                                 // Culture-sensitive parsing comes first; only text it rejects
                                 // reaches the invariant-culture exact formats.
-                                if (DateTime.TryParse(fe, out DateTime fechaDecimal))
+                                if (DateTime.TryParse(fe, out DateTime fechaLeida))
                                 {
-                                    resultado = fechaDecimal;
+                                    resultado = fechaLeida;
                                 }
                                 else
                                 {
