@@ -416,8 +416,7 @@ namespace Utilidades
 
                     // Parsing still uses info, so the rewritten text must match info's separators;
                     // a rejection lands in the catch and returns alternativo.
-                    resultado = Double.Parse(texto, info);
-                    return resultado;
+                    return Double.Parse(texto, info);
                 }
                 else
                 {
