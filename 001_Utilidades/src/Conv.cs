@@ -416,8 +416,7 @@ namespace Utilidades
 
                     // Parsing still uses info, so the rewritten text must match info's separators;
                     // a rejection lands in the catch and returns alternativo.
-                    resultado = Double.Parse(texto, info);
-                    return resultado;
+                    return Double.Parse(texto, info);
                 }
                 else
                 {
@@ -1035,9 +1034,9 @@ namespace Utilidades
                             {
                                 // Culture-sensitive parsing comes first; only text it rejects
                                 // reaches the invariant-culture exact formats.
-                                if (DateTime.TryParse(fe, out DateTime fechaDecimal))
+                                if (DateTime.TryParse(fe, out DateTime fechaLeida))
                                 {
-                                    resultado = fechaDecimal;
+                                    resultado = fechaLeida;
                                 }
                                 else
                                 {
@@ -1720,7 +1719,7 @@ namespace Utilidades
                 // 1.
                 if (maxCol > 0 & buscaPrimeraRow)
                 {
-                    inicio = inicio = rows.IndexOf(rows.First(c => c.Count == maxCol));
+                    inicio = rows.IndexOf(rows.First(c => c.Count == maxCol));
                 }
 
                 if (tieneCabecera)
@@ -1894,8 +1893,8 @@ namespace Utilidades
             if (string.IsNullOrEmpty(reemplazar))
             { return texto; }
 
-            string txt = reemplazar + reemplazar;
-            while (texto.Contains(txt))
+            string doble = reemplazar + reemplazar;
+            while (texto.Contains(doble))
             { texto = texto.Replace(reemplazar + reemplazar, reemplazar); }
             return texto;
         }
@@ -2444,11 +2443,11 @@ namespace Utilidades
         /// Accented vowels and ñ. IndexOfAny over this set decides whether Normalizar runs its
         /// slower replacements.
         /// </summary>
-        static char[] chars = new char[] { 'á', 'à', 'ä', 'â', 'é', 'è', 'ë', 'ê', 'í', 'ì', 'ï', 'î', 'ó', 'ò', 'ö', 'ô', 'ú', 'ù', 'ü', 'û', 'ñ' };
+        static char[] letrasConTilde = new char[] { 'á', 'à', 'ä', 'â', 'é', 'è', 'ë', 'ê', 'í', 'ì', 'ï', 'î', 'ó', 'ò', 'ö', 'ô', 'ú', 'ù', 'ü', 'û', 'ñ' };
 
         /// <summary>
         /// Always trims and lower-cases with the current culture. The replacements and the six
-        /// regexes run only when the text contains one of chars, ja.ju.bQ() or ja.ju.br(). A
+        /// regexes run only when the text contains one of letrasConTilde, ja.ju.bQ() or ja.ju.br(). A
         /// non-null reemplazar then filters through GetLetrasYNumeros, which calls Normalizar
         /// without reemplazar, so the two never recurse endlessly.
         /// </summary>
@@ -2460,7 +2459,7 @@ namespace Utilidades
 
             resultado = resultado.Trim().ToLower();
 
-            if (resultado.IndexOfAny(chars) != -1 || resultado.Contains(ja.ju.bQ()) || resultado.Contains(ja.ju.br()))
+            if (resultado.IndexOfAny(letrasConTilde) != -1 || resultado.Contains(ja.ju.bQ()) || resultado.Contains(ja.ju.br()))
             {
                 // ja.ju.by() and ja.ju.br() are replaced before the regexes run, so the patterns
                 // see the rewritten text.
@@ -2587,7 +2586,7 @@ namespace Utilidades
 
             List<string> lista = new List<string>();
             string t = Str(texto);
-            string[] comportamiento = new string[] { ja.ju.bj(), ja.ju.aN() };
+            string[] saltos = new string[] { ja.ju.bj(), ja.ju.aN() };
 
             while (t.TrimEnd().Length > 0)
             {
@@ -2606,13 +2605,13 @@ namespace Utilidades
 
                 if (pos == -1)
                 {
-                    foreach (string com in comportamiento)
+                    foreach (string salto in saltos)
                     {
-                        int pos2 = v.LastIndexOf(com);
+                        int pos2 = v.LastIndexOf(salto);
                         if (pos2 > pos)
                         {
                             pos = pos2;
-                            m = com;
+                            m = salto;
                         }
                     }
                 }
@@ -2845,10 +2844,9 @@ namespace Utilidades
                 {
                     foreach (string s in options)
                     {
-                        string txt = s;
-                        if (Array.Exists(noSpin, a => a == txt))
+                        if (Array.Exists(noSpin, a => a == s))
                         {
-                            rnd = txt;
+                            rnd = s;
                             break;
                         }
                     }
@@ -2861,8 +2859,7 @@ namespace Utilidades
                     // values bound Rand.Next, and the drawn number replaces the group.
                     if ((list = ExpresionRegular.GetResultado(ja.ju.CL(), options[0])) != null)
                     {
-                        int aleatorio = Rand.Next(Conv.Int(list[0]), Conv.Int(list[1]));
-                        rnd = aleatorio.ToString();
+                        rnd = Rand.Next(Conv.Int(list[0]), Conv.Int(list[1])).ToString();
                     }
                 }
 
@@ -2906,15 +2903,15 @@ namespace Utilidades
         }
 
         /// <summary>
-        /// Only text that matches ja.ju.Cm() is changed. chars2 holds pairs, raw text at even
+        /// Only text that matches ja.ju.Cm() is changed. paresHTML holds pairs, raw text at even
         /// entries and the encoded form at odd entries, applied in array order.
         /// </summary>
         public static string EncodeHTML(string texto)
         {
             if (ExpresionRegular.ValidaCadena(ja.ju.Cm(), texto))
             {
-                for (int i = 0; i < chars2.Length; i += 2)
-                { texto = texto.Replace(chars2[i], chars2[i + 1]); }
+                for (int i = 0; i < paresHTML.Length; i += 2)
+                { texto = texto.Replace(paresHTML[i], paresHTML[i + 1]); }
             }
             return texto;
         }
@@ -2927,8 +2924,8 @@ namespace Utilidades
         {
             if (!string.IsNullOrEmpty(texto) && texto.Contains(ja.ju.s()))
             {
-                for (int i = 0; i < chars2.Length; i += 2)
-                { texto = texto.Replace(chars2[i+1], chars2[i]); }
+                for (int i = 0; i < paresHTML.Length; i += 2)
+                { texto = texto.Replace(paresHTML[i+1], paresHTML[i]); }
             }
             return texto;
         }
@@ -2942,14 +2939,13 @@ namespace Utilidades
             if (string.IsNullOrEmpty(data))
             { return data; }
 
-            char n = '\r', nn = '\n', t = '\t';
-            return data.Replace(ja.ju.CN(), n.ToString()).Replace(ja.ju.Cn(), nn.ToString()).Replace(ja.ju.CO(), t.ToString());
+            return data.Replace(ja.ju.CN(), "\r").Replace(ja.ju.Cn(), "\n").Replace(ja.ju.CO(), "\t");
         }
 
         /// <summary>
         /// A flat list of pairs, so its length must stay even for the loops that step by two.
         /// </summary>
-        private static string[] chars2 = new string[] { ja.ju.cf(), ja.ju.cG(), ja.ju.cg(), ja.ju.cH(), ja.ju.ch(), ja.ju.cI(), ja.ju.ci(), ja.ju.cJ(), ja.ju.cj(), ja.ju.cK(), ja.ju.ck(), ja.ju.cL(), ja.ju.cl(), ja.ju.cM(), ja.ju.cm(), ja.ju.cN(), ja.ju.cn(), ja.ju.cO(), ja.ju.co(), ja.ju.cP(), ja.ju.by(), ja.ju.cp(), ja.ju.cQ(), ja.ju.cq(), ja.ju.cR(), ja.ju.cr(), ja.ju.CY(), ja.ju.cS() };
+        private static string[] paresHTML = new string[] { ja.ju.cf(), ja.ju.cG(), ja.ju.cg(), ja.ju.cH(), ja.ju.ch(), ja.ju.cI(), ja.ju.ci(), ja.ju.cJ(), ja.ju.cj(), ja.ju.cK(), ja.ju.ck(), ja.ju.cL(), ja.ju.cl(), ja.ju.cM(), ja.ju.cm(), ja.ju.cN(), ja.ju.cn(), ja.ju.cO(), ja.ju.co(), ja.ju.cP(), ja.ju.by(), ja.ju.cp(), ja.ju.cQ(), ja.ju.cq(), ja.ju.cR(), ja.ju.cr(), ja.ju.CY(), ja.ju.cS() };
 
         /// <summary>
         /// An empty call returns the seed: int.MaxValue here and int.MinValue in Max.
